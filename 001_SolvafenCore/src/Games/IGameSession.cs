@@ -106,14 +106,14 @@ public interface IGameSession
     /// <summary>
     /// The default lag setup is the cue game one on the current table.
     /// </summary>
-    LagSetup Lag => LagSetup.Stecca(Sim.Table);
+    LagSetup? Lag => LagSetup.Stecca(Sim.Table);
     /// <summary>Indica se il tiratore può essere piazzato nel punto dato.</summary>
     bool CanPlaceShooter(double x, double z);
     /// <summary>Prova a spostare il giocatore di turno in un punto consentito.</summary>
     bool PlaceShooter(double x, double z);
 
     /// <summary>Azioni speciali proprie delle regole del gioco.</summary>
-    IReadOnlyList<(string Label, Action Do)> SpecialActions { get; }
+    IReadOnlyList<(string Label, Action Run)> SpecialActions { get; }
 
     /// <summary>Esegue il tiro.</summary>
     void Shoot(Physics.CueShot shot);
@@ -166,15 +166,15 @@ public interface IGameSession
     /// Piano di tiro del computer, da eseguire fuori dal thread principale
     /// sullo stato congelato.
     /// </summary>
-    Func<System.Threading.CancellationToken, Solvafen.Core.Games.Ai.PlannedShot>
+    Func<System.Threading.CancellationToken, global::Solvafen.Core.Games.Ai.PlannedShot>
         ComputerPlan(
             Physics.Simulation snapshot,
-            Solvafen.Core.Games.Ai.AiLevel level, int seed)
+            global::Solvafen.Core.Games.Ai.AiLevel level, int seed)
     {
         // The context is read now, on the calling thread, so the planner running on another thread
         // sees this turn even if the session moves on.
         var ctx = CurrentContext;
-        return ct => Solvafen.Core.Games.Ai.ShotPlanner.Plan(
+        return ct => global::Solvafen.Core.Games.Ai.ShotPlanner.Plan(
             snapshot, ctx, EvaluateShot, level, seed, ct);
     }
 }

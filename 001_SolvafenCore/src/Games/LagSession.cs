@@ -53,7 +53,7 @@ public sealed partial class LagSession : IGameSession
     IReadOnlyList<string> IGameSession.History => History;
 
     public IReadOnlyList<GameOption>                  Options        => Array.Empty<GameOption>();
-    public IReadOnlyList<(string Label, Action Act)>  SpecialActions => Array.Empty<(string, Action)>();
+    public IReadOnlyList<(string Label, Action Run)>  SpecialActions => Array.Empty<(string, Action)>();
 
     /// <summary>Il contesto del tiro di chi è di turno.</summary>
     public ShotContext CurrentContext => new(ShooterBall, true, false, -1);
@@ -365,6 +365,34 @@ public sealed partial class LagSession : IGameSession
             if (ball.OnTable && Side(i) * ball.Position.Z < 0)
                 _invaded[i] = true;
         }
+    }
+
+    /// <summary>
+    /// Chiude l'accosto: guarda i falli di ciascuna bilia, misura le valide dalla sponda di
+    /// partenza e dà il tiro a chi si è fermato più vicino; pari, o due falli, si ripete.
+    /// </summary>
+    private void EndLag()
+    {
+        // Con la metà rigorosa l'invasione è sempre fallo; altrimenti solo se le bilie si toccano.
+        bool touched = Sim.Events.Any(IsLagPairHit);
+        for (int p = 0; p < 2; p++)
+        {
+            string? fault = Fault(Sim, Ball[p], Ball[1 - p], _invaded[p] && (_halfIsStrict || touched));
+            Gap[p] = fault is null ? Distance(Sim, Ball[p]) : null;
+            History.Add(fault is null ? GapText(p) : L.T("{0}: la bilia {1}", PlayerNames[p], fault));
+        }
+
+        // Pari quando le distanze non si distinguono al millimetro mostrato.
+        if (HasGap(0) && HasGap(1))
+            LagWinner = Math.Abs(Gap[0]!.Value - Gap[1]!.Value) < 0.0005 ? null : Gap[0] < Gap[1] ? 0 : 1;
+        else
+            LagWinner = HasGap(0) ? 0 : HasGap(1) ? 1 : null;
+
+        Outcome = LagWinner is int w
+            ? L.T("{0} vince l'accosto e tira per primo", PlayerNames[w])
+            : L.T("Accosto pari: si ripete");
+        History.Add(Outcome);
+        Phase = GamePhase.GameOver;
     }
 
     private bool IsLagPairHit(SimEvent e) => e.Type == SimEventType.BallBall && IsPair(e, Ball[0], Ball[1]);

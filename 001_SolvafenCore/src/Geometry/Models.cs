@@ -63,7 +63,7 @@ public static class Models
         for (int i = 0; i <= segments; i++)
         {
             float a = i * MathF.PI * 2f / segments;
-            var n = new Vector3(MathF.Cos(a), 0, MathF.Sin(a)) * (float)p[0].radius;
+            var n = new Vector3(MathF.Cos(a), 0, MathF.Sin(a)) * (float)p[0].R;
             mesh.AddVertex(n, -Vector3.UnitY, new Vector2(.5f + MathF.Cos(a) / 2, .5f + MathF.Sin(a) / 2));
         }
         for (int i = 0; i < segments; i++) mesh.AddTriangle(centerTop, topRing + (uint)i, topRing + (uint)i + 1);
@@ -76,7 +76,7 @@ public static class Models
             // End points use a one-sided difference and inner points a central one. Two equal
             // neighbours give a zero vector, and normalizing it yields NaN normals.
             var b = p[Math.Min(i + 1, p.Count - 1)];
-            float dr = (float)(b.radius - a.radius), dy = (float)(b.height - a.height);
+            float dr = (float)(b.R - a.R), dy = (float)(b.Y - a.Y);
             // This rotates the section direction (dr, dy) a quarter turn. A straight vertical wall
             // (dr = 0, dy > 0) gives (1, 0), which points straight out from the axis.
             var outward = Vector2.Normalize(new Vector2(dy, -dr));
@@ -84,11 +84,11 @@ public static class Models
             {
                 float ang = j * MathF.PI * 2 / segments;
                 var dir = new Vector3(MathF.Cos(ang), 0, MathF.Sin(ang));
-                var v = dir * (float)p[i].radius + Vector3.UnitY * (float)p[i].height;
+                var v = dir * (float)p[i].R + Vector3.UnitY * (float)p[i].Y;
                 var n = Vector3.Normalize(dir * outward.X + Vector3.UnitY * outward.Y);
                 // v runs from 0 at the base to 1 at spec.Height, so the texture follows height
                 // rather than distance along the profile.
-                mesh.AddVertex(v, n, new Vector2((float)j / segments, (float)(p[i].height / spec.Height)));
+                mesh.AddVertex(v, n, new Vector2((float)j / segments, (float)(p[i].Y / spec.Height)));
             }
         }
         for (int i = 0; i < p.Count - 1; i++)

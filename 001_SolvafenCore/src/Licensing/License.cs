@@ -7,23 +7,6 @@ using Org.BouncyCastle.Crypto.Signers;
 
 namespace Solvafen.Core.Licensing;
 
-public enum LicenseTier
-{
-	Free = 0,
-	Plus = 1,
-	Pro = 2,
-}
-
-public enum LicenseStatus
-{
-	Valid,
-	Unreadable,
-	BadSignature,
-	WrongProduct,
-	WrongMachine,
-	Expired,
-}
-
 public sealed record LicenseInfo(
 	LicenseStatus Status,
 	string LicenseId = "",

@@ -55,8 +55,8 @@ public sealed class PinGeometry
         Inertia = new Vec3(ixx, iyy, ixx);
         // MaxBy returns null on an empty set, so the profile needs a point at or below half height
         // and one above 60% of it.
-        var lowerSpot = spec.Profile.Where(p => p.Height <= spec.Height * 0.5).MaxBy(p => p.Radius);
-        var upperSpot = spec.Profile.Where(p => p.Height > spec.Height * 0.6).MaxBy(p => p.Radius);
+        var lowerSpot = spec.Profile.Where(p => p.Y <= spec.Height * 0.5).MaxBy(p => p.R);
+        var upperSpot = spec.Profile.Where(p => p.Y > spec.Height * 0.6).MaxBy(p => p.R);
         SupportRings =
         [
             (0, spec.BaseDiameter / 2),

@@ -1,26 +1,12 @@
 namespace Solvafen.Core.Physics;
 
-public enum SimEventType : byte
-{
-    BallBall,
-    BallCushion,
-    BallPin,
-    PinPin,
-    PinDown,
-    CueHit,
-    BallOffTable,
-    BallJumpOverCastello,
-    BallPocket,
-    Miscue
-}
-
 /// <summary>
 /// A fact the simulation noticed and stamped with a time: two bodies met, a pin was knocked down.
 /// </summary>
 public readonly record struct SimEvent(double Time, SimEventType Type, int A, int B = -1, int Agent = -1, double Speed = 0, double X = 0)
 {
     /// <summary>
-    /// The final arm covers CueHit and any value not listed, all printed as a cue strike on ball A.
+    /// The final arm covers CueStrike and any value not listed, all printed as a cue strike on ball A.
     /// </summary>
     public override string ToString() => Type switch
     {

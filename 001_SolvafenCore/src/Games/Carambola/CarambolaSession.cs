@@ -12,7 +12,7 @@ namespace Solvafen.Core.Games.Carambola;
 public sealed class CarambolaSession : IGameSession {
     public IGameModule Module { get; }
     public Simulation Sim { get; }
-    public CaromVariant Variant { get; set; } = CaromVariant.Tresponde;
+    public CaromVariant Variant { get; set; } = CaromVariant.TreSponde;
     public int TargetScore { get; set; } = 25;
     public string[] PlayerNames { get; } = { L.T("Bianco"), L.T("Giallo") };
     /// <summary>Punteggi 0 = bianca, 1 = gialla.</summary>
@@ -42,7 +42,7 @@ public sealed class CarambolaSession : IGameSession {
         new GameOption(L.T("Variante"), new[] { L.T("Tre sponde"), L.T("Una sponda"), L.T("Libera") },
             () => (int)Variant, i => Variant = (CaromVariant)i)
     };
-    public IReadOnlyList<(string Label, Action Do)> SpecialActions => Array.Empty<(string, Action)>();
+    public IReadOnlyList<(string Label, Action Run)> SpecialActions => Array.Empty<(string, Action)>();
     public SessionVisuals Visuals => SessionVisuals.Torneo;
 
     public CarambolaSession(Simulation? sim = null, IGameModule? module = null) {
