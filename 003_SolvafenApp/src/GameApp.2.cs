@@ -15,7 +15,6 @@ using Silk.NET.Windowing;
 using Silk.NET.Windowing.Glfw;
 using Silk.NET.OpenGL;
 using Silk.NET.OpenGL.Extensions.ImGui;
-using GlCullFace = Silk.NET.OpenGL.CullFaceMode;
 using GlPrimitive = Silk.NET.OpenGL.PrimitiveType;
 using GlTextureUnit = Silk.NET.OpenGL.TextureUnit;
 using GlTextureTarget = Silk.NET.OpenGL.TextureTarget;
@@ -71,12 +70,12 @@ public sealed partial class GameApp : IDisposable
 
     // Partita
     private readonly bool[] _isComputer = { false, true };
-    private readonly AiLevel[] _aiLevel = { AiLevel.Buono, AiLevel.Buono };
+    private readonly AiLevel[] _aiLevel = { AiLevel.Esperto, AiLevel.Esperto };
     private bool _setupOpen = true;
     private bool _lagEnabled = true;
     private double _lagFinishedAt = -1;
     private readonly int[] _setupKind = { 0, 1 };
-    private readonly int[] _setupLevel = { (int)AiLevel.Buono, (int)AiLevel.Buono };
+    private readonly int[] _setupLevel = { (int)AiLevel.Esperto, (int)AiLevel.Esperto };
 
     // Battuta del computer: fasi della stecca (durata, rientro iniziale e finale, andamento:
     // 0 fermo, 1 morbido, 2 accelerato).
@@ -366,7 +365,7 @@ public sealed partial class GameApp : IDisposable
 
     private bool IsComputerTurn =>
         !_setupOpen && !ReplayActive && _isComputer[_session.CurrentPlayer] &&
-        _session.Phase is GamePhase.PreShot or GamePhase.Respot;
+        _session.Phase is GamePhase.PlacingBall or GamePhase.Aiming;
 
     private void CancelAi()
     {
@@ -437,7 +436,7 @@ public sealed partial class GameApp : IDisposable
             // ball's final position.
             if (aiPlan.PlaceAt is { } placeAt)
             {
-                session.PlaceShooter(placeAt.X, placeAt.Z);
+                session.PlaceShooter(placeAt.X, placeAt.Y);
             }
             session.ConfirmPlacement();
 
@@ -697,7 +696,7 @@ public sealed partial class GameApp : IDisposable
         }
         // The lag and end-of-game phases never add innings, and _inningPlayer is left unchanged.
         // The first turn after the lag therefore counts as a change of player.
-        if (session is LagSession || session.Phase is GamePhase.GameEnd or GamePhase.FinalPhase)
+        if (session is LagSession || session.Phase is GamePhase.GameOver)
         {
             return;
         }

@@ -86,7 +86,7 @@ public sealed partial class GameApp : IDisposable
     /// <summary>The shooter's ball is held in hand while aiming in a game thrown by hand, outside
     /// replays and with the setup window closed.</summary>
     private bool HandHeld(Simulation sim) => _session.ThrowsByHand && !ReplayActive && sim == _session.Sim && !_setupOpen &&
-        (_session.Phase == GamePhase.Aiming || _session.Phase == GamePhase.ChoosingOptions);
+        (_session.Phase == GamePhase.Aiming || _session.Phase == GamePhase.PlacingBall);
 
     /// <summary>Where to draw a body: the shooter's ball, while held in hand, is lifted to the release
     /// height (never below <c>HeldMinLift</c>) and, once the stroke starts, follows the cue back down.</summary>
@@ -172,7 +172,7 @@ public sealed partial class GameApp : IDisposable
         for (int p = 0; p < 2; p++)
         {
             if (lag.ShotOf(p) is not { } s) continue;
-            bool running = lag.Phase == GamePhase.WaitingStop;
+            bool running = lag.Phase == GamePhase.Rolling;
             if (!running && p == lag.CurrentPlayer) continue;
             int obj = lag.Ball[p];
             var pos = running ? lag.StartPos[p] : lag.Sim.Balls[obj].Position;
@@ -389,7 +389,7 @@ DrawSceneChoice(s);
         string[] levels = LevelNames;
         string Player(int p) => s.PlayerNames[p] +
             (_setupKind[p] == 1 ? " (" + levels[Math.Clamp(_setupLevel[p], 0, levels.Length - 1)] + ")" : "");
-        string venue = _venues.FirstOrDefault(v => v.Suffix == _meshesSuffix)?.Name ?? "";
+        string venue = _venues.FirstOrDefault(v => v.Id == _venue)?.Name ?? "";
         return Solvafen.Core.Lingue.L.T("{0} · {1} contro {2}", s.Module.Name, Player(0), Player(1)) + (venue.Length > 0 ? " · " + venue : "") +
             Solvafen.Core.Lingue.L.T("\npanno: umidità {0:0}%, usura {1:0.00}, {2:0} °C", _environment.ClothHumidity * 100, _environment.ClothWear,
                 _environment.AmbientTemperature) + (_environment.HeatedSlate ? Solvafen.Core.Lingue.L.T(", ardesia riscaldata") : "");

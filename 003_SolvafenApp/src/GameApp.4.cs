@@ -92,7 +92,7 @@ public sealed partial class GameApp : IDisposable
         for (int p = 0; p < 2; p++)
         {
             var color = p == 0 ? new Vector4(0.95f, 0.95f, 0.92f, 1f) : session.Visuals.SecondPlayerColor;
-            string arrow = session.CurrentPlayer == p && session.Phase != GamePhase.Completed ? "> " : "   ";
+            string arrow = session.CurrentPlayer == p && session.Phase != GamePhase.GameOver ? "> " : "   ";
             ImGui.TextColored(color, $"{arrow}{session.PlayerNames[p],-8} {session.Scores[p],4}");
         }
         if (session.Winner is { } w)
@@ -103,11 +103,11 @@ public sealed partial class GameApp : IDisposable
         else
             ImGui.Text(session.Phase switch
             {
-                GamePhase.BallSetup => session.IsAcchito
+                GamePhase.PlacingBall => session.IsAcchito
                     ? L.T("Acchito: posiziona la bianca nel quadrato inferiore")
                     : L.T("Bilia libera: posiziona la bilia (click sul panno)"),
                 GamePhase.Aiming => L.T("Mira, regola la forza nel pannello e premi Spazio"),
-                GamePhase.Shooting => L.T("Bilie in movimento... (F = salta)"),
+                GamePhase.Rolling => L.T("Bilie in movimento... (F = salta)"),
                 _ => L.T("Partita terminata"),
             });
 

@@ -22,7 +22,7 @@ public sealed partial class GameApp : IDisposable {
     /// <summary>Il turno è dell'altro, in rete, mentre piazza la palla o mira.</summary>
     private bool IsRemoteTurn => _netInGame && !ReplayActive
         && _isRemote[_session!.CurrentPlayer]
-        && _session.Phase is GamePhase.Placing or GamePhase.Aiming;
+        && _session.Phase is GamePhase.PlacingBall or GamePhase.Aiming;
 
     /// <summary>Spettatori, turno dell'avversario o ospite in attesa dello stato: non si tocca nulla.</summary>
     private bool NetBlocksInput => _netInGame && (Spectating || IsRemoteTurn
@@ -172,14 +172,14 @@ public sealed partial class GameApp : IDisposable {
 
         // The "is" pattern binds tighter than "&&": aimingHere needs a local player and a phase of
         // Placing or Aiming.
-        bool aimingHere = !_isRemote[_session.CurrentPlayer] && phase is GamePhase.Placing or GamePhase.Aiming;
+        bool aimingHere = !_isRemote[_session.CurrentPlayer] && phase is GamePhase.PlacingBall or GamePhase.Aiming;
         // Aim goes out at most every 0.1 s, and only when its JSON differs from the last one sent.
         // With ten checks a second, an unchanged aim sends nothing.
         if (aimingHere && !ReplayActive && now - _lastAimSent > 0.1) {
             Vec3 pos = _session.Sim.Balls[_session.ShooterBall].Position;
             var aim = new NetMessage {
                 Type = "g.aim", Shot = NetMessage.Pack(CurrentCueShot()), Assist = _assist,
-                Place = phase == GamePhase.Placing ? new[] { pos.X, pos.Z } : null,
+                Place = phase == GamePhase.PlacingBall ? new[] { pos.X, pos.Z } : null,
             };
             string key = aim.ToJson();
             if (key != _lastAimKey) {
@@ -353,7 +353,7 @@ public sealed partial class GameApp : IDisposable {
     /// <summary>Il messaggio di gioco si può applicare adesso, o deve aspettare che il tavolo si fermi.</summary>
     private bool CanApply(NetMessage m) => m.Type switch {
         "g.state" => _session.Phase != GamePhase.Rolling && !ReplayActive,
-        "g.shot" => !ReplayActive && _session.Phase is GamePhase.Placing or GamePhase.Aiming,
+        "g.shot" => !ReplayActive && _session.Phase is GamePhase.PlacingBall or GamePhase.Aiming,
         "g.special" => _session.Phase != GamePhase.Rolling,
         "g.lagchoice" => _session is LagSession lag && lag.Finished,
         _ => true,
@@ -386,7 +386,7 @@ public sealed partial class GameApp : IDisposable {
                 if (m.Shot is not { Length: >= 5 } shot) break;
                 ApplyShotAim(NetMessage.Unpack(shot));
                 _remoteAssist = m.Assist.GetValueOrDefault();
-                if (m.Place is { Length: 2 } place && _session.Phase == GamePhase.Placing) {
+                if (m.Place is { Length: 2 } place && _session.Phase == GamePhase.PlacingBall) {
                     _session.PlaceShooter(place[0], place[1]);
                 }
                 break;
@@ -432,7 +432,7 @@ public sealed partial class GameApp : IDisposable {
         Vec3 pos = _session.Sim.Balls[_session.ShooterBall].Position;
         NetSend(new NetMessage {
             Type = "g.shot", Shot = NetMessage.Pack(shot),
-            Place = _session.Phase == GamePhase.Placing || _session.BallInHand ? new[] { pos.X, pos.Z } : null,
+            Place = _session.Phase == GamePhase.PlacingBall || _session.BallInHand ? new[] { pos.X, pos.Z } : null,
         });
     }
 

@@ -1,8 +1,6 @@
 using System.Numerics;
 using System.Reflection;
-using Solvafen.Core.Editor;
 using Solvafen.Core.Geometry;
-using Solvafen.Core.Io;
 using Solvafen.Core.Lingue;
 using Silk.NET.Input;
 using Silk.NET.Maths;
@@ -10,16 +8,10 @@ using Silk.NET.OpenGL;
 using Silk.NET.OpenGL.Extensions.ImGui;
 using Silk.NET.Windowing;
 using Solvafen.Core;
-using Solvafen.Core.Assets;
-using Solvafen.Core.Graphics;
 using Solvafen.App.Studio;
-using Solvafen.Core.Platform;
 using Solvafen.Core.Games;
-using Solvafen.Core.Games.Pool;
 using Solvafen.Core.Games.Ai;
 using ImGuiNET;
-using Font = Solvafen.Core.Graphics.Font;
-using Texture = Solvafen.Core.Graphics.Texture;
 using Solvafen.Core.Physics;
 
 namespace Solvafen.App;

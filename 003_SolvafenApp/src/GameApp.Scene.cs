@@ -90,15 +90,15 @@ public sealed partial class GameApp
         var byName = new Dictionary<string, GpuModel>();
         _balls = vis.Balls.Select((b, _) => New(b.Item1,
             () => Models.Ball(sim.BallSpec, b.Item2))).ToArray();
-        _pinWhite = New(vis.PinWhite, Models.Pin);
-        _pinRed = New(vis.PinRed, Models.Pin);
+        _pinWhite = New(vis.PinWhite, () => Models.Pin(sim.PinGeometry.Spec, Materials.BirilloBianco));
+        _pinRed = New(vis.PinRed, () => Models.Pin(sim.PinGeometry.Spec, Materials.BirilloRosso));
         // Un modulo esterno (asset/) può aver cambiato il colore del panno.
-        var cloth = _useAssets && _assets.Loaded.TryGetValue(Ext("Panno")!, out var cls)
+        var cloth = _useAssets && Ext("Panno") is { } clothName && _assets.Loaded.TryGetValue(clothName, out var cls)
             ? cls.Mesh.Material : Materials.Panno;
         _clothColor = new Vector3(cloth.BaseColor.X, cloth.BaseColor.Y, cloth.BaseColor.Z);
         // The pocket model is used only when some table set declares pockets and the asset for
         // this table's suffix is loaded.
-        _pockets = _tableSets.Any(t => t.Pockets) && _useAssets
+        _pockets = _tableSets.Any(t => t.HasPockets) && _useAssets
                 && _assets.Loaded.TryGetValue(TableSet.PocketsAsset(suffix), out var pks)
             ? new GpuModel(_gl, pks.Parts) : null;
         _cue = New("Stecca", CueMesh);
@@ -138,6 +138,10 @@ public sealed partial class GameApp
         _aimMesh.Positions.Add(Vector3.Zero); _aimMesh.Normals.Add(Vector3.UnitY);
         _aimMesh.UVs.Add(Vector2.Zero); _aimMesh.Indices.Add(0);
         _aimLine = new GpuMesh(_gl, _aimMesh, PrimitiveType.Lines);
+
+        // Il nome del pezzo negli asset: col suffisso del panno scelto; senza suffisso il modello
+        // base, solo se il tavolo ne ha le misure (altrimenti resta il pezzo incorporato).
+        string? Ext(string piece) => suffix.Length > 0 ? piece + suffix : baseFits ? piece : null;
     }
 
     static Mesh CueMesh()
@@ -331,9 +335,9 @@ public sealed partial class GameApp
         if (PickTable(_mouse) is not { } hit) return;
         // In hand placement a click first tries to place the shooter; only if that fails does it
         // aim.
-        if (_session.Phase == GamePhase.HandPlacement
+        if (_session.Phase == GamePhase.PlacingBall
             && _session.PlaceShooter(hit.X, hit.Z)) return;
-        if (_session.Phase is GamePhase.HandPlacement or GamePhase.Playing)
+        if (_session.Phase is GamePhase.PlacingBall or GamePhase.Aiming)
         {
             var p = _session.Sim.Balls[_session.ShooterBall].Position;
             // The yaw is measured in the XZ plane from the shooter ball toward the clicked point.
@@ -452,7 +456,7 @@ public sealed partial class GameApp
 
     /// <summary>Vero quando la prospettiva della stecca sostituisce la camera orbitale.</summary>
     bool CueCamActive => _cueCam && !ReplayActive && !IsComputerTurn && !IsRemoteTurn
-        && _session.Phase is GamePhase.HandPlacement or GamePhase.Playing; // a palle ferme soltanto
+        && _session.Phase is GamePhase.PlacingBall or GamePhase.Aiming; // a palle ferme soltanto
 
     /// <summary>
     /// Accende o spegne la prospettiva della stecca: accesa segue il giocatore
@@ -501,8 +505,8 @@ public sealed partial class GameApp
     {
         // ??= stores the earlier view only when none is stored yet, so pressing 1 again does not
         // overwrite the way back with the top view itself.
-        _camBeforeTop ??= (_cueCam, _followShooter, _camera.Target, _camera.Pitch,
-            _camera.Yaw, _camera.Distance, _lookYaw, (_lookPitch, _camera.Fov));
+        _camBeforeTop ??= (_cueCam, _followShooter, _camera.Target, _camera.Yaw,
+            _camera.Pitch, _camera.Distance, _camera.Fov, (_lookYaw, _lookPitch));
         TopView(4.6f);
         _camera.Fov = 58f * MathF.PI / 180f; // 58°
         _fovZoom = true;

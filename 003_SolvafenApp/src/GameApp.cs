@@ -120,7 +120,7 @@ public sealed partial class GameApp : IDisposable
 
     private GpuMesh _glowQuad = null!;
     private const float HeldMinLift = 0.05f;
-    private ShotResult _seenResult = ShotResult.Ongoing;
+    private ShotResult? _seenResult;
     private bool _popupFoul;
     private int _setupTab;
     private int _liveIndex;
@@ -261,8 +261,7 @@ public sealed partial class GameApp : IDisposable
         CueShot shot = CurrentCueShot();
         // Rounding to steps of 0.02 means a speed of 3.137 and 3.141 both become 3.14, so the key
         // below stays the same and no new background simulation starts.
-        shot.CueSpeed = Math.Round(shot.CueSpeed * 50d) / 50d;
-        return shot;
+        return shot with { CueSpeed = Math.Round(shot.CueSpeed * 50d) / 50d };
     }
 
     private string AssistKey(int level)

@@ -21,8 +21,8 @@ internal static class ShaderCheck
             try
             {
                 using var sp = new ShaderProgram(GL.GetApi(win),
-                    RenderShaders.Vertex,
-                    RenderShaders.Fragment);
+                    Shaders.Vertex,
+                    Shaders.Fragment);
                 Console.WriteLine("shader OK");
                 code = 0;
             }

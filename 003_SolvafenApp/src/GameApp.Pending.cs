@@ -1,0 +1,51 @@
+using System.Numerics;
+using Silk.NET.Input;
+using Solvafen.App.Studio;
+using Solvafen.Core.Games;
+
+namespace Solvafen.App;
+
+// Membri che altre issue riempiono: qui solo la firma che i chiamanti usano,
+// con il corpo più piccolo possibile; ciascuno dice quale issue lo scrive.
+public sealed partial class GameApp
+{
+    private void Shoot() { }                                   // [play]
+    private void CancelCharge() { }                            // [play]
+    private void EscapeKey() { }                               // [play]
+    private void TopView(float distance) { }                   // [play]
+    private void RestoreCamera() { }                           // [play]
+    private (Vector3 Origin, Vector3 Direction) ViewRay(Vector2 mouse) => default;  // [play]
+    private (int Target, double Offset, bool Hit)? AimContact() => null;          // [play]
+    private void AimAtOpponent() { }                           // [play]
+    private void FinishLag(LagSession lag, int starter) { }    // [play]
+    private void ReplayKey() { }                               // [play]
+    private void ToggleReplayPlay() { }                        // [play]
+    private void CloseReplay() { }                             // [play]
+
+    private void SaveAudioSettings() { }                       // [audio]
+
+    private bool StudioEnabled => false;                       // [studio]
+    private void StudioKey() { }                               // [studio]
+    private bool StudioKeyDown(Key key, bool shift) => false;  // [studio]
+    private void CloseStudio() { }                             // [studio]
+    private void StopExport(string status) { }                 // [studio]
+    private void StartExport() { }                             // [studio]
+    private void AddCamKey() { }                               // [studio]
+    private void RemoveNearestKey() { }                        // [studio]
+    private void JumpKey(int direction) { }                    // [studio]
+    private void StepFrames(int frames) { }                    // [studio]
+    private void TogglePreview() { }                           // [studio]
+    private void CameraFromKeys() { }                          // [studio]
+    private void ApplyCam(CamKey key) { }                      // [studio]
+    private double MarkIn => 0;                                // [studio]
+    private double MarkOut => 0;                               // [studio]
+    private double StudioStart => 0;                           // [studio]
+
+    private void DrawOnlineScreen() { }                        // [online]
+
+    private void SaveLevels() { }                              // [menus]
+    private bool LevelsModified() => false;                    // [menus]
+    private static bool DevEnabled => false;                          // [menus]
+    private void AidsContent() { }                             // [menus]
+    private void DevContent() { }                              // [menus]
+}
