@@ -283,7 +283,8 @@ public sealed partial class GameApp : IDisposable
             ? new Vector2(380f * S, 0)
             : new Vector2(MathF.Min(560f * S, io.DisplaySize.X * 0.95f), MathF.Min(600f * S, io.DisplaySize.Y * 0.92f)), ImGuiCond.Always);
         ImGui.Begin(_onlineScreen ? Solvafen.Core.Lingue.L.T("Gioca in rete###setup") : Solvafen.Core.Lingue.L.T("Nuova partita###setup"),
-            ImGuiWindowFlags.NoResize | ImGuiWindowFlags.NoMove | ImGuiWindowFlags.NoCollapse | ImGuiWindowFlags.NoSavedSettings);
+            ImGuiWindowFlags.NoResize | ImGuiWindowFlags.NoMove | ImGuiWindowFlags.NoCollapse | ImGuiWindowFlags.NoSavedSettings
+            | ImGuiWindowFlags.NoBringToFrontOnFocus);   // la licenza resta sopra
         if (_onlineScreen) { DrawOnlineScreen(); SaveSetupMemory(); ImGui.End(); return; }
         var stl = ImGui.GetStyle();
         float footerH = 86f * S / 2.15f + ImGui.GetTextLineHeightWithSpacing() * 2f + stl.ItemSpacing.Y * 6f + stl.WindowPadding.Y;
