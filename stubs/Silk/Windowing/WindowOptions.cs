@@ -26,7 +26,7 @@ public enum ContextAPI
 public enum ContextProfile
 {
     Core,
-    Compatability,
+    Compatibility,
 }
 
 /// <summary>Opzioni del contesto OpenGL (combinabili).</summary>
