@@ -17,8 +17,15 @@ internal static class ServerAddress
     private const string InfoUrl = "https://updates.example/gioco/update-info.json";
     private const string Key = "REPLACE_WITH_32_CHAR_SECRET_KEY!";
 
+    private static string ServerFile => System.IO.Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Solvafen", "gameserver.txt");
+
     public static async Task<Uri> ResolveAsync()
     {
+        // Un indirizzo scelto a mano (host o host:porta) vince sul sito, come server.txt per le licenze
+        var forced = System.IO.File.Exists(ServerFile) ? System.IO.File.ReadAllText(ServerFile).Trim() : "";
+        if (forced.Length > 0)
+            return new Uri($"ws://{(forced.Contains(':') ? forced : $"{forced}:{32412}")}/ws");
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(8) };
         using var doc = JsonDocument.Parse(await http.GetStringAsync(InfoUrl));
         // The field must hold base64 text; the decrypted host is trimmed so stray whitespace or
