@@ -66,7 +66,7 @@ public sealed class Licensing
     public string PendingMessage { get; private set; }
 
     public LicenseInfo Info { get; private set; } =
-        new(LicenseStatus.Missing, "", "", 0, false, null, LicenseTier.None);
+        new(LicenseStatus.None, "", "", 0, false, null, LicenseTier.Free);
 
     public string SystemId { get; } = MakeSystemId();
 
@@ -81,11 +81,11 @@ public sealed class Licensing
         {
             Info = System.IO.File.Exists(LicFile)
                 ? License.Verify(System.IO.File.ReadAllText(LicFile), LicenseKeys.SigningPublicKey, ProductId, SystemId, DateTime.UtcNow)
-                : new LicenseInfo(LicenseStatus.Missing, "", "", 0, false, null, LicenseTier.None);
+                : new LicenseInfo(LicenseStatus.None, "", "", 0, false, null, LicenseTier.Free);
         }
         catch (IOException)
         {
-            Info = new LicenseInfo(LicenseStatus.Unreadable, "", "", 0, false, null, LicenseTier.None);
+            Info = new LicenseInfo(LicenseStatus.Unreadable, "", "", 0, false, null, LicenseTier.Free);
         }
         try
         {
@@ -285,7 +285,7 @@ public sealed class Licensing
                     var text = L.T("La tua licenza di Solvafen è stata revocata. Scrivi a Lucio se è un errore.");
                     Log("battito: licenza revocata");
                     PendingMessage = text;
-                    Info = new LicenseInfo(LicenseStatus.Missing, "", "", 0, false, null, LicenseTier.None);
+                    Info = new LicenseInfo(LicenseStatus.None, "", "", 0, false, null, LicenseTier.Free);
                     System.IO.File.Delete(LicFile);
                     System.IO.File.WriteAllText(NoteFile, text);
                     return;
@@ -303,8 +303,8 @@ public sealed class Licensing
     {
         LicenseStatus.Valid => Info.Expires is { } e ? L.T("Licenza di {0} fino al {1:dd/MM/yyyy}", Info.Email, e) : L.T("Licenza di {0}", Info.Email),
         LicenseStatus.Expired => L.T("La licenza è scaduta"),
-        LicenseStatus.WrongSystem => L.T("Questa licenza è di un altro computer"),
-        LicenseStatus.Missing => L.T("Non attivato"),
+        LicenseStatus.WrongMachine => L.T("Questa licenza è di un altro computer"),
+        LicenseStatus.None => L.T("Non attivato"),
         _ => L.T("Il file della licenza non è valido")
     };
 
