@@ -67,7 +67,7 @@ public static class ShotPlanner
             }
             // If no spot produced a candidate, the spot closest to the square's centre is used;
             // when no spot is free at all handChoice stays null and the ball is not moved.
-            handChoice ??= spots.FirstOrDefault();
+            if (spots.Count > 0) handChoice ??= spots[0];
             table = snapshot.Clone();
             if (handChoice.HasValue) table.PlaceBall(ctx.Shooter, handChoice.Value.X, handChoice.Value.Z);
         }
@@ -400,10 +400,11 @@ public static class ShotPlanner
         if (myResult.BallInHand) return 12; // fallo: l'avversario ha la bilia in mano
         var sim = end.Clone();
         // Pins are stopped and fallen ones raised, so the reply search starts from a table with
-        // every pin standing.
+        // every pin standing. The clone starts with PinDown empty, so the fallen pins are read
+        // from the end state itself.
         foreach (var pin in sim.Pins) pin.Velocity = pin.AngularVelocity = Vec3.Zero;
         for (int p = 0; p < sim.PinCount; p++)
-            if (sim.PinDown[p] || !sim.Pins[p].OnTable) sim.PlacePin(p);
+            if (end.PinDown[p] || !sim.Pins[p].OnTable) sim.PlacePin(p);
         // The reply never has ball in hand.
         var replyCtx = new ShotContext(1 - myCtx.Shooter, false, false, 0);
         var ranked = Search(sim, replyCtx, evaluate, reply, rnd, ct, ref sims, maxCandidates: 25);
