@@ -28,6 +28,9 @@ public class CoreTests
         Assert.All(downs, e => Assert.Equal(0, e.Agent));
         Assert.All(downs, e => Assert.True(sim.PinDown[e.A]));
         Assert.Contains(sim.Events, e => e.Type == SimEventType.BallPin && e.A == 0 && e.B == 6);
+        // L'inerzia del birillo inclinato si ruota con la matrice dell'assetto: deve dare l'asse del birillo.
+        var q = sim.Pins[downs[0].A].Orientation;
+        Assert.True((q.ToMatrix() * Solvafen.Core.Mathematics.Vec3.UnitY - sim.PinAxis(downs[0].A)).Length < 1e-9);
 
         // Tavolo con buche: la bilia tirata verso l'angolo (+x, +z) cade nella buca 3.
         var t = new TableSpec { HasPockets = true };
