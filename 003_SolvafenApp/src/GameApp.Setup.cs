@@ -21,14 +21,16 @@ public sealed partial class GameApp
 
     private static string[] LevelNames => Enum.GetValues<AiLevel>().Select(LevelName).ToArray();
 
-    /// <summary>Il panno del gioco: quello scelto per questo gioco (o indicato dalla sala) se la
-    /// sessione lo accetta, altrimenti il suo.</summary>
+    /// <summary>Il panno del gioco tra quelli che la sessione accetta: quello scelto per questo gioco
+    /// (o indicato dalla sala), se no il suo, se no il primo; senza panni accettati, il suo suffisso.</summary>
     private string TableSuffixFor(IGameSession session)
     {
-        string? wanted = _tableChoice.GetValueOrDefault(session.Module.Id) ?? _assets.PreferredTable;
-        return _tableSets.FirstOrDefault(t => string.Equals(t.Suffix, wanted, StringComparison.OrdinalIgnoreCase)
-                   && session.AcceptsTable(t))?.Suffix
-               ?? session.Visuals.TableSuffix;
+        string own = session.Visuals.TableSuffix;
+        string wanted = _tableChoice.GetValueOrDefault(session.Module.Id) ?? _assets.PreferredTable ?? own;
+        var accepted = _tableSets.Where(session.AcceptsTable).ToList();
+        TableSet? Named(string suffix) =>
+            accepted.FirstOrDefault(t => string.Equals(t.Suffix, suffix, StringComparison.OrdinalIgnoreCase));
+        return (Named(wanted) ?? Named(own) ?? accepted.FirstOrDefault())?.Suffix ?? own;
     }
 
     /// <summary>Sala e panno, dove c'è da scegliere; la scena si ricostruisce e la scelta si salva.</summary>
