@@ -72,12 +72,12 @@ public static class SnookerRules
         var leftTable = false;
         foreach (var e in events)
         {
-            if (e.Type is not (SimEventType.Pocket or SimEventType.OffTable))
+            if (e.Type is not (SimEventType.BallPocket or SimEventType.BallOffTable))
             {
                 continue;
             }
             // Any ball leaving the table is enough, including the cue ball.
-            leftTable = leftTable || e.Type == SimEventType.OffTable;
+            leftTable = leftTable || e.Type == SimEventType.BallOffTable;
             if (e.A == 0)
             {
                 cueInGame = true;
@@ -95,7 +95,7 @@ public static class SnookerRules
         int first = -1;
         foreach (var e in events)
         {
-            if (e.Type == SimEventType.FirstContact && (e.A == 0 || e.B == 0))
+            if (e.Type == SimEventType.BallBall && (e.A == 0 || e.B == 0))
             {
                 // Only the cue ball's first contact matters. Later contacts are ignored.
                 first = e.A == 0 ? e.B : e.A;
@@ -311,7 +311,7 @@ public sealed class SnookerModule : IGameModule
         return new SnookerSession(sim, this);
     }
 
-    public IReadOnlyList<(string Title, string Body)> Rules =>
+    public IReadOnlyList<(string Title, string Text)> Rules =>
     [
         (L.T("Snooker (WPBSA)"),
             L.T("15 rosse (1 punto) e 6 colori: gialla 2, verde 3, marrone 4, blu 5, rosa 6, nera 7. Si alterna una rossa e un colore; ") +

@@ -118,11 +118,11 @@ public static class SnookerPlanner
         return (t.YawErrorDeg, t.PowerError,
                 Samples: level switch
                 {
-                    AiLevel.Swindler_45_30 or AiLevel.Dirty_15 => 0,
-                    AiLevel.Bishop_30_45 => 2,
-                    AiLevel.Saint_38_38 => 3,
-                    AiLevel.Thief_47_26 => 4,
-                    AiLevel.Ten_Commandments_49_24 => 5,
+                    AiLevel.Principiante or AiLevel.Dilettante => 0,
+                    AiLevel.Esperto => 2,
+                    AiLevel.Asso => 3,
+                    AiLevel.Campione => 4,
+                    AiLevel.Top => 5,
                     _ => 6,
                 });
     }

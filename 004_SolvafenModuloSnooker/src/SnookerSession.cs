@@ -28,7 +28,7 @@ public sealed class SnookerSession : IGameSession
 
     public IGameModule Module { get; }
     public Simulation Sim { get; }
-    public GamePhase Phase { get; private set; } = GamePhase.PlacingShooter;
+    public GamePhase Phase { get; private set; } = GamePhase.PlacingBall;
     public int CurrentPlayer { get; private set; }
 
     /// <summary>Punti nel frame dei due giocatori.</summary>
@@ -98,7 +98,7 @@ public sealed class SnookerSession : IGameSession
     }
 
     public IReadOnlyList<(string Label, Action Run)> SpecialActions =>
-        CanAskReplay && Phase is GamePhase.PlacingShooter or GamePhase.Aiming
+        CanAskReplay && Phase is GamePhase.PlacingBall or GamePhase.Aiming
             ? [(L.T("Fai rigiocare l'avversario"), AskReplay)]
             : Array.Empty<(string, Action)>();
 
@@ -166,16 +166,16 @@ public sealed class SnookerSession : IGameSession
         _offender = -1;
         IsBreakOff = true;
         BallInHand = true;
-        Phase = GamePhase.PlacingShooter;
+        Phase = GamePhase.PlacingBall;
     }
 
     public string? Hint
     {
         get
         {
-            if (Phase == GamePhase.SessionOver)
+            if (Phase == GamePhase.GameOver)
                 return Winner is int w ? L.T("Vince {0}! Frame {1}-{2}", PlayerNames[w], Frames[0], Frames[1]) : null;
-            if (Phase == GamePhase.ShotInProgress)
+            if (Phase == GamePhase.Rolling)
                 return null;
             string who = PlayerNames[CurrentPlayer];
             string kind = Target switch
@@ -221,7 +221,7 @@ public sealed class SnookerSession : IGameSession
 
     public bool PlaceShooter(double x, double z)
     {
-        if (Phase != GamePhase.PlacingShooter || !CanPlaceShooter(x, z))
+        if (Phase != GamePhase.PlacingBall || !CanPlaceShooter(x, z))
         {
             return false;
         }
@@ -232,7 +232,7 @@ public sealed class SnookerSession : IGameSession
 
     public void ConfirmPlacement()
     {
-        if (Phase == GamePhase.PlacingShooter)
+        if (Phase == GamePhase.PlacingBall)
         {
             Phase = GamePhase.Aiming;
         }
@@ -244,7 +244,7 @@ public sealed class SnookerSession : IGameSession
 
     public void Shoot(CueShot shot)
     {
-        if (Phase is not (GamePhase.PlacingShooter or GamePhase.Aiming))
+        if (Phase is not (GamePhase.PlacingBall or GamePhase.Aiming))
         {
             return;
         }
@@ -255,12 +255,12 @@ public sealed class SnookerSession : IGameSession
         _shotState = State;
         Sim.BeginShot();
         Sim.Strike(0, shot);
-        Phase = GamePhase.ShotInProgress;
+        Phase = GamePhase.Rolling;
     }
 
     public bool Update(double simSeconds)
     {
-        if (Phase != GamePhase.ShotInProgress)
+        if (Phase != GamePhase.Rolling)
         {
             return false;
         }
@@ -276,7 +276,7 @@ public sealed class SnookerSession : IGameSession
 
     public void FinishShotImmediately()
     {
-        if (Phase != GamePhase.ShotInProgress)
+        if (Phase != GamePhase.Rolling)
         {
             return;
         }
@@ -410,7 +410,7 @@ public sealed class SnookerSession : IGameSession
         {
             BallInHand = true;
             PlaceCueInD();
-            Phase = GamePhase.PlacingShooter;
+            Phase = GamePhase.PlacingBall;
         }
         else
         {
@@ -458,7 +458,7 @@ public sealed class SnookerSession : IGameSession
             BallInHand = true;
             CanAskReplay = FreeBall = false;
             History.Add(L.T("Parità: nera rimessa"));
-            Phase = GamePhase.PlacingShooter;
+            Phase = GamePhase.PlacingBall;
             return;
         }
 
@@ -470,7 +470,7 @@ public sealed class SnookerSession : IGameSession
         if (Frames[winner] >= TargetScore)
         {
             Winner = winner;
-            Phase = GamePhase.SessionOver;
+            Phase = GamePhase.GameOver;
             return;
         }
 
@@ -534,7 +534,7 @@ public sealed class SnookerSession : IGameSession
     {
         // A shot in flight is run to rest and judged first, so the save never holds balls in
         // motion.
-        if (Phase == GamePhase.ShotInProgress)
+        if (Phase == GamePhase.Rolling)
         {
             FinishShotImmediately();
         }
@@ -556,7 +556,7 @@ public sealed class SnookerSession : IGameSession
         CurrentPlayer = snap.CurrentPlayer;
         // A save taken mid-shot reopens as aiming; the velocities are not saved, so the shot
         // cannot resume.
-        Phase = snap.Phase == GamePhase.ShotInProgress ? GamePhase.Aiming : snap.Phase;
+        Phase = snap.Phase == GamePhase.Rolling ? GamePhase.Aiming : snap.Phase;
         Target = snap.Target;
         SequenceColour = snap.SequenceColour;
         FreeBall = snap.FreeBall;
@@ -613,9 +613,9 @@ public sealed class SnookerSession : IGameSession
 
     public static SessionVisuals SnookerVisuals { get; } = new(
         [.. Enumerable.Range(0, 22).Select(BallLook)],
-        Birillo: "Birillo_Bianco", Birillo2: "Birillo_Rosso", Suffix: "_Snooker",
+        PinWhite: "Birillo_Bianco", PinRed: "Birillo_Rosso", TableSuffix: "_Snooker",
         // i punti dei colori e la linea di battuta
-        FreeBall: [.. SnookerSpecs.Colours.Select(SnookerSpecs.Spot)], FreeZoneLines: [(float)SnookerSpecs.BaulkX])
+        Spots: [.. SnookerSpecs.Colours.Select(SnookerSpecs.Spot)], LinesX: [(float)SnookerSpecs.BaulkX])
     {
         SecondPlayerColor = new Vector4(0.96f, 0.78f, 0.15f, 1f),
         Numbered = b => b != 0,
