@@ -27,12 +27,12 @@ public static class BoccettePlanner
 
     private static (double yaw, double pow, int robust, double depth) Thinking(AiLevel level) => level switch
     {
-        AiLevel.Dilettante => (2.0, 0.12, 0, 0.35),
-        AiLevel.Amateur => (1.0, 0.07, 0, 0.6),
-        AiLevel.Giocatore => (0.5, 0.04, 3, 0.8),
-        AiLevel.Abile => (0.25, 0.025, 4, 1.0),
-        AiLevel.Esperto => (0.12, 0.015, 5, 1.0),
-        AiLevel.Maestro => (0.06, 0.008, 6, 1.0),
+        AiLevel.Principiante => (2.0, 0.12, 0, 0.35),
+        AiLevel.Dilettante => (1.0, 0.07, 0, 0.6),
+        AiLevel.Esperto => (0.5, 0.04, 3, 0.8),
+        AiLevel.Asso => (0.25, 0.025, 4, 1.0),
+        AiLevel.Campione => (0.12, 0.015, 5, 1.0),
+        AiLevel.Top => (0.06, 0.008, 6, 1.0),
         _ => (0.03, 0.004, 6, 1.0),
     };
 
@@ -166,7 +166,7 @@ public static class BoccettePlanner
         // If no release spot is legal, the default spot is still tried so the list is never empty.
         if (playZ.Count == 0) playZ.Add((-0.9, 0));
 
-        if (sit.Stage == BoccetteStage.CollocazioneBocce)
+        if (sit.Stage == BoccetteStage.PallinoPlacement)
         {
             // Placing the pallino: aim at a few spots near the far end, over a range of weights.
             foreach (var (x0, z0) in playZ)
@@ -260,7 +260,7 @@ public static class BoccettePlanner
 
     private static double Value(Simulation after, ShotResult r, BoccetteSituation sit)
     {
-        if (sit.Stage == BoccetteStage.CollocazioneBocce)
+        if (sit.Stage == BoccetteStage.PallinoPlacement)
         {
             if (r.Foul) return -20;
             var peri = after.Balls[Pal].Position;

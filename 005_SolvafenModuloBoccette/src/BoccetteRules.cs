@@ -22,7 +22,7 @@ namespace Solvafen.Modulo.Boccette
         {
             // Only the red middle pin varies: 5 when it is the only pin down, 4 otherwise; every
             // other pin is 2. Example: red alone on an indirect shot gives 5 + 1 = 6.
-            int v = kind == PinKind.RedMiddle ? (redAlone ? 5 : 4) : 2;
+            int v = kind == PinKind.Centrale ? (redAlone ? 5 : 4) : 2;
             return v + (indirect ? 1 : 0);
         }
 
@@ -38,7 +38,7 @@ namespace Solvafen.Modulo.Boccette
             var down = ev.Where(e => e.Type == SimEventType.PinDown).GroupBy(e => e.A).Select(g => g.First()).ToList();
 
             // ----- the pallino round -----
-            if (turn.Stage == BoccetteStage.Pallino)
+            if (turn.Stage == BoccetteStage.PallinoPlacement)
             {
                 var bb = sim.Balls[Pal];
                 // The pallino is in play only if it is still on the table, its centre lies at
@@ -54,7 +54,7 @@ namespace Solvafen.Modulo.Boccette
             // With no ball contact, tBall is infinite, so any rail hit by the battente counts as
             // coming first.
             double tBall = mine.Count > 0 ? mine[0].Time : double.PositiveInfinity;
-            var rails = ev.Where(e => e.Type == SimEventType.RailHit && e.A == bat).ToList();
+            var rails = ev.Where(e => e.Type == SimEventType.BallCushion && e.A == bat).ToList();
             bool railFirst = rails.Any(e => e.Time < tBall);
 
             // ----- acchito, il pallino non colpito direttamente (annullato: punti all'avversario) -----
@@ -71,8 +71,8 @@ namespace Solvafen.Modulo.Boccette
                     return new BoccetteVerdict(0, a0 + b0, false, true, true, false, notes);
                 }
                 // a falling bocciata in the bottom hole (high end) counts 2 for the opponent (art. 11)
-                var pocket = ev.FirstOrDefault(e => e.Type == SimEventType.Pocket && e.A == bat,
-                    new SimEvent(-1, SimEventType.Start, -1, -1, -1, 0, 0));
+                var pocket = ev.FirstOrDefault(e => e.Type == SimEventType.BallPocket && e.A == bat,
+                    new SimEvent(-1, SimEventType.CueStrike, -1, -1, -1, 0, 0));
                 // Only holes 2 and 3 qualify, and only the one whose Z sign matches the release
                 // side. The default event has A = -1, so no pocket never matches.
                 if (pocket.A == bat && (pocket.B == 2 || pocket.B == 3)
@@ -99,8 +99,8 @@ namespace Solvafen.Modulo.Boccette
                     foul = L.T("pallino nel quadrato inferiore: l'accosto va fatto sulla sponda corta alta (art. 9.3 p)");
                 else
                 {
-                    var tPin = ev.FirstOrDefault(e => e.Type == SimEventType.PinHit && e.A == bat,
-                        new SimEvent(double.PositiveInfinity, SimEventType.Start, -1, -1, -1, 0, 0)).Time;
+                    var tPin = ev.FirstOrDefault(e => e.Type == SimEventType.BallPin && e.A == bat,
+                        new SimEvent(double.PositiveInfinity, SimEventType.CueStrike, -1, -1, -1, 0, 0)).Time;
                     // The throw burns only when the battente itself felled a pin and touched a pin
                     // before any ball.
                     if (down.Any(d => d.Agent == bat) && tPin < tBall)
@@ -158,13 +158,13 @@ namespace Solvafen.Modulo.Boccette
             // Only the battente's first ball contact matters; with none, tBall is infinite and any
             // earlier rail counts.
             var set = ev.FirstOrDefault(e => e.Type == SimEventType.BallBall && (e.A == bat || e.B == bat),
-                      new SimEvent(double.PositiveInfinity, SimEventType.Start, -1, -1, -1, 0, 0));
+                      new SimEvent(double.PositiveInfinity, SimEventType.CueStrike, -1, -1, -1, 0, 0));
             double tBall = set.Time;
             // Simple values turn off the +1 for a rail touched before the first contact.
-            bool indirect = !simple && ev.Any(e => e.Type == SimEventType.RailHit && e.A == bat && e.Time < tBall);
+            bool indirect = !simple && ev.Any(e => e.Type == SimEventType.BallCushion && e.A == bat && e.Time < tBall);
             // redAlone checks the kind of the only felled pin; with zero or two or more pins it is
             // false.
-            bool redAlone = down.Count == 1 && sim.Castello[down[0].A].Kind == PinKind.RedMiddle;
+            bool redAlone = down.Count == 1 && sim.Castello[down[0].A].Kind == PinKind.Centrale;
 
             foreach (var p in down)
             {
@@ -190,7 +190,7 @@ namespace Solvafen.Modulo.Boccette
                     notes.Add(L.T("birillo ({0}) con tiro {1}: punti all'avversario (art. 9.2)", v, bad));
                 }
             }
-            foreach (var b in ev.Where(e => e.Type == SimEventType.Pocket))
+            foreach (var b in ev.Where(e => e.Type == SimEventType.BallPocket))
             {
                 // A pocketed pallino adds only a note and scores for no one.
                 if (b.A == 8) notes.Add(L.T("pallino in buca"));
@@ -206,7 +206,7 @@ namespace Solvafen.Modulo.Boccette
                     notes.Add(L.T("la {0} in buca: 2", Name(b.A)));
                 }
             }
-            foreach (var o in ev.Where(e => e.Type == SimEventType.BallOut))
+            foreach (var o in ev.Where(e => e.Type == SimEventType.BallOffTable))
             {
                 theirs += 2;
                 scored = true;
@@ -224,16 +224,16 @@ namespace Solvafen.Modulo.Boccette
         {
             kind = L.T("diretto");
             var set = ev.FirstOrDefault(e => e.Type == SimEventType.BallBall && (e.A == k || e.B == k),
-                new SimEvent(-1, SimEventType.Start, -1, -1, -1, 0, 0));
+                new SimEvent(-1, SimEventType.CueStrike, -1, -1, -1, 0, 0));
             // A ball that never touched another ball counts as a carom, so its pins go to the
             // shooter.
             if (set.Type != SimEventType.BallBall) return true;
             int second = set.A == k ? set.B : set.A;
-            double tPin = ev.FirstOrDefault(e => e.Type == SimEventType.PinHit && e.A == k,
-                new SimEvent(double.PositiveInfinity, SimEventType.Start, -1, -1, -1, 0, 0)).Time;
+            double tPin = ev.FirstOrDefault(e => e.Type == SimEventType.BallPin && e.A == k,
+                new SimEvent(double.PositiveInfinity, SimEventType.CueStrike, -1, -1, -1, 0, 0)).Time;
             // A rail or a further ball contact between the first contact and the pin hit makes the
             // shot valid.
-            if (ev.Any(e => e.Type == SimEventType.RailHit && e.A == k && e.Time > set.Time && e.Time < tPin))
+            if (ev.Any(e => e.Type == SimEventType.BallCushion && e.A == k && e.Time > set.Time && e.Time < tPin))
                 return true;
             if (ev.Any(e => e.Type == SimEventType.BallBall && (e.A == k || e.B == k) && e.Time > set.Time && e.Time < tPin))
             {
@@ -249,7 +249,7 @@ namespace Solvafen.Modulo.Boccette
                     kind = L.T("a carambola");
                     return true;
                 }
-                bool rail = ev.Any(e => e.Type == SimEventType.RailHit && e.A == bat && (e.B == 2 || e.B == 3) && e.Time < set.Time);
+                bool rail = ev.Any(e => e.Type == SimEventType.BallCushion && e.A == bat && (e.B == 2 || e.B == 3) && e.Time < set.Time);
                 kind = rail ? L.T("di traversino") : L.T("di friso");
                 return false;
             }

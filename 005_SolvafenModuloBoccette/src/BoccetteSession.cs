@@ -27,9 +27,25 @@ public sealed class BoccetteSession : IGameSession
     private int _giocataStarter;
     private int _lastShooter;
 
+    public BoccetteSession(Simulation sim, IGameModule module)
+    {
+        Sim = sim;
+        Module = module;
+        // L'aspetto segue gli asset del modulo: quattro boccette bianche, quattro rosse e il
+        // pallino blu; birilli delle boccette, panno con le buche, birilli e punti di penitenza,
+        // mezzeria e riga di rilascio.
+        var look = module.Assets.ToDictionary(a => a.Name, a => a.DefaultMaterial);
+        string Ball(int i) => i < PerPlayer ? "Boccetta_Bianca" : i < Pal ? "Boccetta_Rossa" : "Pallino_Blu";
+        Visuals = new SessionVisuals([.. Enumerable.Range(0, BoccetteSpecs.BallCount).Select(i => (Ball(i), look[Ball(i)]))],
+            "Birillo_Boccette_Bianco", "Birillo_Boccette_Rosso", "_Buche",
+            [.. sim.Castello.Select(c => c.PositionXZ), .. BoccetteSpecs.Penitenze(sim.Table)],
+            [0f, (float)BoccetteSpecs.PallinoReleaseLine]);
+        NewGame();
+    }
+
     public IGameModule Module { get; }
     public Simulation Sim { get; }
-    public GamePhase Phase { get; private set; } = GamePhase.AwaitingShot;
+    public GamePhase Phase { get; private set; } = GamePhase.PlacingBall;
     public string[] PlayerNames { get; } =
         [L.T("Boccette Chiaro"), L.T("Boccette Scuro")];
     public int[] Scores { get; } = new int[2];
@@ -53,7 +69,7 @@ public sealed class BoccetteSession : IGameSession
     // Tiro a mano.
     public bool ThrowsByHand => true;
     /// <summary>Prima del tiro la boccetta (o il pallino) si può riposizionare.</summary>
-    public bool BallInHand => Phase == GamePhase.AwaitingShot;
+    public bool BallInHand => Phase == GamePhase.PlacingBall;
 
     /// <summary>Vero finché non si è in gioco normale (messa in gioco del pallino o acchito).</summary>
     public bool IsAcchito => Stage != BoccetteStage.Gioco;
@@ -64,7 +80,7 @@ public sealed class BoccetteSession : IGameSession
     /// <summary>Bilia avversaria di riferimento: il pallino.</summary>
     public int OpponentBall => Pal;
 
-    public ShotContext CurrentContext => new(ShooterBall, HandShooter: true, AcchitoBocciata: IsAcchito, -1);
+    public ShotContext CurrentContext => new(ShooterBall, FromHand: true, IsAcchito: IsAcchito, -1);
 
     public SessionVisuals Visuals { get; }
 
@@ -74,8 +90,8 @@ public sealed class BoccetteSession : IGameSession
 
     /// <summary>Tiro d'inizio con una boccetta per giocatore e il pallino sul punto di
     /// penitenza.</summary>
-    public LagSetup Lag => new([0, 4], Spots.Penitenza(Sim.Table, -1).X, withPallino: true,
-        parkBalls: sim =>
+    public LagSetup? Lag => new([0, 4], Spots.Penitenza(Sim.Table, -1).X, HalfIsStrict: true,
+        Prepare: sim =>
         {
             foreach (var b in sim.Balls) b.OnTable = false;
             var p = Spots.Penitenza(sim.Table, -1);
@@ -96,9 +112,9 @@ public sealed class BoccetteSession : IGameSession
 
     public string? Hint => Phase switch
     {
-        GamePhase.AwaitingShot when Stage == BoccetteStage.PallinoPlacement =>
+        GamePhase.PlacingBall when Stage == BoccetteStage.PallinoPlacement =>
             L.T("Messa in gioco del pallino: scegli da dove lasciarlo (prima della riga a 20 cm), poi tira oltre la mezzeria"),
-        GamePhase.AwaitingShot =>
+        GamePhase.PlacingBall =>
             L.T("{0}: scegli da dove lasciare la boccetta ({1} in mano)", PlayerNames[CurrentPlayer], Left(CurrentPlayer)),
         GamePhase.Aiming when Stage == BoccetteStage.Acchito =>
             L.T("Bocciata d'acchito: colpisci il pallino direttamente"),
@@ -137,7 +153,7 @@ public sealed class BoccetteSession : IGameSession
         // La bilia di chi tira va nella posizione di rilascio predefinita.
         var (x, z) = DefaultRelease();
         Sim.PlaceBall(ShooterBall, x, z);
-        Phase = GamePhase.AwaitingShot;
+        Phase = GamePhase.PlacingBall;
     }
 
     /// <summary>Default di pre-tiro: la prima posizione libera tra quelle candidate dietro
@@ -194,19 +210,19 @@ public sealed class BoccetteSession : IGameSession
     {
         // Placement is refused once the shot has started, and any spot that fails CanPlaceShooter
         // is rejected, so the ball is never moved to an illegal release point.
-        if (Phase != GamePhase.AwaitingShot || !CanPlaceShooter(x, z)) return false;
+        if (Phase != GamePhase.PlacingBall || !CanPlaceShooter(x, z)) return false;
         Sim.PlaceBall(ShooterBall, x, z);
         return true;
     }
 
     public void ConfirmPlacement()
     {
-        if (Phase == GamePhase.AwaitingShot) Phase = GamePhase.Aiming;
+        if (Phase == GamePhase.PlacingBall) Phase = GamePhase.Aiming;
     }
 
     public void Shoot(CueShot shot)
     {
-        if (Phase is not (GamePhase.AwaitingShot or GamePhase.Aiming)) return;
+        if (Phase is not (GamePhase.PlacingBall or GamePhase.Aiming)) return;
         // The turn record and the snapshot are both taken before BeginShot and the throw. They
         // hold the layout before the shot, which is what an irregular shot restores in EndShot.
         _turn = MakeTurn();
@@ -216,7 +232,7 @@ public sealed class BoccetteSession : IGameSession
         // Only boccette are marked as played. The pallino throw during placement leaves Played
         // unchanged, so Left still counts all four per player.
         if (ShooterBall != Pal) Played[ShooterBall] = true;
-        Phase = GamePhase.BallsMoving;
+        Phase = GamePhase.Rolling;
     }
 
     private BoccetteTurn MakeTurn()
@@ -230,7 +246,7 @@ public sealed class BoccetteSession : IGameSession
 
     public bool Update(double simSeconds)
     {
-        if (Phase != GamePhase.BallsMoving) return false;
+        if (Phase != GamePhase.Rolling) return false;
         if (Sim.Advance(simSeconds)) return false;
         EndShot();
         return true;
@@ -238,7 +254,7 @@ public sealed class BoccetteSession : IGameSession
 
     public void FinishShotImmediately()
     {
-        if (Phase != GamePhase.BallsMoving) return;
+        if (Phase != GamePhase.Rolling) return;
         Sim.RunToRest();
         EndShot();
     }
@@ -294,7 +310,7 @@ public sealed class BoccetteSession : IGameSession
         if (Scores[p] >= TargetScore || Scores[opp] >= TargetScore)
         {
             Winner = Scores[p] >= TargetScore ? p : opp;
-            Phase = GamePhase.MatchOver;
+            Phase = GamePhase.GameOver;
             return;
         }
 
@@ -409,7 +425,7 @@ public sealed class BoccetteSession : IGameSession
             // After the accosto only the winner can have gained points. An exact tie in score
             // still goes to player 0.
             Winner = Scores[0] < Scores[1] ? 1 : 0;
-            Phase = GamePhase.MatchOver;
+            Phase = GamePhase.GameOver;
             return;
         }
         // La giocata successiva parte col vincitore dell'accosto (pareggio: l'altro giocatore).
@@ -460,7 +476,7 @@ public sealed class BoccetteSession : IGameSession
         var events = Sim.Events;
         if (_turn == null || index < 0 || index >= events.Count) return null;
         var e = events[index];
-        if (e.Type == SimEventType.PinFell)
+        if (e.Type == SimEventType.PinDown)
         {
             int v = BoccetteRules.PinValue(Sim.Castello[e.A].Kind, false, false);
             // A pin felled with no agent, or by a ball the current player does not own, is marked
@@ -469,7 +485,7 @@ public sealed class BoccetteSession : IGameSession
             return new LivePoint(v, bad, $"+{v}", Sim.PinSpotWorld(e.A) + new Vec3(0, 0.03, 0));
         }
         // A pallino falling into a pocket scores nothing here. Only boccette in a pocket show +2.
-        if (e.Type == SimEventType.PocketFall && e.A != Pal)
+        if (e.Type == SimEventType.BallPocket && e.A != Pal)
         {
             bool bad = BoccetteSpecs.Owner(e.A) != _turn.Player;
             var c = Sim.Geometry.Holes[e.B].Center;
@@ -487,7 +503,7 @@ public sealed class BoccetteSession : IGameSession
     {
         // Finishing a moving shot first means the saved positions are at rest and its points are
         // already applied.
-        if (Phase == GamePhase.BallsMoving) FinishShotImmediately();
+        if (Phase == GamePhase.Rolling) FinishShotImmediately();
         return JsonSerializer.Serialize(new SavedGame(
             TargetScore, Scores.ToArray(), PlayerNames.ToArray(), CurrentPlayer, Phase,
             Stage, SimpleValues, Played.ToArray(), _giocataStarter, _lastShooter, Winner,
@@ -511,7 +527,7 @@ public sealed class BoccetteSession : IGameSession
         CurrentPlayer = s.CurrentPlayer;
         // A saved BallsMoving phase cannot be resumed, because no shot is running after a load. It
         // becomes Aiming instead.
-        Phase = s.Phase == GamePhase.BallsMoving ? GamePhase.Aiming : s.Phase;
+        Phase = s.Phase == GamePhase.Rolling ? GamePhase.Aiming : s.Phase;
         Stage = s.Stage;
         SimpleValues = s.SimpleValues;
         Array.Copy(s.Played, Played, Played.Length);
