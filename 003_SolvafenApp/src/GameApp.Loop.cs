@@ -117,6 +117,7 @@ public sealed partial class GameApp
         _imgui.Update((float)dt);
         double now = ImGui.GetTime();
         ProcessNet();
+        UpdatePlay(dt);
         if (!_paused && !ReplayActive)
             _session.Update(dt * _timeScale);
         if (!_paused && !LicenseLocked)
@@ -257,6 +258,7 @@ public sealed partial class GameApp
         double now = ImGui.GetTime();
         if (aiming)
             DrawShooterMarker(sim);
+        DrawPlayPanels();
         if (_setupOpen) DrawSetup();
         if (_menuOpen) DrawMenu();
         if (_paused) DrawPause();

@@ -9,18 +9,6 @@ namespace Solvafen.App;
 // con il corpo più piccolo possibile; ciascuno dice quale issue lo scrive.
 public sealed partial class GameApp
 {
-    private void Shoot() { }                                   // [play]
-    private void CancelCharge() { }                            // [play]
-    private void EscapeKey() { }                               // [play]
-    private void TopView(float distance) { }                   // [play]
-    private void RestoreCamera() { }                           // [play]
-    private (Vector3 Origin, Vector3 Direction) ViewRay(Vector2 mouse) => default;  // [play]
-    private (int Target, double Offset, bool Hit)? AimContact() => null;          // [play]
-    private void AimAtOpponent() { }                           // [play]
-    private void FinishLag(LagSession lag, int starter) { }    // [play]
-    private void ReplayKey() { }                               // [play]
-    private void ToggleReplayPlay() { }                        // [play]
-    private void CloseReplay() { }                             // [play]
 
     private void SaveAudioSettings() { }                       // [audio]
 

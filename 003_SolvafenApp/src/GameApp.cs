@@ -105,7 +105,7 @@ public sealed partial class GameApp : IDisposable
 
     private int _rememberedModule = -1;
 
-    private (bool Top, bool Follow, Vector3 Target, float Yaw, float Pitch, float Distance, float Lift, (float Yaw, float Pitch) Eye)? _camBeforeTop;
+    private (bool CueCam, bool Follow, Vector3 Target, float Yaw, float Pitch, float Distance, float Fov, (float Yaw, float Pitch) Eye)? _camBeforeTop;
     private bool _fovZoom;
     // Carica di forza alla trascinata
     private bool _charging;
