@@ -186,7 +186,9 @@ public sealed partial class GameApp
 
     private void StartReplay()
     {
-        if (_setupOpen || _lastShot is not { IsEmpty: false } shot)
+        if (_setupOpen)
+            return;
+        if (_lastShot is not { IsEmpty: false } shot)
         {
             Toast(L.T("Nessun tiro da rivedere"));
             return;
@@ -222,7 +224,7 @@ public sealed partial class GameApp
     /// della stecca, registrazione e riproduzione del tiro, esito dell'accosto.</summary>
     private void UpdatePlay(double dt)
     {
-        bool Held(Key a, Key b) => _input.Keyboards.Any(k => k.IsKeyPressed(a) || k.IsKeyPressed(b));
+        bool Held(params Key[] keys) => _input.Keyboards.Any(k => keys.Any(k.IsKeyPressed));
         _shiftDown = Held(Key.ShiftLeft, Key.ShiftRight);
         _altDown = Held(Key.AltLeft, Key.AltRight);
         // Lasciando Alt lo sguardo torna sulla linea della stecca.
@@ -240,7 +242,7 @@ public sealed partial class GameApp
                 _power = ChargeMaxPower * charge;
             if (!CanShootHere)
                 CancelCharge();
-            else if (!Held(Key.Space, Key.Space))
+            else if (!Held(Key.Space))
                 Shoot();
         }
 
