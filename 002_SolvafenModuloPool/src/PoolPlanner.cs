@@ -23,12 +23,12 @@ public static class PoolPlanner
 
     private static (double Yaw, double Power, int Samples) Thinking(AiLevel level) => level switch
     {
-        AiLevel.Timid   => (0.8, 0.08, 0),
-        AiLevel.Easy    => (0.4, 0.05, 0),
-        AiLevel.Amateur => (0.2, 0.03, 2),
-        AiLevel.Club    => (0.1, 0.02, 3),
-        AiLevel.Semi    => (0.05, 0.012, 4),
-        AiLevel.Provincial => (0.03, 0.008, 5),
+        AiLevel.Principiante => (0.8, 0.08, 0),
+        AiLevel.Dilettante => (0.4, 0.05, 0),
+        AiLevel.Esperto => (0.2, 0.03, 2),
+        AiLevel.Asso => (0.1, 0.02, 3),
+        AiLevel.Campione => (0.05, 0.012, 4),
+        AiLevel.Top => (0.03, 0.008, 5),
         _               => (0.015, 0.005, 6)
     };
 
@@ -69,9 +69,9 @@ public static class PoolPlanner
         var scored = Score(cands).OrderByDescending(x => x.V).ToList();
         // scored[0] needs a non-empty list; when there is no break, Safeties always adds at least
         // one candidate.
-        if (!sit.IsBreak && (int)level >= (int)AiLevel.Club && scored[0].V < 15 && blocked.Count > 0)
+        if (!sit.IsBreak && (int)level >= (int)AiLevel.Asso && scored[0].V < 15 && blocked.Count > 0)
         {
-            // curve sulle imbucate bloccate: solo come ripiego, dal livello Club in su
+            // curve sulle imbucate bloccate: solo come ripiego, dal livello Asso in su
             scored = scored.Concat(Score(Curves(snapshot, blocked))).OrderByDescending(x => x.V).ToList();
         }
         // raffinamento locale (direzione e potenza) intorno ai migliori candidati

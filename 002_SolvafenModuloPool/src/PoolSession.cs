@@ -20,8 +20,8 @@ public sealed class PoolSession : IGameSession
     /// <summary>La simulazione fisica: la GameView la legge.</summary>
     public Simulation Sim { get; }
 
-    /// <summary>Fase della partita (Placing/Aiming/Resolving/GameOver).</summary>
-    public GamePhase Phase { get; private set; } = GamePhase.Placing;
+    /// <summary>Fase della partita (PlacingBall/Aiming/Rolling/GameOver).</summary>
+    public GamePhase Phase { get; private set; } = GamePhase.PlacingBall;
     public string[] PlayerNames { get; } = new[] { L.T("Giocatore 1"), L.T("Giocatore 2") };
     public int[] Scores { get; } = new int[2];
     public int TargetScore { get; set; } = 3;
@@ -34,13 +34,13 @@ public sealed class PoolSession : IGameSession
     public int? Winner { get; private set; }
     public List<string> History { get; } = new();
 
-    public ShotResult LastResult { get; private set; }
+    public ShotResult? LastResult { get; private set; }
     IReadOnlyList<string> IGameSession.History => History;
-    public IReadOnlyList<(string Name, System.Action Run)> SpecialActions => System.Array.Empty<(string Name, System.Action Run)>();
+    public IReadOnlyList<(string Label, System.Action Run)> SpecialActions => System.Array.Empty<(string Label, System.Action Run)>();
     // L'acchito coincide con l'apertura del rack.
     public bool IsAcchito => IsBreak;
     public int ShooterBall => 0;
-    public ShotContext CurrentContext => new ShotContext(0, BallInHand, IsBreak);
+    public ShotContext CurrentContext => new ShotContext(0, BallInHand, IsBreak, -1);
 
     public SessionVisuals Visuals => PoolVisuals;
     public bool TargetScoreEditable => false;
@@ -146,7 +146,7 @@ public sealed class PoolSession : IGameSession
         IsBreak = true;
         BallInHand = true;
         KitchenOnly = true;
-        Phase = GamePhase.Placing;
+        Phase = GamePhase.PlacingBall;
     }
 
     // ---------------- API per la GameView / IA ----------------
@@ -157,7 +157,7 @@ public sealed class PoolSession : IGameSession
             string me = PlayerNames[CurrentPlayer];
             if (Phase == GamePhase.GameOver)
                 return Winner is int w ? L.T("Vince {0}!", PlayerNames[w]) : null;
-            if (Phase == GamePhase.Resolving)
+            if (Phase == GamePhase.Rolling)
                 return null;
             if (IsBreak)
                 return L.T("{0}: apertura. Metti la bianca dietro la linea di testa (clic sul panno) e tira forte sul triangolo", me);
@@ -194,7 +194,7 @@ public sealed class PoolSession : IGameSession
 
     public bool PlaceShooter(double x, double z)
     {
-        if (Phase != GamePhase.Placing || !CanPlaceShooter(x, z)) return false;
+        if (Phase != GamePhase.PlacingBall || !CanPlaceShooter(x, z)) return false;
         Sim.PlaceBall(0, x, z);
         return true;
     }
@@ -202,23 +202,23 @@ public sealed class PoolSession : IGameSession
     /// <summary>Conferma la posizione della bianca e passa alla mira.</summary>
     public void ConfirmPlacement()
     {
-        if (Phase == GamePhase.Placing) Phase = GamePhase.Aiming;
+        if (Phase == GamePhase.PlacingBall) Phase = GamePhase.Aiming;
     }
 
     public void Shoot(CueShot shot)
     {
-        if (Phase != GamePhase.Placing && Phase != GamePhase.Aiming) return;
+        if (Phase != GamePhase.PlacingBall && Phase != GamePhase.Aiming) return;
         // Lo stato va fotografato prima del tiro: l'arbitro giudica il colpo su quello.
         _shotState = State;
         Sim.BeginShot();
         Sim.Strike(0, shot);
-        Phase = GamePhase.Resolving;
+        Phase = GamePhase.Rolling;
     }
 
-    /// <summary>Esegue un passo fisso di simulazione mentre la fase è Resolving (lo chiama la UI ogni tick).</summary>
+    /// <summary>Esegue un passo fisso di simulazione mentre la fase è Rolling (lo chiama la UI ogni tick).</summary>
     public bool Update(double simSeconds)
     {
-        if (Phase != GamePhase.Resolving) return false;
+        if (Phase != GamePhase.Rolling) return false;
         if (Sim.Advance(simSeconds)) return false;
         EndShot();
         return true;
@@ -226,7 +226,7 @@ public sealed class PoolSession : IGameSession
 
     public void FinishShotImmediately()
     {
-        if (Phase != GamePhase.Resolving) return;
+        if (Phase != GamePhase.Rolling) return;
         Sim.RunToRest();
         EndShot();
     }
@@ -239,6 +239,7 @@ public sealed class PoolSession : IGameSession
     }
 
     public ShotResult EvaluateShot(Simulation sim, ShotContext context) => ToResult(Judge(sim));
+    private static ShotResult ToResult(PoolVerdict v) => RotationSession.ToResult(v);
 
     /// <summary>
     /// Order matters: a rack win is checked first (it can end the match or start a new rack), then
@@ -302,7 +303,7 @@ public sealed class PoolSession : IGameSession
             // The cue stays where it stopped only if it is still on the table and on a legal spot;
             // otherwise it is moved near the head spot.
             if (!Sim.Balls[0].OnTable || !CanPlaceShooter(Sim.Balls[0].Position.X, Sim.Balls[0].Position.Z)) PlaceCueSomewhere();
-            Phase = GamePhase.Placing;
+            Phase = GamePhase.PlacingBall;
         }
         else
         {
@@ -343,14 +344,14 @@ public sealed class PoolSession : IGameSession
     {
         // A shot in flight is run to rest and judged before saving, so the JSON never holds moving
         // balls or a half-judged turn.
-        if (Phase == GamePhase.Resolving) FinishShotImmediately();
+        if (Phase == GamePhase.Rolling) FinishShotImmediately();
         return JsonSerializer.Serialize(new SavedPool(
             TargetScore, Scores.ToArray(), CurrentPlayer, Phase, Groups.ToArray(),
             IsBreak, BallInHand, KitchenOnly, Winner, _rack, _breaker, History.ToList(),
             Sim.Balls.Select(b => new SavedBall(b.Position.X, b.Position.Z, b.OnTable, b.InPocket)).ToArray()));
     }
     /// <summary>
-    /// Restoring never resumes mid-shot: a saved Resolving phase becomes Aiming, though SaveState
+    /// Restoring never resumes mid-shot: a saved Rolling phase becomes Aiming, though SaveState
     /// already settles any running shot first. Balls are placed by index up to the shorter of the
     /// two arrays, so a save with fewer balls leaves the rest as they were.
     /// </summary>
@@ -361,7 +362,7 @@ public sealed class PoolSession : IGameSession
         Array.Copy(s.Scores, Scores, 2);
         Array.Copy(s.Groups, Groups, 2);
         CurrentPlayer = s.CurrentPlayer;
-        Phase = s.Phase == GamePhase.Resolving ? GamePhase.Aiming : s.Phase;
+        Phase = s.Phase == GamePhase.Rolling ? GamePhase.Aiming : s.Phase;
         IsBreak = s.IsBreak; BallInHand = s.BallInHand; KitchenOnly = s.KitchenOnly;
         Winner = s.Winner;
         _rack = s.Rack;

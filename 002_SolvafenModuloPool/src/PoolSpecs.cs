@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
 using Solvafen.Core;
+using Lingue = Solvafen.Core.Lingue;
 using Solvafen.Core.Specs;
 
 namespace Solvafen.Modulo.Pool;

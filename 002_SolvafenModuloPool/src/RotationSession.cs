@@ -66,7 +66,7 @@ private static readonly SessionVisuals Visuals10 = PoolSession.VisualsFor(11);
 
     public bool IsAcchito => IsBreak;
     public int ShooterBall => 0;
-    public ShotContext CurrentContext => new(0, BallInHand, IsBreak, OpponentBall: -1);
+    public ShotContext CurrentContext => new(0, BallInHand, IsBreak, ShooterSide: -1);
     public SessionVisuals Visuals { get; }
     public bool TargetScoreEditable => false;
     public bool AcceptsTable(Solvafen.Core.Geometry.TableSet set)
@@ -104,11 +104,11 @@ private static readonly SessionVisuals Visuals10 = PoolSession.VisualsFor(11);
 
     // ---------- le azioni del tiro ----------
 
-    public IReadOnlyList<(string Action, Action Do)> SpecialActions
+    public IReadOnlyList<(string Label, Action Run)> SpecialActions
     {
         get
         {
-            if (Phase is not (GamePhase.Placing or GamePhase.Aiming))
+            if (Phase is not (GamePhase.PlacingBall or GamePhase.Aiming))
                 return [];
             var actions = new List<(string, Action)>();
             if (PushOutAvailable && !PushOutDeclared)
@@ -177,7 +177,7 @@ private static readonly SessionVisuals Visuals10 = PoolSession.VisualsFor(11);
         IsBreak = true;
         BallInHand = KitchenOnly = true;
         PushOutAvailable = PushOutDeclared = CanPassBack = false;
-        Phase = GamePhase.Placing;
+        Phase = GamePhase.PlacingBall;
     }
 
     public string? Hint
@@ -185,9 +185,9 @@ private static readonly SessionVisuals Visuals10 = PoolSession.VisualsFor(11);
         get
         {
             var p = PlayerNames[CurrentPlayer];
-            if (Phase == GamePhase.Finished)
+            if (Phase == GamePhase.GameOver)
                 return Winner is { } w ? L.T("Vince {0}!", PlayerNames[w]) : null;
-            if (Phase == GamePhase.Simulating)
+            if (Phase == GamePhase.Rolling)
                 return null;
             if (IsBreak)
                 return L.T("{0}: apertura. Metti la bianca dietro la linea di testa (clic sul panno) e tira forte sulla 1", p);
@@ -225,7 +225,7 @@ private static readonly SessionVisuals Visuals10 = PoolSession.VisualsFor(11);
 
     public bool PlaceShooter(double x, double z)
     {
-        if (Phase != GamePhase.Placing || !CanPlaceShooter(x, z))
+        if (Phase != GamePhase.PlacingBall || !CanPlaceShooter(x, z))
             return false;
         Sim.PlaceBall(0, x, z);
         return true;
@@ -233,7 +233,7 @@ private static readonly SessionVisuals Visuals10 = PoolSession.VisualsFor(11);
 
     public void ConfirmPlacement()
     {
-        if (Phase == GamePhase.Placing)
+        if (Phase == GamePhase.PlacingBall)
             Phase = GamePhase.Aiming;
     }
 
@@ -241,7 +241,7 @@ private static readonly SessionVisuals Visuals10 = PoolSession.VisualsFor(11);
 
     public void Shoot(CueShot shot)
     {
-        if (Phase is not (GamePhase.Placing or GamePhase.Aiming))
+        if (Phase is not (GamePhase.PlacingBall or GamePhase.Aiming))
             return;
         // The state is captured here so the shot is judged by the rules in force when it was
         // struck; EndShot changes PushOutDeclared and the shooter before the next shot, so reading
@@ -249,12 +249,12 @@ private static readonly SessionVisuals Visuals10 = PoolSession.VisualsFor(11);
         _shotState = State;      // lo stato al momento del tiro, push-out compreso
         Sim.BeginShot();
         Sim.Strike(0, shot);
-        Phase = GamePhase.Simulating;
+        Phase = GamePhase.Rolling;
     }
 
     public bool Update(double simSeconds)
     {
-        if (Phase != GamePhase.Simulating)
+        if (Phase != GamePhase.Rolling)
             return false;
         if (Sim.Advance(simSeconds))
             return false;
@@ -264,7 +264,7 @@ private static readonly SessionVisuals Visuals10 = PoolSession.VisualsFor(11);
 
     public void FinishShotImmediately()
     {
-        if (Phase != GamePhase.Simulating)
+        if (Phase != GamePhase.Rolling)
             return;
         Sim.RunToRest();
         EndShot();
@@ -337,7 +337,7 @@ private static readonly SessionVisuals Visuals10 = PoolSession.VisualsFor(11);
             if (Scores[w] >= TargetScore)
             {
                 Winner = w;
-                Phase = GamePhase.Finished;
+                Phase = GamePhase.GameOver;
                 return;
             }
             _rack++;
@@ -369,7 +369,7 @@ private static readonly SessionVisuals Visuals10 = PoolSession.VisualsFor(11);
             // placement would be refused, for example against a ball or near a pocket.
             if (!Sim.Balls[0].OnTable || !CanPlaceShooter(Sim.Balls[0].Position.X, Sim.Balls[0].Position.Z))
                 PlaceCueSomewhere();
-            Phase = GamePhase.Placing;
+            Phase = GamePhase.PlacingBall;
             return;
         }
 
@@ -436,8 +436,8 @@ private static readonly SessionVisuals Visuals10 = PoolSession.VisualsFor(11);
     public string SaveState()
     {
         // A shot in progress is run to rest first, so the save never holds moving balls; LoadState
-        // also turns a stored Simulating phase into Aiming.
-        if (Phase == GamePhase.Simulating)
+        // also turns a stored Rolling phase into Aiming.
+        if (Phase == GamePhase.Rolling)
             FinishShotImmediately();
         var s = new SavedRotation(TargetScore, Scores.ToArray(), CurrentPlayer, Phase, IsBreak,
             BallInHand, KitchenOnly, Winner, _rack, _breaker, Fouls.ToArray(),
@@ -455,7 +455,7 @@ private static readonly SessionVisuals Visuals10 = PoolSession.VisualsFor(11);
         Array.Copy(s.Scores, Scores, 2);
         Array.Copy(s.Fouls, Fouls, 2);
         CurrentPlayer = s.CurrentPlayer;
-        Phase = s.Phase == GamePhase.Simulating ? GamePhase.Aiming : s.Phase;
+        Phase = s.Phase == GamePhase.Rolling ? GamePhase.Aiming : s.Phase;
         IsBreak = s.IsBreak;
         BallInHand = s.BallInHand;
         KitchenOnly = s.KitchenOnly;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
 using Solvafen.Core;
+using Lingue = Solvafen.Core.Lingue;
 using Solvafen.Core.Games;
 using Solvafen.Core.Geometry;
 using Solvafen.Core.Physics;
@@ -39,14 +40,14 @@ public static class RotationRules
 
         foreach (var e in events)
         {
-            if (e.Type is SimEventType.PocketEnter or SimEventType.LakeFall)
+            if (e.Type is SimEventType.BallPocket or SimEventType.BallOffTable)
             {
                 // Ball 0 is the cue ball; leaving the table or falling into a pocket both count as
                 // a scratch.
                 if (e.A == 0) scratch = true;
                 else
                 {
-                    var list = e.Type == SimEventType.PocketEnter ? potted : lakeFall;
+                    var list = e.Type == SimEventType.BallPocket ? potted : lakeFall;
                     // A ball is recorded once even if several events report it.
                     if (!list.Contains(e.A)) list.Add(e.A);
                 }
@@ -61,11 +62,11 @@ public static class RotationRules
 
         double tContact = double.PositiveInfinity; int firstHit = -1;
         foreach (var e in events)
-            if (e.Type == SimEventType.Contact && (e.A == 0 || e.B == 0))
+            if (e.Type == SimEventType.BallBall && (e.A == 0 || e.B == 0))
             { tContact = e.Time; firstHit = e.A == 0 ? e.B : e.A; break; }
         // Only cushion hits at or after the first cue-ball contact count; with no contact tContact
         // stays infinite and this is false.
-        bool rail = events.Any(e => e.Type == SimEventType.Cushion && e.Time >= tContact);
+        bool rail = events.Any(e => e.Type == SimEventType.BallCushion && e.Time >= tContact);
 
         string? foul = null;
         if (scratch) foul = Lingue.L.T("bianca in buca o fuori");
@@ -78,7 +79,7 @@ public static class RotationRules
             {
                 // Counts distinct object balls, not cushion hits, that reached a cushion during
                 // the shot.
-                int rails = events.Where(e => e.Type == SimEventType.Cushion && e.A != 0).Select(e => e.A).Distinct().Count();
+                int rails = events.Where(e => e.Type == SimEventType.BallCushion && e.A != 0).Select(e => e.A).Distinct().Count();
                 if (potted.Count == 0 && rails < 4) foul = Lingue.L.T("apertura non valida ({0} palle in sponda, nessuna in buca)", rails);
             }
             else if (gone.Count == 0 && !rail) foul = Lingue.L.T("nessuna sponda dopo il contatto");
@@ -110,6 +111,36 @@ public static class RotationRules
             Notes = notes
         };
     }
+}
+
+/// <summary>
+/// Game module for 8-ball pool.
+/// </summary>
+public sealed class PoolModule : IGameModule
+{
+    public string Id => "pool";
+    public string Name => Lingue.L.T("8-ball (pool)");
+    public string Description => Lingue.L.T("Pool americano, regole WPA: dopo l'apertura il tavolo è aperto, la prima palla imbucata in regola dà piene o rigate; vince il rack chi imbuca la nera dopo il proprio gruppo.");
+    public bool Available => true;
+
+    /// <summary>
+    /// La sessione gioca su una simulazione del tavolo da pool con l'ambiente e la fisica dati.
+    /// </summary>
+    public IGameSession CreateSession(TableEnvironment environment, PhysicsParams physics)
+        => new PoolSession(new Simulation(PoolSpecs.Table, PoolSpecs.Ball, new PinSpec(), physics, environment,
+            [], PoolSpecs.Balls), this);
+
+    public IReadOnlyList<(string Title, string Text)> Rules => [
+        (Lingue.L.T("8-ball (WPA)"), Lingue.L.T("Palle da 1 a 7 piene, da 9 a 15 rigate, la 8 nera. Apertura dalla linea di testa: è valida se va in buca una palla ")
+            + Lingue.L.T("o almeno 4 toccano le sponde, altrimenti si rifà il triangolo e apre l'avversario; la nera in buca in apertura torna sul punto di piede. ")
+            + Lingue.L.T("Dopo l'apertura il tavolo è aperto: la prima palla imbucata in regola assegna il gruppo. Si continua finché si imbuca una palla del proprio gruppo. ")
+            + Lingue.L.T("Finito il gruppo si tira la nera: imbucata in regola vince il rack; prima del tempo, con un fallo o fuori dal tavolo lo perde.")),
+        (Lingue.L.T("Falli: palla in mano all'avversario"),
+            Lingue.L.T("Bianca in buca o fuori - non colpire nessuna palla - colpire per prima una palla che non è un proprio bersaglio (a tavolo aperto la nera non lo è, a gruppo finito lo è solo lei) - ")
+            + Lingue.L.T("dopo il contatto nessuna palla in buca e nessuna in sponda - palla fuori dal tavolo. Dopo un fallo in apertura la bianca va dietro la linea di testa.")),
+    ];
+
+    public IEnumerable<AssetCatalog.AssetDef> Assets => PoolSession.BallAssets;
 }
 
 /// <summary>
@@ -146,7 +177,7 @@ public sealed class NineBallModule : IGameModule
     /// <summary>
     /// Rules of the game.
     /// </summary>
-    public IReadOnlyList<(string rule, string note)> Rules => RotationSession.RulesFor(9);
+    public IReadOnlyList<(string Title, string Text)> Rules => RotationSession.RulesFor(9);
 
     /// <summary>
     /// Asset files of this module.
@@ -188,7 +219,7 @@ public sealed class TenBallModule : IGameModule
     /// <summary>
     /// Rules of the game.
     /// </summary>
-    public IReadOnlyList<(string rule, string note)> Rules => RotationSession.RulesFor(10);
+    public IReadOnlyList<(string Title, string Text)> Rules => RotationSession.RulesFor(10);
 
     /// <summary>
     /// Asset files of this module.
