@@ -226,7 +226,7 @@ public sealed class Licensing
     private string Install(string lic)
     {
         var info = Solvafen.Core.Licensing.License.Verify(lic, LicenseKeys.SigningPublicKey, ProductId, SystemId, DateTime.UtcNow);
-        if (!info.Usable) return L.T("Il server ha mandato una licenza non valida su questo computer ({0}).", info.Status);
+        if (!info.Usable) { Log($"licenza rifiutata: {info.Status}"); return L.T("Il server ha mandato una licenza non valida su questo computer ({0}).", info.Status); }
 
         System.IO.Directory.CreateDirectory(Dir);
         var tmp = LicFile + ".tmp"; // intera o nulla
