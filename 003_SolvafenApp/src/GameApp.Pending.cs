@@ -41,8 +41,6 @@ public sealed partial class GameApp
     private double MarkOut => 0;                               // [studio]
     private double StudioStart => 0;                           // [studio]
 
-    private void DrawOnlineScreen() { }                        // [online]
-
     private void SaveLevels() { }                              // [menus]
     private bool LevelsModified() => false;                    // [menus]
     private static bool DevEnabled => false;                          // [menus]

@@ -13,6 +13,7 @@ namespace Solvafen.Tests;
 /// un server su 127.0.0.1. La cartella è ApplicationData, che su Linux segue XDG_CONFIG_HOME: qui una cartella
 /// temporanea, perché il test non tocchi ~/.config/Solvafen.
 /// </summary>
+[Collection("Impostazioni")]
 public class LicensingTests
 {
     private static readonly string Dir;
