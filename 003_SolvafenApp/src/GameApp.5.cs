@@ -129,9 +129,9 @@ public sealed partial class GameApp : IDisposable {
             NetStart(new NetMessage { Type = "join", Code = _netCode, Password = _netPassword });
         }
         if (_net != null) {
-            while (_net.Inbox.TryDequeue(out var incoming)) {
+            while (_net != null && _net.Inbox.TryDequeue(out var incoming)) {
                 // Lobby messages are handled at once, even while game messages are held back by
-                // the table still rolling.
+                // the table still rolling. "disconnected" sets _net to null, which ends the loop.
                 if (incoming.IsGame) _netPending.Enqueue(incoming);
                 else HandleLobby(incoming);
             }
