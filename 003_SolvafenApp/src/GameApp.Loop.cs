@@ -51,6 +51,7 @@ public sealed partial class GameApp
         LoadUiScale();
         ApplyUiScale();
         LoadMarks();
+        LoadLevels();
         LoadOnlineSettings();
         LoadSceneSettings();
         LoadSetupMemory();
@@ -172,6 +173,9 @@ public sealed partial class GameApp
         if (!CueCamActive)
         {
             _baseValid = false;
+            // Segui chi tira: a bilie ferme la camera orbitale punta la bilia di turno.
+            if (_followShooter && !ReplayActive && _session.Phase is GamePhase.PlacingBall or GamePhase.Aiming)
+                _camera.Target = Vector3.Lerp(_camera.Target, _session.Sim.Balls[_session.ShooterBall].Position.ToVector3(), 1f - MathF.Exp(-4f * (float)dt));
             return;
         }
         if (!_baseValid)
@@ -259,6 +263,8 @@ public sealed partial class GameApp
             DrawShooterMarker(sim);
         if (_setupOpen) DrawSetup();
         if (_menuOpen) DrawMenu();
+        CountFrame(dt);
+        if (_perfOpen) DrawPerf();
         if (_paused) DrawPause();
         DrawCaptions(now);
         DrawLicense();

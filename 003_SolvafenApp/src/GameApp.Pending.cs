@@ -42,10 +42,4 @@ public sealed partial class GameApp
     private double StudioStart => 0;                           // [studio]
 
     private void DrawOnlineScreen() { }                        // [online]
-
-    private void SaveLevels() { }                              // [menus]
-    private bool LevelsModified() => false;                    // [menus]
-    private static bool DevEnabled => false;                          // [menus]
-    private void AidsContent() { }                             // [menus]
-    private void DevContent() { }                              // [menus]
 }
