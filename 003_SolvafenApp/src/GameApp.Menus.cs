@@ -92,8 +92,9 @@ public sealed partial class GameApp
     private static bool FromSource(DirectoryInfo? dir) =>
         dir != null && (File.Exists(Path.Combine(dir.FullName, "Solvafen.sln")) || FromSource(dir.Parent));
 
-    private static string ExportDirectory => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Solvafen", "esportazione");
+    // Nei Documenti anche se la cartella non c'è ancora (senza DoNotVerify il percorso sarebbe vuoto).
+    private static string ExportDirectory => Path.Combine(Environment.GetFolderPath(
+        Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify), "Solvafen", "esportazione");
 
     /// <summary>Contenuto della scheda Sviluppo: fisica, esportazione della scena e registro dei caricamenti.</summary>
     private void DevContent()
