@@ -219,6 +219,7 @@ public sealed partial class GameApp
         _shader.Set("uClothColor", _clothColor);
         SetClothLook(sim);
 
+        UpdateScoreboards();   // i tabelloni della sala, se è cambiato quel che mostrano
         // Sala e pavimento ricevono l'ombra del mobile; sono modelli alla quota del pavimento base.
         var roomShift = Matrix4x4.CreateTranslation(0f, _roomShift, 0f);
         _shader.Set("uReceiveTable", 1);
