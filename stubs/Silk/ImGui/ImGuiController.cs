@@ -2,9 +2,11 @@
 // collega ImGui (ImGui.NET) a una finestra del sostituto, ne riceve l'input e disegna con OpenGL 3.3 core.
 using System.Numerics;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using ImGuiNET;
 using Silk.NET.Input;
 using Silk.NET.Windowing;
+using Silk.NET.Windowing.Glfw;
 using ImGuiApi = ImGuiNET.ImGui;
 
 namespace Silk.NET.OpenGL.Extensions.ImGui;
@@ -57,6 +59,13 @@ public sealed unsafe class ImGuiController : IDisposable
         ImGuiApi.StyleColorsDark();
         var io = ImGuiApi.GetIO();
         io.BackendFlags |= ImGuiBackendFlags.RendererHasVtxOffset | ImGuiBackendFlags.HasMouseCursors;
+        // Gli appunti del sistema attraverso GLFW: Ctrl+V incolla nei campi di testo.
+        if (view is GlfwWindow window)
+        {
+            io.ClipboardUserData = window.Handle;
+            io.GetClipboardTextFn = (nint)(delegate* unmanaged[Cdecl]<nint, byte*>)&GetClipboard;
+            io.SetClipboardTextFn = (nint)(delegate* unmanaged[Cdecl]<nint, byte*, void>)&SetClipboard;
+        }
         onConfigureIO?.Invoke();
         if (io.Fonts.Fonts.Size == 0) io.Fonts.AddFontDefault();
 
@@ -138,6 +147,12 @@ public sealed unsafe class ImGuiController : IDisposable
         _windowWidth = size.X;
         _windowHeight = size.Y;
     }
+
+    [UnmanagedCallersOnly(CallConvs = [typeof(CallConvCdecl)])]
+    private static byte* GetClipboard(nint window) => GlfwNative.glfwGetClipboardString(window);
+
+    [UnmanagedCallersOnly(CallConvs = [typeof(CallConvCdecl)])]
+    private static void SetClipboard(nint window, byte* text) => GlfwNative.glfwSetClipboardString(window, text);
 
     private void OnFocusChanged(bool focused) => _pending.Add(io => io.AddFocusEvent(focused));
 

@@ -73,6 +73,8 @@ internal static unsafe class GlfwNative
     [DllImport(Lib)] public static extern void glfwMakeContextCurrent(nint window);
     [DllImport(Lib)] public static extern nint glfwGetCurrentContext();
     [DllImport(Lib)] public static extern void glfwSwapBuffers(nint window);
+    [DllImport(Lib)] public static extern byte* glfwGetClipboardString(nint window);
+    [DllImport(Lib)] public static extern void glfwSetClipboardString(nint window, byte* text);
     [DllImport(Lib)] public static extern void glfwSwapInterval(int interval);
     [DllImport(Lib)] public static extern nint glfwGetProcAddress(byte* name);
     [DllImport(Lib)] public static extern void glfwGetWindowSize(nint window, out int width, out int height);
