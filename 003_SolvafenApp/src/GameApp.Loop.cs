@@ -47,6 +47,7 @@ public sealed partial class GameApp
         _textures = new TextureCache(_gl);
         _assets = new AssetCatalog(AssetCatalog.LocateDefault());
         _audio = new AudioEngine();
+        LoadAudioSettings();
         SetWindowIcon();
         LoadUiScale();
         ApplyUiScale();
@@ -123,6 +124,7 @@ public sealed partial class GameApp
             UpdateComputer(now);
         TrackInnings();
         UpdateLivePoints(now);
+        UpdateSounds();
         UpdateResolutionScale(now);
         UpdateCamera(dt);
 

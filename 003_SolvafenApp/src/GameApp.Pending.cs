@@ -22,8 +22,6 @@ public sealed partial class GameApp
     private void ToggleReplayPlay() { }                        // [play]
     private void CloseReplay() { }                             // [play]
 
-    private void SaveAudioSettings() { }                       // [audio]
-
     private bool StudioEnabled => false;                       // [studio]
     private void StudioKey() { }                               // [studio]
     private bool StudioKeyDown(Key key, bool shift) => false;  // [studio]

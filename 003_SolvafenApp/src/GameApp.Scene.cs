@@ -40,6 +40,7 @@ public sealed partial class GameApp
         FindScoreboards();                   // i cloni .NNN.json vanno cercati nei nuovi asset
         _audio.SetBank(SoundBank.Load(_assets.SoundDirectories())); // del modulo o della variante
         _audio.Sounds = vis.Sounds;          // ... eccetto quel che quella impone
+        _audio.Preload();                    // il primo colpo non aspetta il disco
 
         // Il modello base copre solo un solvafen senza buche: gli altri
         // moduli hanno il proprio telaio, il proprio panno e le sagome delle
