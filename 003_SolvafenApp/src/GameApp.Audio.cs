@@ -20,7 +20,7 @@ public sealed partial class GameApp
     {
         _audio!.Listener(_camera.Position, Vector3.Normalize(_camera.Target - _camera.Position), Vector3.UnitY);
         var sim = _session.Sim;
-        // Un'altra partita (o la fine del lancio) porta un altro tavolo: si tace e si riparte dal suo primo evento.
+        // Un'altra partita (o quella che segue l'accosto) porta un altro tavolo: si tace e si riparte dal suo primo evento.
         if (sim != _soundSim)
         {
             _soundSim = sim;
