@@ -119,6 +119,7 @@ public sealed partial class GameApp
         _imgui.Update((float)dt);
         double now = ImGui.GetTime();
         ProcessNet();
+        UpdatePlay(dt);
         if (!_paused && !ReplayActive)
             _session.Update(dt * _timeScale);
         if (!_paused && !LicenseLocked)
@@ -264,6 +265,7 @@ public sealed partial class GameApp
         double now = ImGui.GetTime();
         if (aiming)
             DrawShooterMarker(sim);
+        DrawPlayPanels();
         if (_setupOpen) DrawSetup();
         if (_menuOpen) DrawMenu();
         CountFrame(dt);
