@@ -120,6 +120,7 @@ public sealed partial class GameApp
         double now = ImGui.GetTime();
         ProcessNet();
         UpdatePlay(dt);
+        UpdateStudio(dt);
         if (!_paused && !ReplayActive)
             _session.Update(dt * _timeScale);
         if (!_paused && !LicenseLocked)
@@ -273,6 +274,7 @@ public sealed partial class GameApp
         if (_paused) DrawPause();
         DrawCaptions(now);
         DrawLicense();
+        if (_studioOpen) DrawStudioScene();   // prima dell'interfaccia: il video non la vede
         _imgui.Render();
     }
 

@@ -104,6 +104,9 @@ internal static class ReplayMixer
             int spf = Rate / fps;
             for (int i = 0; i < frames.Count; i++)
             {
+                // Prima del colpo (l'avvicinamento della stecca) non rotola niente: la vista starebbe
+                // sul primo frame, con la bilia già colpita.
+                if (frames[i] < 0) continue;
                 // Seek moves the replay view. It is reset at the end so callers find it at time 0.
                 replay.Seek(frames[i]);
                 double sp = Pitch(LocalSpeed(frames, fps, frames[i]), slowAudio);
