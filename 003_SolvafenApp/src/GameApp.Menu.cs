@@ -295,6 +295,7 @@ public sealed partial class GameApp
 
     public static void LoadLanguage()
     {
+        L.AddSource(typeof(L).Assembly);
         L.AddSource(typeof(GameApp).Assembly);
         string code = L.SystemLanguage();
         try
