@@ -47,10 +47,12 @@ public sealed partial class GameApp
         _textures = new TextureCache(_gl);
         _assets = new AssetCatalog(AssetCatalog.LocateDefault());
         _audio = new AudioEngine();
+        LoadAudioSettings();
         SetWindowIcon();
         LoadUiScale();
         ApplyUiScale();
         LoadMarks();
+        LoadLevels();
         LoadOnlineSettings();
         LoadSceneSettings();
         LoadSetupMemory();
@@ -117,12 +119,15 @@ public sealed partial class GameApp
         _imgui.Update((float)dt);
         double now = ImGui.GetTime();
         ProcessNet();
+        UpdatePlay(dt);
+        UpdateStudio(dt);
         if (!_paused && !ReplayActive)
             _session.Update(dt * _timeScale);
         if (!_paused && !LicenseLocked)
             UpdateComputer(now);
         TrackInnings();
         UpdateLivePoints(now);
+        UpdateSounds();
         UpdateResolutionScale(now);
         UpdateCamera(dt);
 
@@ -172,6 +177,9 @@ public sealed partial class GameApp
         if (!CueCamActive)
         {
             _baseValid = false;
+            // Segui chi tira: a bilie ferme la camera orbitale punta la bilia di turno.
+            if (_followShooter && !ReplayActive && _session.Phase is GamePhase.PlacingBall or GamePhase.Aiming)
+                _camera.Target = Vector3.Lerp(_camera.Target, _session.Sim.Balls[_session.ShooterBall].Position.ToVector3(), 1f - MathF.Exp(-4f * (float)dt));
             return;
         }
         if (!_baseValid)
@@ -219,6 +227,7 @@ public sealed partial class GameApp
         _shader.Set("uClothColor", _clothColor);
         SetClothLook(sim);
 
+        UpdateScoreboards();   // i tabelloni della sala, se è cambiato quel che mostrano
         // Sala e pavimento ricevono l'ombra del mobile; sono modelli alla quota del pavimento base.
         var roomShift = Matrix4x4.CreateTranslation(0f, _roomShift, 0f);
         _shader.Set("uReceiveTable", 1);
@@ -257,11 +266,15 @@ public sealed partial class GameApp
         double now = ImGui.GetTime();
         if (aiming)
             DrawShooterMarker(sim);
+        DrawPlayPanels();
         if (_setupOpen) DrawSetup();
         if (_menuOpen) DrawMenu();
+        CountFrame(dt);
+        if (_perfOpen) DrawPerf();
         if (_paused) DrawPause();
         DrawCaptions(now);
         DrawLicense();
+        if (_studioOpen) DrawStudioScene();   // prima dell'interfaccia: il video non la vede
         _imgui.Render();
     }
 
