@@ -1,6 +1,5 @@
 using System.Numerics;
 using ImGuiNET;
-using Solvafen.Core.Games;
 using Solvafen.Core.Lingue;
 using Solvafen.Core.Net;
 
@@ -97,13 +96,5 @@ public sealed partial class GameApp
     {
         _netPassword = _joinPassword;
         NetStart(new NetMessage { Type = type, Code = code, Password = _joinPassword });
-    }
-
-    /// <summary>In rete chi ha vinto l'accosto manda all'altro lato chi inizia: FinishLag la chiama con la scelta.
-    /// Se il vincitore è dall'altra parte (la scelta è arrivata con g.lagchoice) non manda nulla.</summary>
-    private void SendLagChoice(LagSession lag, int starter)
-    {
-        if (_netInGame && lag.LagWinner is int winner && !_isRemote[winner])
-            NetSend(new NetMessage { Type = "g.lagchoice", Starter = starter });
     }
 }
