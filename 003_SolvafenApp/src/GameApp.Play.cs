@@ -278,7 +278,9 @@ public sealed partial class GameApp
         {
             if (_replayPlaying && !_paused)
             {
+                double from = _replayT;
                 _replayT = Math.Min(_replayT + dt * _replaySpeed, replay.Duration);
+                ReplaySounds(from, _replayT);
                 if (_replayT >= replay.Duration)
                     _replayPlaying = false;
             }
