@@ -78,13 +78,6 @@ public sealed partial class GameApp
 
     private void SaveAudioSettings()
     {
-        try
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(AudioSettingsPath)!);
-            File.WriteAllText(AudioSettingsPath, JsonSerializer.Serialize(new AudioSettings(_audio!.Volume, _audio.Muted)));
-        }
-        catch
-        {
-        }
+        WriteSettings(AudioSettingsPath, JsonSerializer.Serialize(new AudioSettings(_audio!.Volume, _audio.Muted)));
     }
 }

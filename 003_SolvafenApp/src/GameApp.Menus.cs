@@ -45,14 +45,7 @@ public sealed partial class GameApp
     /// <summary>Livelli del computer: il preset attivo, i valori in uso e i preset salvati.</summary>
     private void SaveLevels()
     {
-        try
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(LevelsPath)!);
-            File.WriteAllText(LevelsPath, JsonSerializer.Serialize(new LevelsFile(_activePreset, AiTuning.All(), _presets)));
-        }
-        catch
-        {
-        }
+        WriteSettings(LevelsPath, JsonSerializer.Serialize(new LevelsFile(_activePreset, AiTuning.All(), _presets)));
     }
 
     private void LoadLevels()

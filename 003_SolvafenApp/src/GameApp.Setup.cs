@@ -66,14 +66,7 @@ public sealed partial class GameApp
         if (!changed)
             return;
         BuildMeshes();
-        try
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(ScenePath)!);
-            File.WriteAllText(ScenePath, JsonSerializer.Serialize(new SceneSettings(_venue, _tableChoice)));
-        }
-        catch
-        {
-        }
+        WriteSettings(ScenePath, JsonSerializer.Serialize(new SceneSettings(_venue, _tableChoice)));
     }
 
     private void LoadSceneSettings()
@@ -94,6 +87,19 @@ public sealed partial class GameApp
         }
     }
 
+    /// <summary>Scrive un file delle impostazioni; se non si può, resta com'era.</summary>
+    private static void WriteSettings(string path, string json)
+    {
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            File.WriteAllText(path, json);
+        }
+        catch
+        {
+        }
+    }
+
     /// <summary>Le scelte della finestra di partenza, scritte solo quando cambiano.</summary>
     private void SaveSetupMemory()
     {
@@ -106,14 +112,7 @@ public sealed partial class GameApp
         if (json == _setupMemoryJson)
             return;
         _setupMemoryJson = json;
-        try
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(SetupMemoryPath)!);
-            File.WriteAllText(SetupMemoryPath, json);
-        }
-        catch
-        {
-        }
+        WriteSettings(SetupMemoryPath, json);
     }
 
     private void LoadSetupMemory()
