@@ -42,6 +42,19 @@ public class CoreTests
         Assert.Contains(pool.Events, e => e.Type == SimEventType.BallPocket && e.A == 0 && e.B == 3);
         Assert.Equal(3, pool.Balls[0].InPocket);
         Assert.False(pool.Balls[0].OnTable);
+
+        // Piano piano sul bordo della buca centrale: la bilia si inclina sul bordo e cade, e dal primo
+        // abbassamento alla buca non va più in fretta della caduta libera (il bordo la regge, non la tira giù).
+        var slow = new Simulation(t, pinLayout: []);
+        var hole = slow.Geometry.Holes[4];
+        slow.PlaceBall(0, 0, hole.Center.Z - hole.Radius - 0.004); slow.RemoveBall(1); slow.RemoveBall(2);
+        slow.BeginShot();
+        slow.Strike(0, new CueShot(Math.PI / 2, 0, 0, 0, 0.05));
+        double r = slow.Balls[0].Radius, tipped = -1;
+        while (slow.Advance(0.001))
+            if (tipped < 0 && slow.Balls[0].Position.Y < r - 1e-5) tipped = slow.Time;
+        var fell = slow.Events.Single(e => e.Type == SimEventType.BallPocket);
+        Assert.True(fell.Time - tipped >= Math.Sqrt(2 * (r + 0.005) / 9.81), $"in buca in {fell.Time - tipped:0.000} s");
     }
 
     [Theory]
@@ -74,6 +87,21 @@ public class CoreTests
         Assert.True(s.LastResult.PointsToShooter > 0);
         Assert.Equal(1, s.Winner);
         Assert.Equal(GamePhase.GameOver, s.Phase);
+    }
+
+    [Fact]
+    public void Rimessa_BilieUsciteSuPuntiLiberi()
+    {
+        // Pallino e gialla fuori dal biliardo, la bianca resta nella sua metà: la gialla non va sul
+        // centro del quadrato già dato al pallino. Il fallo chiude la partita e lascia le bilie lì.
+        var s = Session("solvafen");
+        s.TargetScore = 1;
+        s.Sim.RemoveBall(1); s.Sim.RemoveBall(2);
+        s.Shoot(new CueShot(Math.PI / 2, 0, 0, 0, 0.3));
+        s.FinishShotImmediately();
+        Assert.Equal(GamePhase.GameOver, s.Phase);
+        Assert.True(s.Sim.Balls[0].Position.X < 0);
+        Assert.True((s.Sim.Balls[1].Position - s.Sim.Balls[2].Position).Length > s.Sim.BallSpec.Diameter);
     }
 
     /// <summary>Eventi scritti a mano, uno ogni 0,1 s: h = bianca sulla gialla, c = sponda della bianca

@@ -237,13 +237,13 @@ public static class Models
         for (int i = -3; i <= 3; i++)
         {
             // The 0.3 mm lift keeps the marks from sharing depth with the rail top and flickering.
-            diamond(new Vector3(i * spacing, (float)t.RailTopHeight + 0.0003f, cz + half), Vector3.UnitZ);
-            diamond(new Vector3(i * spacing, (float)t.RailTopHeight + 0.0003f, -cz - half), Vector3.UnitZ);
+            diamond(new Vector3(i * spacing, (float)t.RailTopHeight + 0.0003f, cz + half), Vector3.UnitX);
+            diamond(new Vector3(i * spacing, (float)t.RailTopHeight + 0.0003f, -cz - half), Vector3.UnitX);
         }
         for (int z = -1; z <= 1; z++)
         {
-            diamond(new Vector3(cx + half, (float)t.RailTopHeight + 0.0003f, z * spacing), Vector3.UnitX);
-            diamond(new Vector3(-cx - half, (float)t.RailTopHeight + 0.0003f, z * spacing), Vector3.UnitX);
+            diamond(new Vector3(cx + half, (float)t.RailTopHeight + 0.0003f, z * spacing), Vector3.UnitZ);
+            diamond(new Vector3(-cx - half, (float)t.RailTopHeight + 0.0003f, z * spacing), Vector3.UnitZ);
         }
         FixWinding(m);
         return m;
@@ -342,11 +342,11 @@ public static class Models
         // The floor plane is placed HeightFromFloor below the rail top, on the same level as the
         // frame's legs.
         float y = (float)(t.RailTopHeight - t.HeightFromFloor);
-        uint i0 = floor.AddVertex(new Vector3(-size, y, -size), Vector3.UnitY, new Vector2(0, 0));
+        uint i0 = floor.AddVertex(new Vector3(-size, y, -size), Vector3.UnitY, new Vector2(-size, -size));
         // UV equals world units, so the floor texture repeats once per metre.
-        uint i1 = floor.AddVertex(new Vector3(size, y, -size), Vector3.UnitY, new Vector2(size, 0));
+        uint i1 = floor.AddVertex(new Vector3(size, y, -size), Vector3.UnitY, new Vector2(size, -size));
         uint i2 = floor.AddVertex(new Vector3(size, y, size), Vector3.UnitY, new Vector2(size, size));
-        uint i3 = floor.AddVertex(new Vector3(-size, y, size), Vector3.UnitY, new Vector2(0, size));
+        uint i3 = floor.AddVertex(new Vector3(-size, y, size), Vector3.UnitY, new Vector2(-size, size));
         floor.AddTriangle(i0, i2, i1); floor.AddTriangle(i0, i3, i2);
         return floor;
     }

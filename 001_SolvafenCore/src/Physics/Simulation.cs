@@ -548,12 +548,13 @@ public sealed class Simulation
                     var horiz = d.Horizontal;
                     double dd = horiz.Length;
                     if (dd > hole.Radius + r || dd < 1e-9) continue;
-                    // Jaw: the rim point of the hole on the radial through the ball.
+                    // Jaw: the rim point of the hole on the radial through the ball; the normal
+                    // points from the rim to the ball's centre.
                     Vec3 apex = hole.Center + (horiz / dd) * hole.Radius;
                     Vec3 a = apex - pos;
                     double al = a.Length;
                     if (al < r && al > 1e-9)
-                        _contacts.Add(new Contact(b, null, apex, a / al, r - al, p.ClothRestitution,
+                        _contacts.Add(new Contact(b, null, apex, -a / al, r - al, p.ClothRestitution,
                             Cloth.Sliding, 0.05));
 
                     // Rim wall: a ball reaching past the rim is pushed back toward the hole centre.

@@ -25,8 +25,8 @@ public sealed class SolvafenSession : IGameSession
 
     /// <summary>Opzioni della partita (la variante), costruite alla prima richiesta;
     /// nessuna opzione per la variante Italiana.</summary>
-    public IReadOnlyList<GameOption> Options => _options ??= Variant != Variant.Italiana
-        ? new[]
+    public IReadOnlyList<GameOption> Options => Variant != Variant.Italiana
+        ? _options ??= new[]
         {
             new GameOption(L.T("Variante"),
                 new[] { L.T("Solvafen"), L.T("Tutti doppi") },
@@ -440,7 +440,7 @@ public sealed class SolvafenSession : IGameSession
 
     /// <summary>Re-spots the balls that left the table: the third ball on a quadrato
     /// centre, the shooter on a penitenza spot away from the opponent, the opponent
-    /// on the quadrato away from the shooter.</summary>
+    /// on the quadrato away from the shooter (or that half's penitenza spot).</summary>
     private void RespotOutBalls(ShotResult result)
     {
         var spec = Sim.Table;
@@ -468,9 +468,11 @@ public sealed class SolvafenSession : IGameSession
         {
             var shooter = Sim.Balls[s];
             // The opponent goes on the quadrato opposite the shooter, using the shooter's position
-            // after any re-spotting.
+            // after any re-spotting; if ball 2 already holds that centre, on the penitenza spot of
+            // the same half.
             int side = -Math.Sign(shooter.Position.X == 0 ? 1 : shooter.Position.X);
             var c = Spots.CentroQuadrato(spec, side);
+            if (!BallFree(c, 2)) c = Spots.Penitenza(spec, side);
             Sim.PlaceBall(o, c.X, c.Y);
         }
     }
