@@ -312,7 +312,7 @@ public sealed partial class GameApp : IDisposable
             ImGui.GetColorU32(new Vector4(0.07f, 0.36f, 0.2f, 1f)));
         var track = ImGui.GetColorU32(new Vector4(0.95f, 0.8f, 0.25f, 1f));
         var ballColor = ImGui.GetColorU32(_session.CurrentPlayer == 0 ? new Vector4(0.95f, 0.95f, 0.92f, 1f) : _session.Visuals.SecondPlayerColor);
-        dl.AddCircleFilled(Pt(0, bz), MathF.Max((float)radius * scale, 3 * s), ballColor, MaxOccluders);
+        dl.AddCircleFilled(Pt(0, bz), MathF.Max((float)radius * scale, 3 * s), ballColor, 32);
         double landing = -1;
         bool contact = false;
         var prev = Pt(x, bz);
@@ -435,8 +435,8 @@ public sealed partial class GameApp : IDisposable
     private void PhysicsParamsContent()
     {
         ImGui.BeginDisabled(_netInGame);   // in rete vale la fisica di chi ospita
-        Slider(L.T("mu strisciamento base"), () => _physics.ClothSlidingFriction, v => _physics.ClothSlidingFriction = v, HeldMinLift, 0.4f);
-        Slider(L.T("mu rotolamento base"), () => _physics.ClothRollingResistance, v => _physics.ClothRollingResistance = v, 0.003f, DashLength);
+        Slider(L.T("mu strisciamento base"), () => _physics.ClothSlidingFriction, v => _physics.ClothSlidingFriction = v, 0.05f, 0.4f);
+        Slider(L.T("mu rotolamento base"), () => _physics.ClothRollingResistance, v => _physics.ClothRollingResistance = v, 0.003f, 0.03f);
         Slider(L.T("e sponda"), () => _physics.CushionRestitution, v => _physics.CushionRestitution = v, 0.5f, 0.97f);
         Slider(L.T("mu sponda"), () => _physics.CushionFriction, v => _physics.CushionFriction = v, 0f, 0.6f);
         Slider(L.T("durata contatto sponda s"), () => _physics.CushionContactTime, v => _physics.CushionContactTime = v, 0.001f, 0.008f);

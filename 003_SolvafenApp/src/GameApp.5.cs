@@ -69,6 +69,7 @@ public sealed partial class GameApp : IDisposable {
         _netStatus = L.T("Collegamento al server...");
         string name = _netName;
         string token = _netToken;
+        int attempt = _netAttempt;
         // Connecting runs on a worker task. The settings are copied into locals first, and
         // _netConnecting stops a second attempt while one is under way.
         Task.Run(async () => {
@@ -81,10 +82,9 @@ public sealed partial class GameApp : IDisposable {
                 // before the join or create.
                 client.Send(new NetMessage { Type = "hello", Name = name, Token = token, Version = "2" });
                 client.Send(first);
-                // The new client is put in _net only once the connection is up. Until then _net
-                // stays whatever it was.
-                _net?.Dispose();
-                _net = client;
+                // The new client goes to the game thread, which puts it in _net (ProcessNet). Until
+                // then _net stays whatever it was.
+                _netArrived.Enqueue((client, attempt));
             } catch (Exception ex) {
                 client?.Dispose();
                 _netStatus = L.T("Server non raggiungibile: ") + ex.Message;
@@ -98,6 +98,7 @@ public sealed partial class GameApp : IDisposable {
     }
 
     private void NetLeave() {
+        _netAttempt++;
         _net?.Send(new NetMessage { Type = "leave" });
         var old = _net;
         _net = null;
@@ -127,6 +128,15 @@ public sealed partial class GameApp : IDisposable {
         if (_reconnectAt >= 0 && now >= _reconnectAt && _netCode != null && !_netConnecting) {
             _reconnectAt = -1;
             NetStart(new NetMessage { Type = "join", Code = _netCode, Password = _netPassword });
+        }
+        // A connection that comes up after the player left the room is closed, not installed.
+        while (_netArrived.TryDequeue(out var arrived)) {
+            if (arrived.Attempt != _netAttempt) {
+                arrived.Client.Dispose();
+                continue;
+            }
+            _net?.Dispose();
+            _net = arrived.Client;
         }
         if (_net != null) {
             while (_net != null && _net.Inbox.TryDequeue(out var incoming)) {

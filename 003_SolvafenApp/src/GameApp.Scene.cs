@@ -163,10 +163,10 @@ public sealed partial class GameApp
         for (var i = 0; i < mesh.Normals.Count; i++)
         {
             var p = mesh.Positions[i];
-            // The normal takes the position's Y and Z plus a small −X lean, because the cone
-            // widens from tip to butt; the fixed −0.008 stands in for the slope, roughly (0.0145 −
-            // 0.0058) / 1.4 ≈ 0.006.
-            mesh.Normals[i] = Vector3.Normalize(new Vector3(-0.008f, p.Y, p.Z));
+            // The normal takes the unit direction of the position's Y and Z plus a small −X lean,
+            // because the cone widens from tip to butt; the fixed −0.008 stands in for the slope,
+            // roughly (0.0145 − 0.0058) / 1.4 ≈ 0.006.
+            mesh.Normals[i] = Vector3.Normalize(new Vector3(-0.008f, 0, 0) + Vector3.Normalize(new Vector3(0, p.Y, p.Z)));
         }
         return mesh;
     }

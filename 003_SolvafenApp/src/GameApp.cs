@@ -141,6 +141,9 @@ public sealed partial class GameApp : IDisposable
 
     // Gioco online
     private NetClient? _net;
+    // collegati dal thread di lavoro, col tentativo che li ha chiesti; li mette in _net il thread di gioco
+    private readonly System.Collections.Concurrent.ConcurrentQueue<(NetClient Client, int Attempt)> _netArrived = new();
+    private int _netAttempt;        // cresce a ogni uscita dalla stanza
     private string? _netToken, _netCode;
     private bool _netReady, _netInGame, _netConnecting, _awaitState, _resultSent, _resyncPending;
     private double _lastAimSent;

@@ -186,7 +186,7 @@ public static class SnookerRules
         // I colori imbucati tornano sul loro punto, tranne il colore di turno
         // imbucato validamente nella fuga finale, che resta giù.
         var respot = gone.Where(b => SnookerSpecs.IsColour(b)
-            && !(st.Target == SnookerTarget.Sequence && !faul && b == st.SequenceColour && !freeHit))
+            && !(st.Target == SnookerTarget.Sequence && !faul && b == st.SequenceColour))
             .ToList();
         // Con la nera già rimessa non si rimette più nulla.
         if (st.RespottedBlack)

@@ -100,14 +100,18 @@ public sealed class BoccetteSession : IGameSession
 
     public Func<CancellationToken, PlannedShot?> ComputerPlan(Simulation snapshot, AiLevel level, int seed)
     {
-        // Player, context and shooter are captured now, so the plan uses this turn even if the
+        // Player, turn and shooter are captured now, so the plan uses this turn even if the
         // session moves on before the delegate runs.
         int player = CurrentPlayer;
-        var ctx = CurrentContext;
+        var turn = MakeTurn();
         int shooter = ShooterBall;
         var sit = new BoccetteSituation(player, shooter, Stage,
             Left(player) - (shooter != Pal ? 1 : 0), Left(1 - player));
-        return ct => BoccettePlanner.Plan(snapshot, sit, sim => EvaluateShot(sim, ctx), level, seed, ct);
+        return ct => BoccettePlanner.Plan(snapshot, sit, sim =>
+        {
+            sim.FinalizeShot();
+            return ToResult(BoccetteRules.Evaluate(turn, sim.Events, sim));
+        }, level, seed, ct);
     }
 
     public string? Hint => Phase switch
@@ -259,13 +263,12 @@ public sealed class BoccetteSession : IGameSession
         EndShot();
     }
 
-    /// <summary>Regole di gioco sul tiro appena simulato. Usato anche dal pianificatore per
-    /// vagliare i tiri.</summary>
+    /// <summary>Regole di gioco sul tiro appena simulato, per il turno di adesso (il pianificatore
+    /// usa il turno fissato in ComputerPlan).</summary>
     public ShotResult EvaluateShot(Simulation sim, ShotContext context)
     {
         sim.FinalizeShot();
         // MakeTurn reads the session's current state, not the stage of the simulation passed in.
-        // The planner therefore scores candidate shots against the live turn.
         return ToResult(BoccetteRules.Evaluate(MakeTurn(), sim.Events, sim));
     }
 

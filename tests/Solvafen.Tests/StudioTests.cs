@@ -94,6 +94,16 @@ public class StudioTests : IDisposable
         Run("ffmpeg", "-v", "error", "-i", file, "-frames:v", "1", "-vf", "format=rgb24,crop=1:1:32:4", ppm);
         byte[] top = File.ReadAllBytes(ppm)[^3..];
         Assert.True(top[0] > 200 && top[2] < 60, $"in alto ci va il rosso, non ({top[0]},{top[1]},{top[2]})");
+
+        // Di nuovo sullo stesso file, con una traccia che ffmpeg non legge: il montaggio fallisce e
+        // resta il video nuovo (3 fotogrammi), non quello di prima.
+        File.WriteAllText(wav, "non è un wav");
+        using var again = new ClipRecorder(ffmpeg, file, 65, 48, 30, false);
+        for (int i = 0; i < 3; i++)
+            again.Capture(gl);
+        Assert.Equal(file, again.Finish(ffmpeg, wav));
+        Assert.Contains("h264,video,64,48,3", Run("ffprobe", "-v", "error", "-count_frames", "-show_entries",
+            "stream=codec_type,codec_name,width,height,nb_read_frames", "-of", "csv=p=0", file));
     }
 
     /// <summary>

@@ -49,10 +49,10 @@ internal static class Scoreboard
             using var small = new Font(fam, 48f, FontStyle.Bold, GraphicsUnit.Pixel);
             using Font score = ScoreFont();
             using Font footer = new(fam, 64f, FontStyle.Bold, GraphicsUnit.Pixel);
-            var center = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
-            var right = new StringFormat { Alignment = StringAlignment.Far, LineAlignment = StringAlignment.Center };
+            using var center = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+            using var right = new StringFormat { Alignment = StringAlignment.Far, LineAlignment = StringAlignment.Center };
             // One line with an ellipsis, so a long name cannot spill into the score column.
-            var left = new StringFormat
+            using var left = new StringFormat
             {
                 Alignment = StringAlignment.Near,
                 LineAlignment = StringAlignment.Center,

@@ -14,7 +14,9 @@ internal sealed class ShaderProgram : IDisposable
     {
         _gl = gl;
         uint vert = Compile(ShaderType.VertexShader, vs);
-        uint frag = Compile(ShaderType.FragmentShader, fs);
+        uint frag;
+        try { frag = Compile(ShaderType.FragmentShader, fs); }
+        catch { gl.DeleteShader(vert); throw; }
 
         Handle = gl.CreateProgram();
         gl.AttachShader(Handle, vert);
@@ -23,7 +25,13 @@ internal sealed class ShaderProgram : IDisposable
 
         gl.GetProgram(Handle, ProgramPropertyARB.LinkStatus, out int linked);
         if (linked == 0)
-            throw new InvalidOperationException("Link shader: " + gl.GetProgramInfoLog(Handle));
+        {
+            string log = gl.GetProgramInfoLog(Handle);
+            gl.DeleteProgram(Handle);
+            gl.DeleteShader(vert);
+            gl.DeleteShader(frag);
+            throw new InvalidOperationException("Link shader: " + log);
+        }
 
         // Once linked, the program keeps the compiled code, so the shader objects can be deleted.
         gl.DeleteShader(vert);
@@ -37,7 +45,11 @@ internal sealed class ShaderProgram : IDisposable
         _gl.CompileShader(s);
         _gl.GetShader(s, ShaderParameterName.CompileStatus, out int ok);
         if (ok == 0)
-            throw new InvalidOperationException($"{type}: " + _gl.GetShaderInfoLog(s));
+        {
+            string log = _gl.GetShaderInfoLog(s);
+            _gl.DeleteShader(s);
+            throw new InvalidOperationException($"{type}: " + log);
+        }
         return s;
     }
 

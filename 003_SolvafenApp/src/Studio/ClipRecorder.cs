@@ -115,7 +115,7 @@ internal sealed class ClipRecorder : IDisposable
         using (var mux = Process.Start(loon))
         {
             mux?.WaitForExit();
-            if (File.Exists(_output)) File.Delete(_video);
+            if (mux?.ExitCode == 0 && File.Exists(_output)) File.Delete(_video);
             else File.Move(_video, _output, true);
         }
         return _output;
