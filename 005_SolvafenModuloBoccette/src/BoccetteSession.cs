@@ -107,11 +107,7 @@ public sealed class BoccetteSession : IGameSession
         int shooter = ShooterBall;
         var sit = new BoccetteSituation(player, shooter, Stage,
             Left(player) - (shooter != Pal ? 1 : 0), Left(1 - player));
-        return ct => BoccettePlanner.Plan(snapshot, sit, sim =>
-        {
-            sim.FinalizeShot();
-            return ToResult(BoccetteRules.Evaluate(turn, sim.Events, sim));
-        }, level, seed, ct);
+        return ct => BoccettePlanner.Plan(snapshot, sit, sim => EvaluateShot(sim, turn), level, seed, ct);
     }
 
     public string? Hint => Phase switch
@@ -265,11 +261,13 @@ public sealed class BoccetteSession : IGameSession
 
     /// <summary>Regole di gioco sul tiro appena simulato, per il turno di adesso (il pianificatore
     /// usa il turno fissato in ComputerPlan).</summary>
-    public ShotResult EvaluateShot(Simulation sim, ShotContext context)
+    // MakeTurn reads the session's current state, not the stage of the simulation passed in.
+    public ShotResult EvaluateShot(Simulation sim, ShotContext context) => EvaluateShot(sim, MakeTurn());
+
+    private static ShotResult EvaluateShot(Simulation sim, BoccetteTurn turn)
     {
         sim.FinalizeShot();
-        // MakeTurn reads the session's current state, not the stage of the simulation passed in.
-        return ToResult(BoccetteRules.Evaluate(MakeTurn(), sim.Events, sim));
+        return ToResult(BoccetteRules.Evaluate(turn, sim.Events, sim));
     }
 
     private static ShotResult ToResult(BoccetteVerdict v) => new()

@@ -141,7 +141,8 @@ internal sealed class AudioEngine : IDisposable
         var key = name + fi;
         var last = _lastVariant.GetValueOrDefault(key, -1);
         var pick = set.Length == 1 ? 0 : _rnd.Next(last >= 0 ? set.Length - 1 : set.Length);
-        // After a previous pick, the pick is taken from Length-1 slots, and slots from the last one upward shift by one.
+        // After a previous pick, the pick is taken from Length-1 slots, and slots from the last one
+        // upward shift by one.
         // For example, with 4 files and last 2, the pick 0..2 maps to 0, 1, 3.
         if (pick >= last && last >= 0 && set.Length > 1) pick++;
         _lastVariant[key] = pick;

@@ -22,20 +22,18 @@ internal sealed class ShaderProgram : IDisposable
         gl.AttachShader(Handle, vert);
         gl.AttachShader(Handle, frag);
         gl.LinkProgram(Handle);
+        // The program keeps the compiled code; the attached shader objects are only marked for
+        // deletion and go with the program, also when the link failed.
+        gl.DeleteShader(vert);
+        gl.DeleteShader(frag);
 
         gl.GetProgram(Handle, ProgramPropertyARB.LinkStatus, out int linked);
         if (linked == 0)
         {
             string log = gl.GetProgramInfoLog(Handle);
             gl.DeleteProgram(Handle);
-            gl.DeleteShader(vert);
-            gl.DeleteShader(frag);
             throw new InvalidOperationException("Link shader: " + log);
         }
-
-        // Once linked, the program keeps the compiled code, so the shader objects can be deleted.
-        gl.DeleteShader(vert);
-        gl.DeleteShader(frag);
     }
 
     private uint Compile(ShaderType type, string src)
