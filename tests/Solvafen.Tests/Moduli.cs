@@ -13,7 +13,7 @@ public static class Moduli
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (dir is not null && !File.Exists(Path.Combine(dir.FullName, "Solvafen.sln"))) dir = dir.Parent;
         string config = AppContext.BaseDirectory.Contains("/Release/") ? "Release" : "Debug";
-        string folder = Path.Combine(dir!.FullName, "003_SolvafenApp", "bin", config, "net10.0", "moduli");
+        string folder = Path.Combine(dir!.FullName, "Solvafen.App", "bin", config, "net10.0", "moduli");
         GameCatalog.LoadExpansions(folder);
         return folder;
     });
