@@ -240,18 +240,18 @@ public static class PoolPlanner
             var (ti, hole, ghost, dir, d) = b;
             var aim = (ghost - cue0).Horizontal;
             double distLine = aim.Length;
-            double basYaw = Math.Atan2(aim.Z, aim.X);
-            double vVeloc = 1.25 * Math.Sqrt(0.12 * (d + 0.4) + 0.12 * distLine) / 1.30;
+            double baseYaw = Math.Atan2(aim.Z, aim.X);
+            double speed = 1.25 * Math.Sqrt(0.12 * (d + 0.4) + 0.12 * distLine) / 1.30;
             foreach (double mDeg in new[] { 25.0, 35.0, 45.0, 55.0 })
                 foreach (double dy in new[] { 0.45, -0.45 })
                     foreach (double dc in new[] { 4.0, 7.0, 10.0, 14.0, 18.0, 23.0 })
                         foreach (double m in new[] { 1.2, 1.8, 2.6 })
                             list.Add(new Candidate(null, new CueShot(
-                                basYaw - Math.Sign(dy) * dc * Math.PI / 180,
+                                baseYaw - Math.Sign(dy) * dc * Math.PI / 180,
                                 mDeg * Math.PI / 180,
                                 dy,
                                 -0.25,
-                                Math.Clamp(vVeloc * m, 0.8, 6.0),
+                                Math.Clamp(speed * m, 0.8, 6.0),
                                 0), $"la {ti} {PocketName(hole)} {(mDeg > 30 ? "di massè" : "con la curva")}"));
         }
         return list;
@@ -343,10 +343,10 @@ public static class PoolPlanner
         double val = 0;
         // When no group is assigned yet (mine == 0), any potted ball other than the 8 counts as a
         // gain.
-        int gaini = v.Pocketed.Count(b => b != 8 && (mine == 0 || PoolSpecs.Group(b) == mine));
+        int gained = v.Pocketed.Count(b => b != 8 && (mine == 0 || PoolSpecs.Group(b) == mine));
         // 3 - mine maps group 1 to 2 and group 2 to 1, giving the opponent's group.
-        int pers = v.Pocketed.Count(b => b != 8 && mine != 0 && PoolSpecs.Group(b) == 3 - mine);
-        val += 20 * gaini - 6 * pers;
+        int lost = v.Pocketed.Count(b => b != 8 && mine != 0 && PoolSpecs.Group(b) == 3 - mine);
+        val += 20 * gained - 6 * lost;
         // A foul returns at once, so the balls potted on that shot still count but the position
         // left is not scored.
         if (v.Foul) return val - 45;

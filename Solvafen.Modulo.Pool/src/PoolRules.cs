@@ -45,7 +45,7 @@ public static class PoolRules
         int shooter = st.Shooter, group = st.Groups[shooter];
         var notes = new List<string>();
         var potted = new List<int>();        // in buca, nell'ordine in cui ci sono andate
-        var lakeFall = new List<int>();      // cadute fuori dal tavolo
+        var offTable = new List<int>();      // cadute fuori dal tavolo
         bool scratch = false;
         foreach (var e in events)
         {
@@ -53,11 +53,11 @@ public static class PoolRules
             if (e.A == 0) scratch = true;
             else
             {
-                var list = e.Type == SimEventType.BallPocket ? potted : lakeFall;
+                var list = e.Type == SimEventType.BallPocket ? potted : offTable;
                 if (!list.Contains(e.A)) list.Add(e.A);
             }
         }
-        var gone = potted.Concat(lakeFall).ToList();
+        var gone = potted.Concat(offTable).ToList();
 
         // I bersagli di inizio tiro: le palle del proprio gruppo (a tavolo aperto tutte tranne la
         // nera) che erano sul tavolo; finito il gruppo resta solo la nera.
@@ -76,7 +76,7 @@ public static class PoolRules
 
         string? foul = null;
         if (scratch) foul = L.T("bianca in buca o fuori");
-        else if (lakeFall.Count > 0) foul = L.T("palla fuori dal tavolo ({0})", string.Join(", ", lakeFall));
+        else if (offTable.Count > 0) foul = L.T("palla fuori dal tavolo ({0})", string.Join(", ", offTable));
         else if (firstHit < 0) foul = L.T("nessuna palla colpita");
         else if (rebreak) foul = L.T("apertura non valida ({0} palle in sponda, nessuna in buca)", rails);
         else if (!st.Break && (onEight ? firstHit != PoolSpecs.Eight : !own.Contains(firstHit)))

@@ -81,19 +81,19 @@ public static class PoolSpecs
         var rnd = new Random(seed);
         // Solids 2–7 and stripes 9–15 are shuffled separately so the back corners can take one of
         // each.
-        var ring2 = new List<int> { 2, 3, 4, 5, 6, 7 }.OrderBy(_ => rnd.Next()).ToList();
-        var ring3 = new List<int> { 9, 10, 11, 12, 13, 14, 15 }.OrderBy(_ => rnd.Next()).ToList();
+        var solids = new List<int> { 2, 3, 4, 5, 6, 7 }.OrderBy(_ => rnd.Next()).ToList();
+        var stripes = new List<int> { 9, 10, 11, 12, 13, 14, 15 }.OrderBy(_ => rnd.Next()).ToList();
         // Slots run row by row from the apex: 0 apex, 1–2, 3–5 (4 is the centre), 6–9, 10–14, so
         // 10 and 14 are the ends of the back row.
         var ball = new int[15];     // ball[i] è la palla che occupa la casella
         ball[0] = 1; ball[4] = 8;
         // A coin flip from the same seed decides which corner gets the solid and which the stripe.
         bool swap = rnd.Next(2) == 0;
-        ball[10] = swap ? ring2[0] : ring3[0];
-        ball[14] = swap ? ring3[0] : ring2[0];
+        ball[10] = swap ? solids[0] : stripes[0];
+        ball[14] = swap ? stripes[0] : solids[0];
         // The leftover five solids and six stripes fill the eleven free slots; 15 slots minus 1, 8
         // and the two corners.
-        var rest = ring2.Skip(1).Concat(ring3.Skip(1)).OrderBy(_ => rnd.Next()).ToList();
+        var rest = solids.Skip(1).Concat(stripes.Skip(1)).OrderBy(_ => rnd.Next()).ToList();
         int p = 0;
         for (int i = 0; i < 15; i++) if (ball[i] == 0) ball[i] = rest[p++];
         double step = Ball.Diameter + 0.0002, baseX = FootSpot.X;

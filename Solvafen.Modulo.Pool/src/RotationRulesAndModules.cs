@@ -35,7 +35,7 @@ public static class RotationRules
         int shooter = st.Shooter, money = st.MoneyBall;
         var notes = new List<string>();
         var potted = new List<int>();        // balls that entered a pocket
-        var lakeFall = new List<int>();      // balls that fell off the table
+        var offTable = new List<int>();      // balls that fell off the table
         bool scratch = false;
 
         foreach (var e in events)
@@ -47,13 +47,13 @@ public static class RotationRules
                 if (e.A == 0) scratch = true;
                 else
                 {
-                    var list = e.Type == SimEventType.BallPocket ? potted : lakeFall;
+                    var list = e.Type == SimEventType.BallPocket ? potted : offTable;
                     // A ball is recorded once even if several events report it.
                     if (!list.Contains(e.A)) list.Add(e.A);
                 }
             }
         }
-        var gone = potted.Concat(lakeFall).ToList();
+        var gone = potted.Concat(offTable).ToList();
 
         // Lowest-numbered ball that was on the table at the start of the shot: balls still on the
         // table plus those that left it during this shot. If none qualify, the money ball is used.
@@ -70,7 +70,7 @@ public static class RotationRules
 
         string? foul = null;
         if (scratch) foul = Lingue.L.T("bianca in buca o fuori");
-        else if (lakeFall.Count > 0) foul = Lingue.L.T("palla fuori dal tavolo ({0})", string.Join(", ", lakeFall));
+        else if (offTable.Count > 0) foul = Lingue.L.T("palla fuori dal tavolo ({0})", string.Join(", ", offTable));
         else if (!st.PushOut)
         {
             if (firstHit < 0) foul = Lingue.L.T("nessuna palla colpita");

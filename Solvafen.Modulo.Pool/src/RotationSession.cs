@@ -157,14 +157,14 @@ private static readonly SessionVisuals Visuals10 = PoolSession.VisualsFor(11);
         // Seeds depend on the rack number, so the layout and ball orientations are the same every
         // time a given rack is replayed, and a loaded game re-racks the same way.
         var rnd = new Random(2000 + _rack);
-        foreach (var (num, x, z) in PoolSpecs.RotationRack(MoneyBall, 1000 + _rack))
+        foreach (var (id, x, z) in PoolSpecs.RotationRack(MoneyBall, 1000 + _rack))
         {
-            Sim.PlaceBall(num, x, z);
+            Sim.PlaceBall(id, x, z);
             // Yaw is spread 35 degrees either side of 90 and pitch 20 degrees either side of zero,
             // which varies how the numbers face without any randomness between runs.
             double yaw = (90 + (rnd.NextDouble() - 0.5) * 70) * Math.PI / 180;
             double pitch = (rnd.NextDouble() - 0.5) * 40 * Math.PI / 180;
-            Sim.Balls[num].Orientation = Quat.FromAxisAngle(new Vec3(0, 1, 0), yaw)
+            Sim.Balls[id].Orientation = Quat.FromAxisAngle(new Vec3(0, 1, 0), yaw)
                 * Quat.FromAxisAngle(new Vec3(0, 0, 1), pitch);
         }
         var head = PoolSpecs.HeadSpot;
