@@ -69,7 +69,7 @@ public static class PoolPlanner
         var scored = Score(cands).OrderByDescending(x => x.V).ToList();
         // scored[0] needs a non-empty list; when there is no break, Safeties always adds at least
         // one candidate.
-        if (!sit.IsBreak && (int)level >= (int)AiLevel.Asso && scored[0].V < 15 && blocked.Count > 0)
+        if (!sit.IsBreak && level >= AiLevel.Asso && scored[0].V < 15 && blocked.Count > 0)
         {
             // curve sulle imbucate bloccate: solo come ripiego, dal livello Asso in su
             scored = scored.Concat(Score(Curves(snapshot, blocked))).OrderByDescending(x => x.V).ToList();

@@ -36,7 +36,7 @@ public sealed class PoolSession : IGameSession
 
     public ShotResult? LastResult { get; private set; }
     IReadOnlyList<string> IGameSession.History => History;
-    public IReadOnlyList<(string Label, System.Action Run)> SpecialActions => System.Array.Empty<(string Label, System.Action Run)>();
+    public IReadOnlyList<(string Label, Action Run)> SpecialActions => Array.Empty<(string Label, Action Run)>();
     // L'acchito coincide con l'apertura del rack.
     public bool IsAcchito => IsBreak;
     public int ShooterBall => 0;
@@ -66,7 +66,7 @@ public sealed class PoolSession : IGameSession
     /// <summary>Senza simulazione ne crea una per il tavolo da pool.</summary>
     public PoolSession(Simulation? sim = null, IGameModule? module = null)
     {
-        Sim = sim ?? new Simulation(PoolSpecs.Table, PoolSpecs.Ball, new PinSpec(), null, null, System.Array.Empty<PinSpot>(), PoolSpecs.Balls);
+        Sim = sim ?? new Simulation(PoolSpecs.Table, PoolSpecs.Ball, new PinSpec(), null, null, Array.Empty<PinSpot>(), PoolSpecs.Balls);
         Module = module ?? new PoolModule();
         NewGame();
     }
@@ -75,7 +75,7 @@ public sealed class PoolSession : IGameSession
     public IReadOnlyList<GameOption> Options => _options ??= new[]
     {
         new GameOption(L.T("Rack per vincere"), RackChoices,
-            () => System.Math.Max(0, System.Array.IndexOf(RackChoices, TargetScore.ToString())),
+            () => Math.Max(0, Array.IndexOf(RackChoices, TargetScore.ToString())),
             i => TargetScore = int.Parse(RackChoices[i])),
     };
     private IReadOnlyList<GameOption>? _options;
@@ -129,13 +129,13 @@ public sealed class PoolSession : IGameSession
         }
         // Seeds depend only on the rack number, so the same rack in any match gets the same layout
         // and orientations; rack 0 uses 1000 for the layout and 2000 for the spin.
-        var rng = new System.Random(2000 + _rack);
+        var rng = new Random(2000 + _rack);
         foreach (var (n, x, z) in PoolSpecs.Rack(1000 + _rack))
         {
             Sim.PlaceBall(n, x, z);
             // Orientamento casuale, ma riproducibile per ogni rack.
-            double yaw = (90 + (rng.NextDouble() - 0.5) * 70) * System.Math.PI / 180;
-            double pitch = (rng.NextDouble() - 0.5) * 40 * System.Math.PI / 180;
+            double yaw = (90 + (rng.NextDouble() - 0.5) * 70) * Math.PI / 180;
+            double pitch = (rng.NextDouble() - 0.5) * 40 * Math.PI / 180;
             Sim.Balls[n].Orientation = Quat.FromAxisAngle(new Vec3(0, 1, 0), yaw) *
                                        Quat.FromAxisAngle(new Vec3(0, 0, 1), pitch);
         }
@@ -181,8 +181,8 @@ public sealed class PoolSession : IGameSession
     public bool CanPlaceShooter(double x, double z)
     {
         double R = PoolSpecs.Ball.Radius;
-        if (System.Math.Abs(x) > Sim.Table.HalfLength - R - 0.002 ||
-            System.Math.Abs(z) > Sim.Table.HalfWidth - R - 0.002) return false;
+        if (Math.Abs(x) > Sim.Table.HalfLength - R - 0.002 ||
+            Math.Abs(z) > Sim.Table.HalfWidth - R - 0.002) return false;
         // In the kitchen only x at or behind the head string is legal.
         if (KitchenOnly && x > PoolSpecs.HeadString) return false;
         var p = new Vec3(x, R, z);
@@ -357,7 +357,7 @@ public sealed class PoolSession : IGameSession
     /// </summary>
     public void LoadState(string json)
     {
-        var s = JsonSerializer.Deserialize<SavedPool>(json) ?? throw new System.IO.InvalidDataException(L.T("salvataggio vuoto"));
+        var s = JsonSerializer.Deserialize<SavedPool>(json) ?? throw new InvalidDataException(L.T("salvataggio vuoto"));
         TargetScore = s.TargetScore;
         Array.Copy(s.Scores, Scores, 2);
         Array.Copy(s.Groups, Groups, 2);
@@ -395,9 +395,9 @@ public sealed class PoolSession : IGameSession
     /// <summary>Materiali delle bilie: dalla 9 in poi ripetono i colori della 1-8.</summary>
     public static SessionVisuals VisualsFor(int count)
     {
-        var materials = new List<(string, Solvafen.Core.Geometry.Material)>();
+        var materials = new List<(string, Material)>();
         materials.AddRange(Enumerable.Range(0, count).Select(i =>
-            ($"Bilia_Pool_{i}", new Solvafen.Core.Geometry.Material($"Bilia_Pool_{i}", BallColors[i <= 8 ? i : i - 8], 0.08f))));
+            ($"Bilia_Pool_{i}", new Material($"Bilia_Pool_{i}", BallColors[i <= 8 ? i : i - 8], 0.08f))));
         return new SessionVisuals(materials, "Birillo_Bianco", "Birillo_Rosso", "_Pool",
             new[] { PoolSpecs.HeadSpot, PoolSpecs.FootSpot }, new[] { (float)PoolSpecs.HeadString })
         { SecondPlayerColor = new Vector4(0.40f, 0.68f, 1f, 1f), Numbered = i => i != 0 };
@@ -410,7 +410,7 @@ public sealed class PoolSession : IGameSession
         {
             float d = (float)PoolSpecs.Ball.Diameter;
             return Enumerable.Range(0, 16).Select(i =>
-                new AssetCatalog.AssetDef($"Bilia_Pool_{i}", new Vector3(d, d, d), Solvafen.Core.Geometry.Materials.BiliaBianca, "centro della sfera"));
+                new AssetCatalog.AssetDef($"Bilia_Pool_{i}", new Vector3(d, d, d), Materials.BiliaBianca, "centro della sfera"));
         }
     }
 }
