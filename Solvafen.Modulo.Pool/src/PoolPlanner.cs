@@ -334,7 +334,7 @@ public static class PoolPlanner
         if (sit.IsBreak)
         {
             // 10 per palla imbucata (esclusa la nera e la palla decisiva), -30 se fallo, +5 se si continua, -15 se si riapre
-            return 10 * v.Pocketed.Count(b => b != 8 && b != sit.MoneyBall)
+            return 10 * v.Pocketed.Count(b => b != PoolSpecs.Eight && b != sit.MoneyBall)
                  - (v.Foul ? 30 : 0) + (v.Continue ? 5 : 0) - (v.Rebreak ? 15 : 0);
         }
         if (sit.Rotation) return RotationValue(after, v);
@@ -343,9 +343,9 @@ public static class PoolPlanner
         double val = 0;
         // When no group is assigned yet (mine == 0), any potted ball other than the 8 counts as a
         // gain.
-        int gained = v.Pocketed.Count(b => b != 8 && (mine == 0 || PoolSpecs.Group(b) == mine));
+        int gained = v.Pocketed.Count(b => b != PoolSpecs.Eight && (mine == 0 || PoolSpecs.Group(b) == mine));
         // 3 - mine maps group 1 to 2 and group 2 to 1, giving the opponent's group.
-        int lost = v.Pocketed.Count(b => b != 8 && mine != 0 && PoolSpecs.Group(b) == 3 - mine);
+        int lost = v.Pocketed.Count(b => b != PoolSpecs.Eight && mine != 0 && PoolSpecs.Group(b) == 3 - mine);
         val += 20 * gained - 6 * lost;
         // A foul returns at once, so the balls potted on that shot still count but the position
         // left is not scored.
@@ -380,10 +380,10 @@ public static class PoolPlanner
     private static int EasyShots(Simulation sim, int group, bool any)
     {
         var targets = Enumerable.Range(1, sim.Balls.Length - 1)
-            .Where(b => sim.Balls[b].OnTable && b != 8 && (any || PoolSpecs.Group(b) == group)).ToList();
+            .Where(b => sim.Balls[b].OnTable && b != PoolSpecs.Eight && (any || PoolSpecs.Group(b) == group)).ToList();
         // Once the group is cleared, the 8 becomes the only target, provided it is still on the
         // table.
-        if (targets.Count == 0 && sim.Balls.Length > 8 && sim.Balls[8].OnTable) targets.Add(8);
+        if (targets.Count == 0 && sim.Balls.Length > PoolSpecs.Eight && sim.Balls[PoolSpecs.Eight].OnTable) targets.Add(PoolSpecs.Eight);
         return EasyShots(sim, targets);
     }
 

@@ -88,8 +88,8 @@ public sealed class PoolSession : IGameSession
     {
         int g = Groups[player];
         var own = Enumerable.Range(1, 15).Where(b =>
-            Sim.Balls[b].OnTable && b != 8 && (g == 0 || PoolSpecs.Group(b) == g)).ToList();
-        return own.Count > 0 ? own : (Sim.Balls[8].OnTable ? new List<int> { 8 } : new List<int>());
+            Sim.Balls[b].OnTable && b != PoolSpecs.Eight && (g == 0 || PoolSpecs.Group(b) == g)).ToList();
+        return own.Count > 0 ? own : (Sim.Balls[PoolSpecs.Eight].OnTable ? new List<int> { PoolSpecs.Eight } : new List<int>());
     }
 
     /// <summary>La biglia bersaglio più vicina alla bianca.</summary>
@@ -99,7 +99,7 @@ public sealed class PoolSession : IGameSession
         {
             Vec3 cue = Sim.Balls[0].Position;
             var targets = Targets(CurrentPlayer);
-            return targets.Count > 0 ? targets.MinBy(b => (Sim.Balls[b].Position - cue).LengthSquared) : 8;
+            return targets.Count > 0 ? targets.MinBy(b => (Sim.Balls[b].Position - cue).LengthSquared) : PoolSpecs.Eight;
         }
     }
 
@@ -165,7 +165,7 @@ public sealed class PoolSession : IGameSession
                 ? (KitchenOnly ? L.T(" Palla in mano dietro la linea di testa.") : L.T(" Palla in mano: metti la bianca dove vuoi (clic sul panno)."))
                 : "";
             var targets = Targets(CurrentPlayer);
-            var what = targets.Count == 1 && targets[0] == 8
+            var what = targets.Count == 1 && targets[0] == PoolSpecs.Eight
                 ? L.T("tocca alla nera")
                 : Groups[CurrentPlayer] == 0
                     ? L.T("tavolo aperto: imbuca una palla e il suo gruppo è tuo")
@@ -322,9 +322,9 @@ public sealed class PoolSession : IGameSession
         {
             var p = new Vec3(x, R, f.Y);
             // Ball 8 is skipped so its own old position never blocks the search.
-            if (Enumerable.Range(0, 16).All(i =>
-                    i == 8 || !Sim.Balls[i].OnTable || (Sim.Balls[i].Position - p).Length > 2 * R + 0.0001))
-            { Sim.PlaceBall(8, x, f.Y); return; }
+            if (Enumerable.Range(0, PoolSpecs.BallCount).All(i =>
+                    i == PoolSpecs.Eight || !Sim.Balls[i].OnTable || (Sim.Balls[i].Position - p).Length > 2 * R + 0.0001))
+            { Sim.PlaceBall(PoolSpecs.Eight, x, f.Y); return; }
         }
     }
 
@@ -402,14 +402,14 @@ public sealed class PoolSession : IGameSession
             new[] { PoolSpecs.HeadSpot, PoolSpecs.FootSpot }, new[] { (float)PoolSpecs.HeadString })
         { SecondPlayerColor = new Vector4(0.40f, 0.68f, 1f, 1f), Numbered = i => i != 0 };
     }
-    public static SessionVisuals PoolVisuals { get; } = VisualsFor(16);
+    public static SessionVisuals PoolVisuals { get; } = VisualsFor(PoolSpecs.BallCount);
     /// <summary>Le sedici bilie del pool per il catalogo degli asset.</summary>
     public static IEnumerable<AssetCatalog.AssetDef> BallAssets
     {
         get
         {
             float d = (float)PoolSpecs.Ball.Diameter;
-            return Enumerable.Range(0, 16).Select(i =>
+            return Enumerable.Range(0, PoolSpecs.BallCount).Select(i =>
                 new AssetCatalog.AssetDef($"Bilia_Pool_{i}", new Vector3(d, d, d), Materials.BiliaBianca, "centro della sfera"));
         }
     }
