@@ -268,7 +268,7 @@ public static class PoolPlanner
             foreach (int ti in sit.Targets)
             {
                 var t = sim.Balls[ti].Position;
-            foreach (var off in new[] { new Vec3(-0.3, 0, 0), new Vec3(0.3, 0, 0), new Vec3(0, 0, 0.3), new Vec3(0, 0, -0.3) })
+                foreach (var off in new[] { new Vec3(-0.3, 0, 0), new Vec3(0.3, 0, 0), new Vec3(0, 0, 0.3), new Vec3(0, 0, -0.3) })
                 {
                     // The cue ball goes at the first allowed offset of 0.3 beside the first target
                     // that has one; if none is allowed, place stays null and the shots start from

@@ -19,4 +19,4 @@ public sealed record PoolSituation(
     /// game.
     /// </summary>
     public bool Rotation => MoneyBall > 0;
-};
+}

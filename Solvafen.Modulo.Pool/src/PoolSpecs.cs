@@ -39,7 +39,7 @@ public static class PoolSpecs
     public static double HeadString => -Table.HalfLength / 2;
 
     /// <summary>Formazione per il nove o il dieci: la 1 all'apice sul punto di piede, la 9 o la 10
-    /// al centro della terza fila, le altre posizioni mischiate dal seme. Ritorna id, X, Z d&apos;ogni
+    /// al centro della terza fila, le altre posizioni mischiate dal seme. Ritorna id, X, Z d'ogni
     /// palla.</summary>
     public static (int id, double x, double z)[] RotationRack(int count, int seed)
     {

@@ -27,7 +27,7 @@ public sealed partial class RotationSession : IGameSession
     /// ten-ball.
     /// </summary>
     private static readonly SessionVisuals Visuals9 = PoolSession.VisualsFor(10);
-private static readonly SessionVisuals Visuals10 = PoolSession.VisualsFor(11);
+    private static readonly SessionVisuals Visuals10 = PoolSession.VisualsFor(11);
     // le gare si fanno a giri: 1, 3, 5... rack
     private static readonly string[] RackChoices = ["1", "3", "5", "7", "9", "11"];
 
