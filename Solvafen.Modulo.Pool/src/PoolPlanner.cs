@@ -17,7 +17,7 @@ public static class PoolPlanner
     private static (double Yaw, double Power, int Samples) Hand(AiLevel level)
     {
         var t = AiTuning.Get(level);
-        var (yaw, pow, draws) = Thinking(level);
+        int draws = Thinking(level).Samples;
         return (t.YawErrorDeg, t.PowerError, draws);
     }
 
