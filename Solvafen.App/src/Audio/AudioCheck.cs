@@ -30,16 +30,16 @@ internal static class AudioCheck
         foreach (var line in bank.Log) Console.WriteLine(line);
         audio.SetBank(bank);
         // Preload reports how many files got a buffer. It is zero when OpenAL did not start.
-        var (_, total) = audio.Preload();
+        var (_, loaded) = audio.Preload();
         // This counts files the same way Preload does: distinct paths across all event sets plus
         // each loop's file.
         var wanted = bank.Events.Values.SelectMany(e => e.Files.SelectMany(f => f))
-            .Concat(bank.Loops.Values.Select(l => l.Item1)).Distinct().Count();
+            .Concat(bank.Loops.Values.Select(l => l.Path)).Distinct().Count();
         Console.WriteLine($"{bank.Events.Count} eventi, {bank.Loops.Count} loop, " +
-                          $"{(audio.Available ? total : 0)}/{wanted} file caricati");
+                          $"{(audio.Available ? loaded : 0)}/{wanted} file caricati");
 
         // An empty bank also fails, because wanted must be above zero.
-        var ok = audio.Available && wanted > 0 && total == wanted;
+        var ok = audio.Available && wanted > 0 && loaded == wanted;
         Console.WriteLine(ok ? "audio OK" : "audio con problemi");
         return ok ? 0 : 1;
     }

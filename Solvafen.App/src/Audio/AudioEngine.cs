@@ -242,7 +242,7 @@ internal sealed class AudioEngine : IDisposable
         // gain, pitch and position change.
         if (!on)
         {
-            var buffer = Buffer(sound.Item1);
+            var buffer = Buffer(sound.Path);
             if (buffer == 0) return;
             _al.SetSourceProperty(src, SourceInteger.Buffer, (int)buffer);
             _al.SetSourceProperty(src, SourceBoolean.Looping, true);
@@ -252,7 +252,7 @@ internal sealed class AudioEngine : IDisposable
         }
         // The bank level is in dB and becomes linear here. For example, -6 dB gives about 0.5 and
         // 0 dB gives 1.
-        _al.SetSourceProperty(src, SourceFloat.Gain, (float)(gain * Math.Pow(10, sound.Item2 / 20)));
+        _al.SetSourceProperty(src, SourceFloat.Gain, (float)(gain * Math.Pow(10, sound.GainDb / 20)));
         _al.SetSourceProperty(src, SourceFloat.Pitch, (float)pitch);
         _al.SetSourceProperty(src, SourceVector3.Position, at.X, at.Y, at.Z);
     }
@@ -281,7 +281,7 @@ internal sealed class AudioEngine : IDisposable
     public (int Wanted, int Loaded) Preload()
     {
         var files = _bank.Events.Values.SelectMany(e => e.Files.SelectMany(f => f))
-            .Concat(_bank.Loops.Values.Select(l => l.Item1)).Distinct().ToList();
+            .Concat(_bank.Loops.Values.Select(l => l.Path)).Distinct().ToList();
         var loaded = Available ? files.Count(f => Buffer(f) != 0) : 0;
         return (files.Count, loaded);
     }
