@@ -6,8 +6,6 @@ using System.Numerics;
 using Solvafen.Core.Audio;
 using Solvafen.Core.Lingue;
 using Silk.NET.OpenAL;
-using ALDevice = Silk.NET.OpenAL.Device;
-using ContextHandle = Silk.NET.OpenAL.Context;
 
 namespace Solvafen.App.Audio;
 
@@ -35,8 +33,8 @@ internal sealed class AudioEngine : IDisposable
 
     private readonly ALContext _alc;
     private readonly AL _al;
-    private readonly unsafe ALDevice* _device;
-    private readonly unsafe ContextHandle* _context;
+    private readonly unsafe Device* _device;
+    private readonly unsafe Context* _context;
     private readonly List<uint> _pool = new();
     private readonly Dictionary<string, uint> _buffers = new();
     private readonly Dictionary<string, int> _lastVariant = new();
