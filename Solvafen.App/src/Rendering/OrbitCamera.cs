@@ -45,19 +45,19 @@ internal sealed class OrbitCamera
         {
             float d = a == 0 ? dir.X : a == 1 ? dir.Y : dir.Z;
             float target = a == 0 ? Target.X : a == 1 ? Target.Y : Target.Z;
-            float min = a == 0 ? mn.X : a == 1 ? mn.Y : mn.Z;
-            float root = a == 0 ? mx.X : a == 1 ? mx.Y : mx.Z;
+            float low = a == 0 ? mn.X : a == 1 ? mn.Y : mn.Z;
+            float high = a == 0 ? mx.X : a == 1 ? mx.Y : mx.Z;
             // Near-zero components are skipped so a direction parallel to a face cannot divide by
             // zero or cap the distance.
             if (d > 1e-5f)
             {
                 // Ray-box exit along this axis: target.X 0, max.X 1.5, d.X 0.5 caps the distance
                 // at 3.
-                max = MathF.Min(max, (root - target) / d);
+                max = MathF.Min(max, (high - target) / d);
             }
             else if (d < -1e-5f)
             {
-                max = MathF.Min(max, (min - target) / d);
+                max = MathF.Min(max, (low - target) / d);
             }
         }
         // Never below 0.05, so the camera never sits on Target even when Target lies on a face of
@@ -102,8 +102,7 @@ internal sealed class OrbitCamera
         float speed = MathF.Max(Distance, 0.6f) * 0.0028f;
         Target += ((-(right * dx)) + (forward * dy)) * speed;
         // The target stays inside the bounds on the table plane.
-        var bounds = Bounds;
-        if (bounds is { } b)
+        if (Bounds is { } b)
         {
             (Vector3 mn, Vector3 mx) = b;
             // Y is left alone: panning only moves across the table plane.
@@ -123,14 +122,14 @@ internal sealed class OrbitCamera
     /// <summary>Raggio dalla telecamera attraverso il pixel del mouse, nello spazio del mondo.</summary>
     public (Vector3 Origin, Vector3 Direction) Ray(Vector2 mouse, Vector2 viewport)
     {
-        // Inverts the combined view-projection despite the name, so the unprojected points come
+        // Inverts the combined view-projection, so the unprojected points come
         // out in world space.
-        Matrix4x4.Invert(View * Projection(viewport.X / viewport.Y), out Matrix4x4 invProjection);
+        Matrix4x4.Invert(View * Projection(viewport.X / viewport.Y), out Matrix4x4 invViewProjection);
         float x = (2f * mouse.X / viewport.X) - 1f;
         float y = 1f - (2f * mouse.Y / viewport.Y);
         // Clip-space depth -1 and 1 give the near and far planes of the NDC cube.
-        Vector4 near = Vector4.Transform(new Vector4(x, y, -1f, 1f), invProjection);
-        Vector4 far = Vector4.Transform(new Vector4(x, y, 1f, 1f), invProjection);
+        Vector4 near = Vector4.Transform(new Vector4(x, y, -1f, 1f), invViewProjection);
+        Vector4 far = Vector4.Transform(new Vector4(x, y, 1f, 1f), invViewProjection);
         // Perspective divide: without it the points stay homogeneous and the ray bends.
         Vector3 nearW = new Vector3(near.X, near.Y, near.Z) / near.W;
         Vector3 farW = new Vector3(far.X, far.Y, far.Z) / far.W;
