@@ -11,12 +11,12 @@ namespace Solvafen.App.Rendering;
 internal static class ScoreboardSkia
 {
     // Los colores del tablero del encuentro.
-    private static readonly SKColor Back = new((byte)9, (byte)14, (byte)38);
-    private static readonly SKColor Band = new((byte)22, (byte)34, (byte)82);
-    private static readonly SKColor Row = new((byte)24, (byte)35, (byte)82);
-    private static readonly SKColor Gold = new((byte)246, (byte)196, (byte)0);
-    private static readonly SKColor Ivory = new((byte)244, (byte)244, (byte)238);
-    private static readonly SKColor Lilac = new((byte)160, (byte)172, (byte)228);
+    private static readonly SKColor Back = new(9, 14, 38);
+    private static readonly SKColor Band = new(22, 34, 82);
+    private static readonly SKColor Row = new(24, 35, 82);
+    private static readonly SKColor Gold = new(246, 196, 0);
+    private static readonly SKColor Ivory = new(244, 244, 238);
+    private static readonly SKColor Lilac = new(160, 172, 228);
 
     /// <summary>Genera los píxeles RGBA del marcador <paramref name="d"/> a <paramref name="w"/>×<paramref name="h"/>.</summary>
     public static byte[] Render(ScoreboardData d, int w, int h)
