@@ -105,14 +105,14 @@ internal sealed class ClipRecorder : IDisposable
             File.Move(_video, _output, true);
             return _output;
         }
-        var loon = new ProcessStartInfo(ffmpeg)
+        var muxStart = new ProcessStartInfo(ffmpeg)
         {
             UseShellExecute = false, CreateNoWindow = true,
         };
         foreach (var a in new[] { "-y", "-loglevel", "error", "-i", _video, "-i", wav,
                                   "-c:v", "copy", "-c:a", "aac", "-b:a", "256k", "-shortest", _output })
-            loon.ArgumentList.Add(a);
-        using (var mux = Process.Start(loon))
+            muxStart.ArgumentList.Add(a);
+        using (var mux = Process.Start(muxStart))
         {
             mux?.WaitForExit();
             if (mux?.ExitCode == 0 && File.Exists(_output)) File.Delete(_video);

@@ -91,7 +91,7 @@ internal static class ReplayMixer
         }
 
         // rotolamento per palla: gain = 10^(dB/20) * min(1, v/2.5), pitch = (0.7 + 0.2 * min(1, v/3)) * velocità del tempo
-        void addRolling()
+        void AddRolling()
         {
             if (audio.LoopSound("rotolamento_loop") is not { } lp || Wav(lp.File, cache) is not { } wav) return;
             // The loop's gain is in dB. Example: -6 dB gives about 0.5.
@@ -116,7 +116,7 @@ internal static class ReplayMixer
                     if (!ball.OnTable) continue;
                     double v = ball.Velocity.Horizontal.Length;
                     if (v < 0.01) continue;             // è ferma
-                    double g2 = Math.Clamp(v / 2.5, 0, 1) * lg;
+                    double gain = Math.Clamp(v / 2.5, 0, 1) * lg;
                     double pitch = (0.7 + 0.2 * Math.Clamp(v / 3.0, 0, 1)) * sp * wav.Rate / Rate;
                     int n = wav.S.Length / wav.C;
                     for (int k = 0; k < spf; k++)
@@ -126,7 +126,7 @@ internal static class ReplayMixer
                         // The sample is taken with no interpolation, and the modulo wraps the
                         // loop.
                         int j = (int)pos[b] % n; double L = wav.S[j * wav.C] / 32768.0, R = wav.C == 2 ? wav.S[j * 2 + 1] / 32768.0 : L;
-                        mix[o] += (float)(L * g2); mix[o + 1] += (float)(R * g2);
+                        mix[o] += (float)(L * gain); mix[o + 1] += (float)(R * gain);
                         pos[b] += pitch;
                     }
                 }
@@ -134,7 +134,7 @@ internal static class ReplayMixer
             // Leaves the replay at the start after mixing.
             replay.Seek(0);
         }
-        addRolling();
+        AddRolling();
 
         WriteWav(path, mix);
     }

@@ -43,7 +43,7 @@ internal sealed class StudioClip
         int k = 0;
         while (k < n - 2 && t > keys[k + 1].T) k++;            // segmento [k,k+1] con t dentro
         var a = keys[k]; var b = keys[k + 1];
-        float Dur = (float)(b.T - a.T);
+        float dur = (float)(b.T - a.T);
         float u = (float)((t - a.T) / Math.Max(b.T - a.T, 1e-6));
 
         static float Hermite(float p0, float m0, float p1, float m1, float tt)
@@ -64,8 +64,8 @@ internal sealed class StudioClip
             ? (keys[idx + 1].Target - keys[idx - 1].Target) / (float)(keys[idx + 1].T - keys[idx - 1].T) : Vector3.Zero;
 
         float H(Func<CamKey, float> f)
-            => Hermite(f(a), Tan(k, f) * Dur, f(b), Tan(k + 1, f) * Dur, u);
-        var target = Hermite3(a.Target, TanV(k) * Dur, b.Target, TanV(k + 1) * Dur, u);
+            => Hermite(f(a), Tan(k, f) * dur, f(b), Tan(k + 1, f) * dur, u);
+        var target = Hermite3(a.Target, TanV(k) * dur, b.Target, TanV(k + 1) * dur, u);
         // The yaw is left unwrapped. Pitch, distance and fov are clamped because the spline can
         // overshoot between keys.
         return new CamKey(t, target, H(c => c.Yaw),
