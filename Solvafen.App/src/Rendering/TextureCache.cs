@@ -8,11 +8,6 @@ internal sealed class TextureCache : IDisposable
 {
     private GL _gl;
     private readonly Dictionary<(string Path, bool sRGB), uint> _textures;
-    /// <summary>
-    /// The anisotropic filtering enum comes from the GL extension and has no named member in the
-    /// enum used here.
-    /// </summary>
-    private const GLEnum MaxAnisotropy = (GLEnum)0x84FE;
 
     public TextureCache(GL gl)
     {
@@ -51,7 +46,7 @@ internal sealed class TextureCache : IDisposable
             _gl.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureWrapT,     (int)TextureWrapMode.Repeat);
             _gl.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMinFilter, (int)TextureMinFilter.LinearMipmapLinear);
             _gl.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMagFilter, (int)TextureMagFilter.Linear);
-            _gl.TexParameter(TextureTarget.Texture2D, MaxAnisotropy, 8f);
+            _gl.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMaxAnisotropy, 8f);
 
             _textures[(path, srgb)] = handle;
             return handle;
@@ -85,7 +80,7 @@ internal sealed class TextureCache : IDisposable
         _gl.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureWrapT, (int)TextureWrapMode.ClampToEdge);
         _gl.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMinFilter, (int)TextureMinFilter.LinearMipmapLinear);
         _gl.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMagFilter, (int)TextureMagFilter.Linear);
-        _gl.TexParameter(TextureTarget.Texture2D, MaxAnisotropy, 8f);
+        _gl.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMaxAnisotropy, 8f);
     }
 
     public void Clear()
