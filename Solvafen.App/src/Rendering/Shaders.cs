@@ -236,7 +236,7 @@ float panelShadow(vec3 p, vec3 c, vec2 hs) {
     if (n == 0) return 1.0;
     float sum = 0.0;
     for (int k = 0; k < 5; k++) {
-        // centro e quattro punti a 0,6 della mezza misura, come prima
+        // centro e quattro punti a 0,6 della mezza misura
         vec2 off = k == 0 ? vec2(0.0) : vec2(k == 1 || k == 4 ? -0.6 : 0.6, k < 3 ? -0.6 : 0.6) * hs;
         vec3 dir = c + vec3(off.x, 0.0, off.y) - p;
         float len = length(dir);
