@@ -68,7 +68,7 @@ public static class SnookerRules
     {
         var notes = new List<string>();
         var gone = new List<int>();
-        var cueInGame = false;
+        var cueGone = false;
         var leftTable = false;
         foreach (var e in events)
         {
@@ -80,7 +80,7 @@ public static class SnookerRules
             leftTable = leftTable || e.Type == SimEventType.BallOffTable;
             if (e.A == 0)
             {
-                cueInGame = true;
+                cueGone = true;
             }
             else if (!gone.Contains(e.A))
             {
@@ -142,7 +142,7 @@ public static class SnookerRules
         }
         // Foul pots add to the penalty even when an earlier reason was already recorded.
         fouled.AddRange(wrongIn);
-        if (cueInGame && foul == null)
+        if (cueGone && foul == null)
         {
             foul = L.T("bianca in buca o fuori");
         }
@@ -151,9 +151,9 @@ public static class SnookerRules
             foul = L.T("bilia fuori dal tavolo");
         }
 
-        bool faul = foul != null;
+        bool isFoul = foul != null;
         int points = 0, penalty = 0;
-        if (faul)
+        if (isFoul)
         {
             // Example: with reds on, first hitting the pink gives max(4, 1, 6) = 6. With nothing
             // fouled, the minimum of 4 still applies.
@@ -186,7 +186,7 @@ public static class SnookerRules
         // I colori imbucati tornano sul loro punto, tranne il colore di turno
         // imbucato validamente nella fuga finale, che resta giù.
         var respot = gone.Where(b => SnookerSpecs.IsColour(b)
-            && !(st.Target == SnookerTarget.Sequence && !faul && b == st.SequenceColour))
+            && !(st.Target == SnookerTarget.Sequence && !isFoul && b == st.SequenceColour))
             .ToList();
         // Con la nera già rimessa non si rimette più nulla.
         if (st.RespottedBlack)
@@ -198,15 +198,15 @@ public static class SnookerRules
 
         return new SnookerVerdict
         {
-            Foul = faul,
+            Foul = isFoul,
             FoulReason = foul,
             Points = points,
             Penalty = penalty,
             Pocketed = gone,
             Respot = respot,
-            CueInHand = cueInGame,
+            CueInHand = cueGone,
             Nominated = nominated,
-            Continue = !faul && points > 0,
+            Continue = !isFoul && points > 0,
             Notes = notes,
         };
     }
@@ -235,23 +235,23 @@ public static class SnookerRules
             // This is the unit vector perpendicular to the cue-to-target line in the horizontal
             // plane. The two points tested lie on either side of the target.
             var perp = new Vec3(-toBall.Z, 0, toBall.X) / toBall.Length;
-            bool any = true;
+            bool bothClear = true;
             foreach (int sign in new[] { -1, 1 })
             {
                 // Each aim point sits just inside the contact distance of 2r (0.98 of it) to the
                 // side, and 0.2r back towards the cue. This way the line grazes the edge of the
                 // target without the target itself blocking it.
-                var cushion = o + perp * (sign * 2 * r * 0.98)
+                var aim = o + perp * (sign * 2 * r * 0.98)
                     - toBall / toBall.Length * (0.2 * r);
-                if (!Clear(sim, cueBall.Position, cushion, t))
+                if (!Clear(sim, cueBall.Position, aim, t))
                 {
-                    any = false;
+                    bothClear = false;
                     break;
                 }
             }
             // Both edges of one ball on must be clear to avoid a snooker. With no balls on, the
             // result is true.
-            if (any)
+            if (bothClear)
             {
                 return false;
             }

@@ -226,9 +226,9 @@ public static class SnookerPlanner
                     double gap = Math.Sqrt(0.12 * (dH + 0.4));
                     var gospeed = 1.25 * Math.Sqrt(Math.Pow(gap / Math.Max(cut, 0.35), 2) + 0.12 * len) / 1.3;
                     foreach (double k in new[] { 1.0, 1.6, 2.4 })
-                        foreach (double amp in new[] { 0.0, 0.35, -0.35 })
+                        foreach (double tipHeight in new[] { 0.0, 0.35, -0.35 })
                             list.Add(new Candidate(start,
-                                new CueShot(yaw, 0.05, 0, amp,
+                                new CueShot(yaw, 0.05, 0, tipHeight,
                                     Math.Clamp(gospeed * k, 0.6, 6.0), 0),
                                 "la " + SnookerSpecs.Name(b) + " " + PocketName(h)));
                 }
@@ -304,12 +304,12 @@ public static class SnookerPlanner
             // the break going.
             return val + 10 + Math.Min(lib, 40) - (lib == 0 ? 15 : 0);
         }
-        var nxt2 = NextOn(after, sit, false);
-        double opp = EasyShots(after, nxt2).Sum(b => 4 + SnookerSpecs.Value(b));
+        var oppOn = NextOn(after, sit, false);
+        double opp = EasyShots(after, oppOn).Sum(b => 4 + SnookerSpecs.Value(b));
         var cue = after.Balls[0];
         double dist = 0;
-        if (cue.OnTable && nxt2.Count > 0)
-            dist = nxt2.Min(b => (after.Balls[b].Position - cue.Position).Length);
+        if (cue.OnTable && oppOn.Count > 0)
+            dist = oppOn.Min(b => (after.Balls[b].Position - cue.Position).Length);
         // Handing over the table costs 1.5 for each point of easy shots left to the opponent, up
         // to 40. Each metre between the cue ball and the nearest next ball, up to 2.5, earns 4.
         return val - 5 - Math.Min(opp, 40) * 1.5 + Math.Min(dist, 2.5) * 4;

@@ -488,9 +488,9 @@ public sealed class SnookerSession : IGameSession
         bool Free(Vector2 p) => Enumerable.Range(0, Sim.Balls.Length).All(i =>
             i == c || !Sim.Balls[i].OnTable ||
             (Sim.Balls[i].Position.Horizontal - new Vec3(p.X, 0, p.Y)).Length > SnookerSpecs.Ball.Diameter + 0.0001);
-        Vector2? spot2 = Free(spot) ? spot
+        Vector2? freeSpot = Free(spot) ? spot
             : Enumerable.Cast<Vector2?>(SnookerSpecs.Colours.OrderByDescending(SnookerSpecs.Value).Select(SnookerSpecs.Spot).Where(Free)).FirstOrDefault();
-        if (spot2 == null)
+        if (freeSpot == null)
         {
             // With every colour spot taken, the search steps 5 mm at a time toward the top cushion
             // on the same line; if nothing is free the ball goes on its own spot regardless.
@@ -498,13 +498,13 @@ public sealed class SnookerSession : IGameSession
             {
                 if (Free(new(x, spot.Y)))
                 {
-                    spot2 = new(x, spot.Y);
+                    freeSpot = new(x, spot.Y);
                     break;
                 }
             }
         }
 
-        Vector2 at = spot2 ?? spot;
+        Vector2 at = freeSpot ?? spot;
         Sim.PlaceBall(c, at.X, at.Y);
         // Clears the pocket index so that a respotted colour no longer reads as potted.
         Sim.Balls[c].InPocket = -1;
