@@ -18,7 +18,7 @@ namespace Solvafen.Modulo.Snooker;
 public sealed record SnookerState(
     int Shooter,
     SnookerTarget Target,
-    int SequenceColour = 16,
+    int SequenceColour = SnookerSpecs.Yellow,
     bool FreeBall = false,
     bool RespottedBlack = false);
 

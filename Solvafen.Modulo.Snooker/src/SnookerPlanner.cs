@@ -273,7 +273,7 @@ public static class SnookerPlanner
             else seq++;
             // il passo dal libero alla sequenza comincia dalla gialla
             if (sit.Target == SnookerTarget.AnyColour && target == SnookerTarget.Sequence)
-                seq = 16;
+                seq = SnookerSpecs.Yellow;
         }
         else
         {
@@ -281,11 +281,11 @@ public static class SnookerPlanner
             if (target != SnookerTarget.Sequence)
             {
                 target = reds ? SnookerTarget.Red : SnookerTarget.Sequence;
-                seq = 16;
+                seq = SnookerSpecs.Yellow;
             }
         }
         // A sequence number past 21 means no colour is left, so no ball is on.
-        if (seq > 21) return [];
+        if (seq > SnookerSpecs.Black) return [];
         return SnookerRules.BallsOn(new SnookerState(0, target, seq, false, false),
             b => after.Balls[b].OnTable);
     }

@@ -35,7 +35,7 @@ public sealed class SnookerSession : IGameSession
     public int[] Scores { get; } = new int[2];
     public int[] Frames { get; } = new int[2];
     public SnookerTarget Target { get; private set; } = SnookerTarget.Red;
-    public int SequenceColour { get; private set; } = 16;
+    public int SequenceColour { get; private set; } = SnookerSpecs.Yellow;
     public bool FreeBall { get; private set; }
     public bool RespottedBlack { get; private set; }
     public bool BallInHand { get; private set; }
@@ -93,7 +93,7 @@ public sealed class SnookerSession : IGameSession
             var on = BallsOn;
             // Gives the nearest ball on to the cue ball; with nothing on, the black (21) is
             // returned.
-            return on.Count > 0 ? on.MinBy(b => (Sim.Balls[b].Position - cue).LengthSquared) : 21;
+            return on.Count > 0 ? on.MinBy(b => (Sim.Balls[b].Position - cue).LengthSquared) : SnookerSpecs.Black;
         }
     }
 
@@ -160,7 +160,7 @@ public sealed class SnookerSession : IGameSession
         Sim.PlaceBall(0, SnookerSpecs.BaulkX, 0.15);
         CurrentPlayer = breaker;
         Target = SnookerTarget.Red;
-        SequenceColour = 16;
+        SequenceColour = SnookerSpecs.Yellow;
         RespottedBlack = CanAskReplay = false;
         FreeBall = false;
         _offender = -1;
@@ -359,7 +359,7 @@ public sealed class SnookerSession : IGameSession
 
         // A foul on the black in sequence ends the frame as surely as potting it; a tie here leads
         // to EndFrame re-spotting the black rather than awarding the frame.
-        if (before.Target == SnookerTarget.Sequence && before.SequenceColour == 21
+        if (before.Target == SnookerTarget.Sequence && before.SequenceColour == SnookerSpecs.Black
             && (v.Foul || v.Points > 0))
         {
             EndFrame(); // imbucare la nera in sequenza o farvi fallo chiude il frame
@@ -386,7 +386,7 @@ public sealed class SnookerSession : IGameSession
             }
             else if (Target == SnookerTarget.Sequence)
             {
-                SequenceColour = 16; // rosse finite: la sequenza parte dal giallo
+                SequenceColour = SnookerSpecs.Yellow; // rosse finite: la sequenza parte dal giallo
             }
 
             BallInHand = false;
@@ -402,7 +402,7 @@ public sealed class SnookerSession : IGameSession
             Target = reds ? SnookerTarget.Red : SnookerTarget.Sequence;
             if (!reds)
             {
-                SequenceColour = 16;
+                SequenceColour = SnookerSpecs.Yellow;
             }
         }
 
@@ -446,12 +446,12 @@ public sealed class SnookerSession : IGameSession
                 ball.OnTable = false;
             }
 
-            Vector2 blackSpot = SnookerSpecs.Spot(21);
-            Sim.PlaceBall(21, blackSpot.X, blackSpot.Y);
+            Vector2 blackSpot = SnookerSpecs.Spot(SnookerSpecs.Black);
+            Sim.PlaceBall(SnookerSpecs.Black, blackSpot.X, blackSpot.Y);
             PlaceCueInD();
             RespottedBlack = true;
             Target = SnookerTarget.Sequence;
-            SequenceColour = 21;
+            SequenceColour = SnookerSpecs.Black;
             // The frame's breaker plays the re-spotted black first; from here any pot or foul on
             // the black closes the frame.
             CurrentPlayer = _breaker;
@@ -612,13 +612,13 @@ public sealed class SnookerSession : IGameSession
     }
 
     public static SessionVisuals SnookerVisuals { get; } = new(
-        [.. Enumerable.Range(0, 22).Select(BallLook)],
+        [.. Enumerable.Range(0, SnookerSpecs.BallCount).Select(BallLook)],
         PinWhite: "Birillo_Bianco", PinRed: "Birillo_Rosso", TableSuffix: "_Snooker",
         // i punti dei colori e la linea di battuta
         Spots: [.. SnookerSpecs.Colours.Select(SnookerSpecs.Spot)], LinesX: [(float)SnookerSpecs.BaulkX])
     {
         SecondPlayerColor = new Vector4(0.96f, 0.78f, 0.15f, 1f),
         Numbered = b => b != 0,
-        Marks = new ClothMarks([new ClothArc(new Vector2((float)SnookerSpecs.BaulkX, 0), 0.292f, MathF.PI / 2, 3 * MathF.PI / 2)], true),
+        Marks = new ClothMarks([new ClothArc(new Vector2((float)SnookerSpecs.BaulkX, 0), (float)SnookerSpecs.DRadius, MathF.PI / 2, 3 * MathF.PI / 2)], true),
     };
 }

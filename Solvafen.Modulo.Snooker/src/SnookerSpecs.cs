@@ -26,7 +26,7 @@ public static class SnookerSpecs
     /// <summary>
     /// Blue sits at the table centre; other indices throw.
     /// </summary>
-    public static G.Vector2 Spot(int colour)=>colour switch{Yellow=>new((float)BaulkX,.292f),Green=>new((float)BaulkX,-.292f),Brown=>new((float)BaulkX,0),Blue=>G.Vector2.Zero,Pink=>new((float)(Table.HalfLength/2),0),Black=>new((float)(Table.HalfLength-.324),0),_=>throw new ArgumentOutOfRangeException(nameof(colour))};
+    public static G.Vector2 Spot(int colour)=>colour switch{Yellow=>new((float)BaulkX,(float)DRadius),Green=>new((float)BaulkX,-(float)DRadius),Brown=>new((float)BaulkX,0),Blue=>G.Vector2.Zero,Pink=>new((float)(Table.HalfLength/2),0),Black=>new((float)(Table.HalfLength-.324),0),_=>throw new ArgumentOutOfRangeException(nameof(colour))};
     public static IEnumerable<int> Colours=>Enumerable.Range(Yellow,6);
     /// <summary>
     /// Reds are racked in five rows of 1 to 5 balls, filling indices 1 to 15 in order, with each
