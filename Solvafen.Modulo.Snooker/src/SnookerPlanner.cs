@@ -50,8 +50,8 @@ public static class SnookerPlanner
         List<(Candidate c, double v)> EvaluateAll(IReadOnlyList<Candidate> items)
         {
             var values = new double[items.Count];
-            System.Threading.Tasks.Parallel.For(0, items.Count,
-                new System.Threading.Tasks.ParallelOptions { CancellationToken = ct },
+            Parallel.For(0, items.Count,
+                new ParallelOptions { CancellationToken = ct },
                 i => values[i] = Evaluate(items[i], 0, 0));
             return items.Select((c, i) => (c, v: values[i])).ToList();
         }
@@ -76,8 +76,8 @@ public static class SnookerPlanner
         {
             var top = scored.Take(8).ToList();
             var robust = new double[top.Count];
-            System.Threading.Tasks.Parallel.For(0, top.Count,
-                new System.Threading.Tasks.ParallelOptions { CancellationToken = ct },
+            Parallel.For(0, top.Count,
+                new ParallelOptions { CancellationToken = ct },
                 i =>
                 {
                     // Each of the top candidates gets its own seeded generator, so parallel runs
