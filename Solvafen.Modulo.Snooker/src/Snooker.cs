@@ -262,7 +262,7 @@ public static class SnookerRules
     /// <summary>Vero se nessuna bilia sul tavolo, esclusi la bianca e il
     /// bersaglio, ostruisce la linea da <paramref name="from"/> a
     /// <paramref name="to"/>.</summary>
-    public static bool Clear(Simulation sim, Vec3 @from, Vec3 to, int target)
+    public static bool Clear(Simulation sim, Vec3 from, Vec3 to, int target)
     {
         var d = (to - from).Horizontal;
         double len = d.Length;
