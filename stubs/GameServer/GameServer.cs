@@ -1,5 +1,5 @@
 // Sostituto del server di gioco online: il vero server non fa parte di questo progetto. Parla il protocollo di
-// NetClient e GameApp.5.cs su ws://127.0.0.1:32412/ws (NetProtocol.DefaultPort) e tiene tutto in memoria.
+// NetClient e GameApp.Net.cs su ws://127.0.0.1:32412/ws (NetProtocol.DefaultPort) e tiene tutto in memoria.
 // Il programma lo trova scrivendo "127.0.0.1" in gameserver.txt nella cartella delle impostazioni.
 //
 //   hello {name, token, version}  -> welcome {name, token} e l'elenco rooms {rooms}; list -> rooms
