@@ -141,7 +141,7 @@ public sealed partial class GameApp : IDisposable
         var ball = _session.Sim.Balls[_session.ShooterBall];
         DrawCueAt(ball.Position.ToVector3(), (float)_session.Sim.BallSpec.Radius,
                   _aimYaw, _effectiveElevation * MathF.PI / 180f, _tip,
-                  _cueGap >= 0 ? _cueGap : 0.01f + ChargeDeadZone * _power);
+                  _cueGap >= 0 ? _cueGap : 0.01f + 0.02f * _power);
     }
 
     /// <summary>Disegna il taco puntato sulla palla di centro <paramref name="b"/> e raggio
@@ -176,7 +176,7 @@ public sealed partial class GameApp : IDisposable
             if (!running && p == lag.CurrentPlayer) continue;
             int obj = lag.Ball[p];
             var pos = running ? lag.StartPos[p] : lag.Sim.Balls[obj].Position;
-            float rest = 0.01f + ChargeDeadZone * (float)s.CueSpeed;
+            float rest = 0.01f + 0.02f * (float)s.CueSpeed;
             float gap = rest;
             if (running)
             {
@@ -232,9 +232,9 @@ public sealed partial class GameApp : IDisposable
         _aimMesh.Positions.Clear(); _aimMesh.Normals.Clear(); _aimMesh.UVs.Clear(); _aimMesh.Indices.Clear();
         Line(from, from + dir * tBest);
         if (hitCenter is { } h)
-            for (int i = 0; i < MaxOccluders; i++)
+            for (int i = 0; i < 32; i++)
             {
-                double a0 = i * Math.PI * 2 / MaxOccluders, a1 = (i + 1) * Math.PI * 2 / MaxOccluders;
+                double a0 = i * Math.PI * 2 / 32, a1 = (i + 1) * Math.PI * 2 / 32;
                 Line(h + new Vec3(Math.Cos(a0), 0, Math.Sin(a0)) * R,
                      h + new Vec3(Math.Cos(a1), 0, Math.Sin(a1)) * R);
             }

@@ -27,7 +27,7 @@ public sealed partial class GameApp
             SetCueCam(cueCam);
         // Lo stesso intervallo del trascinamento col tasto destro nella vista dalla stecca.
         ImGui.BeginDisabled(!_cueCam);
-        ImGui.SliderAngle(L.T("Inclinazione dello sguardo"), ref _eyePitch, HeldMinLift * 180f / MathF.PI, 1.2f * 180f / MathF.PI, "%.0f°");
+        ImGui.SliderAngle(L.T("Inclinazione dello sguardo"), ref _eyePitch, 0.05f * 180f / MathF.PI, 1.2f * 180f / MathF.PI, "%.0f°");
         ImGui.EndDisabled();
         ImGui.SliderFloat(L.T("Luce dei diffusori"), ref _glow, 0f, 3f, "%.2f");
         ImGui.Checkbox(L.T("Texture"), ref _useTextures);

@@ -385,8 +385,8 @@ public sealed partial class GameApp
             if (CueCamActive) // la prospettiva del giocatore gira col puntamento, non col mondo
             {
                 _aimYaw += d.X * (_shiftDown ? 0.0004f : 0.003f);
-                // The pitch stays between HeldMinLift and 1.2 radians.
-                _eyePitch = Math.Clamp(_eyePitch + d.Y * (_shiftDown ? 0.001f : 0.004f), HeldMinLift, 1.2f);
+                // The pitch stays between 0.05 and 1.2 radians.
+                _eyePitch = Math.Clamp(_eyePitch + d.Y * (_shiftDown ? 0.001f : 0.004f), 0.05f, 1.2f);
             }
             else _camera.Orbit(d.X, d.Y);
         }
@@ -423,7 +423,7 @@ public sealed partial class GameApp
         {
             var (o, dir) = ViewRay(m);
             // Rays nearly parallel to the plane would hit it far away or not at all.
-            if (MathF.Abs(dir.Y) < HeldMinLift) return null;                 // raggio parallelo
+            if (MathF.Abs(dir.Y) < 0.05f) return null;                       // raggio parallelo
             var t = (planeY - o.Y) / dir.Y;
             // Only hits in front of the camera and closer than 30 m count; otherwise the pan falls
             // back to screen movement.

@@ -307,7 +307,7 @@ public sealed partial class GameApp : IDisposable
         // further and push sooner, within the clamps.
         double push = Math.Clamp(catchBack / Math.Max(cueSpeed * 0.9, 0.35), 0.07, 0.30);
 
-        _stroke.Add((CueAfter, oscillation, oscillation, 0)); // pausa iniziale
+        _stroke.Add((0.6, oscillation, oscillation, 0)); // pausa iniziale
 
         // Avvicinamento lento: la stecca va avanti e indietro due volte.
         _stroke.Add((slow, oscillation, pullback, 1));

@@ -278,7 +278,7 @@ public sealed partial class GameApp
     private static (float AtRest, float Back, double Push) CueStroke(CueShot s)
     {
         float back = (float)Math.Clamp(0.05 + 0.045 * s.CueSpeed, 0.06, 0.26);
-        return (0.01f + ChargeDeadZone * (float)s.CueSpeed, back, Math.Clamp(2 * back / Math.Max(s.CueSpeed, 0.1), 0.05, 0.6));
+        return (0.01f + 0.02f * (float)s.CueSpeed, back, Math.Clamp(2 * back / Math.Max(s.CueSpeed, 0.1), 0.05, 0.6));
     }
 
     /// <summary>Dentro il disegno del tavolo, prima dell'interfaccia: la stecca che si avvicina, arretra, si ferma,

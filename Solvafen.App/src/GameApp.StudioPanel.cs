@@ -250,9 +250,8 @@ public sealed partial class GameApp : IDisposable
 
         ImGui.SameLine();
         ImGui.SetNextItemWidth(220f * k * 1f);
-        // The logarithmic slider gives finer control at slow speeds; the lower bound reuses
-        // ChargeDeadZone.
-        ImGui.SliderFloat("##velocita_studio", ref _studioSpeed, ChargeDeadZone, 1f, L.T("velocità") + " %.2fx", ImGuiSliderFlags.Logarithmic);
+        // The logarithmic slider gives finer control at slow speeds; the lower bound is 0.02x.
+        ImGui.SliderFloat("##velocita_studio", ref _studioSpeed, 0.02f, 1f, L.T("velocità") + " %.2fx", ImGuiSliderFlags.Logarithmic);
         NoteRowEnd();
 
         DrawStudioTimeline(r, k);
