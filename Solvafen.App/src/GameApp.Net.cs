@@ -80,7 +80,7 @@ public sealed partial class GameApp : IDisposable {
                 await client.ConnectAsync(address);
                 // "hello" must go before the first request so the server knows the name and token
                 // before the join or create.
-                client.Send(new NetMessage { Type = "hello", Name = name, Token = token, Version = "2" });
+                client.Send(new NetMessage { Type = "hello", Name = name, Token = token, Version = NetProtocol.Version });
                 client.Send(first);
                 // The new client goes to the game thread, which puts it in _net (ProcessNet). Until
                 // then _net stays whatever it was.

@@ -108,7 +108,7 @@ public sealed partial class GameApp : IDisposable
     private readonly int[] _live = { 0, 0 };
     private readonly double[] _livePop = { -10, -10 };
     private string _presetNameInput = "";
-    private string _activePreset = "Standard (valori originali)";
+    private string _activePreset = Standard;
     private readonly Dictionary<string, LevelTuning[]> _presets = new();
     private string _licEmail = "";
     private string _licMessage = "";

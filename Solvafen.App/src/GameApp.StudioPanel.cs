@@ -154,7 +154,7 @@ public sealed partial class GameApp : IDisposable
             return;
         }
         // Scale factor for studio widths; with a 13 px base font it is 1/2.15, about 0.465.
-        float k = BaseFontPx / 13f / 2.15f;
+        float k = BaseFontPx / DefaultFontPx / 2.15f;
         // While exporting, only the status and a cancel button are shown, so the timeline and
         // camera cannot change mid-recording.
         if (_rec != null)

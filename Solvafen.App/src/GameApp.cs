@@ -306,7 +306,7 @@ public sealed partial class GameApp : IDisposable
         int shooter = _session.ShooterBall;
         CueShot shot = AssistShot();
         bool byHand = _session.ThrowsByHand;
-        bool all = level >= 4;
+        bool all = level >= AssistMax;
         _pathsTask = Task.Run(() => SimulatePaths(key, sim, shooter, shot, byHand, all));
     }
 
