@@ -317,17 +317,17 @@ public sealed partial class GameApp
 
     private void LanguageChoice()
     {
-        IReadOnlyList<(string, string)> languages = L.Languages;
+        IReadOnlyList<(string Code, string Name)> languages = L.Languages;
         string shown = _languageAtRestart ?? L.Current;
-        int selected = Math.Max(0, languages.ToList().FindIndex(l => l.Item1 == shown));
+        int selected = Math.Max(0, languages.ToList().FindIndex(l => l.Code == shown));
         string[] labels = languages
-            .Select(l => NeedsScriptFont(l.Item1) && _scriptFontLanguage != l.Item1
-                ? l.Item2 + " (" + l.Item1.ToUpperInvariant() + ")"
-                : l.Item2)
+            .Select(l => NeedsScriptFont(l.Code) && _scriptFontLanguage != l.Code
+                ? l.Name + " (" + l.Code.ToUpperInvariant() + ")"
+                : l.Name)
             .ToArray();
-        if (ImGui.Combo(L.T("Lingua"), ref selected, labels, labels.Length) && languages[selected].Item1 != shown)
+        if (ImGui.Combo(L.T("Lingua"), ref selected, labels, labels.Length) && languages[selected].Code != shown)
         {
-            string code = languages[selected].Item1;
+            string code = languages[selected].Code;
             if (NeedsScriptFont(code) && _scriptFontLanguage != code)
             {
                 _languageAtRestart = code;

@@ -421,7 +421,7 @@ public sealed partial class GameApp : IDisposable {
             }
             case "g.special":
                 if (m.Index is int index && index >= 0 && index < _session.SpecialActions.Count) {
-                    _session.SpecialActions[index].Item2();
+                    _session.SpecialActions[index].Run();
                 }
                 break;
             case "g.lagchoice":

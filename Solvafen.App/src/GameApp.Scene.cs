@@ -89,8 +89,8 @@ public sealed partial class GameApp
                    || _assets.Loaded.ContainsKey("Pavimento");
 
         var byName = new Dictionary<string, GpuModel>();
-        _balls = vis.Balls.Select((b, _) => New(b.Item1,
-            () => Models.Ball(sim.BallSpec, b.Item2))).ToArray();
+        _balls = vis.Balls.Select(b => New(b.Suffix,
+            () => Models.Ball(sim.BallSpec, b.Material))).ToArray();
         _pinWhite = New(vis.PinWhite, () => Models.Pin(sim.PinGeometry.Spec, Materials.BirilloBianco));
         _pinRed = New(vis.PinRed, () => Models.Pin(sim.PinGeometry.Spec, Materials.BirilloRosso));
         // Un modulo esterno (asset/) può aver cambiato il colore del panno.

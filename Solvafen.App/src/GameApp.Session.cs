@@ -36,7 +36,7 @@ public sealed partial class GameApp : IDisposable
     private readonly Dictionary<string, string> _tableChoice = new();
     private IReadOnlyList<AssetCatalog.Venue> _venues = Array.Empty<AssetCatalog.Venue>();
     private IReadOnlyList<TableSet> _tableSets = Array.Empty<TableSet>();
-    private readonly List<(string, int, int)> _scoreboards = new();
+    private readonly List<(string Texture, int Width, int Height)> _scoreboards = new();
     private string _scoreboardKey = "";
     private readonly int[] _innings = new int[2];
     private int _inningPlayer = -1;
@@ -163,9 +163,9 @@ public sealed partial class GameApp : IDisposable
         {
             options = options with
             {
-                Position = w.Item1,
-                Size = w.Item2,
-                WindowState = w.Item3 ? WindowState.Maximized : WindowState.Normal
+                Position = w.Position,
+                Size = w.Size,
+                WindowState = w.Maximized ? WindowState.Maximized : WindowState.Normal
             };
         }
         _window = Window.Create(options);
@@ -660,7 +660,7 @@ public sealed partial class GameApp : IDisposable
                 // Entries are deduplicated by texture path, so a scoreboard texture shared by
                 // several parts appears only once.
                 if (part.Material is { Scoreboard: true } mat && mat.BaseColorTexture is { } tex &&
-                    !_scoreboards.Any(x => x.Item1 == tex))
+                    !_scoreboards.Any(x => x.Texture == tex))
                 {
                     // Dimensioni reali dell'immagine, al massimo 1920×1080.
                     int w = 1920, h = 1080;

@@ -513,7 +513,7 @@ public sealed partial class GameApp : IDisposable
         return v;
     }
 
-    private sealed record AssistPaths(string Key, (int, Vector3[])[] Paths);
+    private sealed record AssistPaths(string Key, (int Ball, Vector3[] Points)[] Paths);
 
     private sealed record SavedApp(string Module, string Session, bool[] IsComputer, AiLevel[] Levels,
         float[]? Camera = null, float[]? Aim = null, bool CueCam = false);

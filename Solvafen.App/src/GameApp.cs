@@ -60,7 +60,7 @@ public sealed partial class GameApp : IDisposable
     private ShotReplay? _replay;         // riproduzione attiva
     private double _replayT;
     private bool _replayBooked;
-    private (Vector3 t, float y, float p, float d) _cameraBeforeReplay;
+    private (Vector3 Target, float Yaw, float Pitch, float Distance) _cameraBeforeReplay;
     private GpuModel _pockets = null!;
     private GpuMesh _aimLine = null!;
     private GpuModel _lamp = null!;
