@@ -118,16 +118,15 @@ public sealed partial class GameApp : IDisposable
         var center0 = BallDrawPos(sim, b);
         var c = Screen(center0);
         if (c == null) return;
-        var c0=c.GetValueOrDefault();
+        var c0 = c.Value;
         Vector3 right = Vector3.Normalize(Vector3.Cross(_camera.Position - center0, Vector3.UnitY));
         float rp = Screen(center0 + right * (float)b.Radius * 1.7f) is Vector2 p ? (p - c0).Length() : 20f;
-        float r0=rp;
         float pulse = 0.65f + 0.35f * MathF.Sin((float)ImGui.GetTime() * 5f);
         var gold = _session.CurrentPlayer == 0
             ? new Vector4(1f, 0.95f, 0.6f, pulse)
             : new Vector4(0.55f, 0.85f, 1f, pulse);
         var dl = ImGui.GetForegroundDrawList();
-        dl.AddCircle(c0, MathF.Max(r0, 10f), ImGui.GetColorU32(gold), 40, 2.5f * S / 2.15f);
+        dl.AddCircle(c0, MathF.Max(rp, 10f), ImGui.GetColorU32(gold), 40, 2.5f * S / 2.15f);
         if (center0.Y - (float)b.Position.Y > 0.01f &&
             Screen(new Vector3(center0.X, (float)(b.Position.Y - b.Radius), center0.Z)) is Vector2 ground)
         {

@@ -21,7 +21,7 @@ public sealed partial class GameApp : IDisposable {
 
     /// <summary>Il turno è dell'altro, in rete, mentre piazza la palla o mira.</summary>
     private bool IsRemoteTurn => _netInGame && !ReplayActive
-        && _isRemote[_session!.CurrentPlayer]
+        && _isRemote[_session.CurrentPlayer]
         && _session.Phase is GamePhase.PlacingBall or GamePhase.Aiming;
 
     /// <summary>Spettatori, turno dell'avversario o ospite in attesa dello stato: non si tocca nulla.</summary>

@@ -192,7 +192,7 @@ public sealed partial class GameApp : IDisposable
             + L.T("alto = seguito, basso = colpo basso. Fuori dal cerchio rosso è steccata (fallo). ")
             + L.T("Inclinazione 10-25 gradi = salto e massè."));
 
-        RulesHelp(_session!.Module);
+        RulesHelp(_session.Module);
     }
 
     /// <summary>Le regole del gioco: un titolo e un testo per ogni voce del regolamento.</summary>
@@ -210,7 +210,7 @@ public sealed partial class GameApp : IDisposable
     {
         // In games played by hand the cue elevation has no meaning, so the throw widget takes its
         // place.
-        if (_session!.ThrowsByHand) { ThrowWidget(); return; }
+        if (_session.ThrowsByHand) { ThrowWidget(); return; }
         var dl = ImGui.GetWindowDrawList();
         float s = S * _widgetScale;
         float full = ImGui.GetContentRegionAvail().X;
@@ -243,7 +243,7 @@ public sealed partial class GameApp : IDisposable
 
         dl.AddRectFilled(new Vector2(origin.X, cloth), new Vector2(origin.X + full, cloth + 6 * s),
             ImGui.GetColorU32(new Vector4(0.07f, 0.36f, 0.2f, 1f)));
-        uint ballColor = ImGui.GetColorU32(_session!.CurrentPlayer == 0 ? new Vector4(0.95f, 0.95f, 0.92f, 1f) : _session!.Visuals.SecondPlayerColor);
+        uint ballColor = ImGui.GetColorU32(_session.CurrentPlayer == 0 ? new Vector4(0.95f, 0.95f, 0.92f, 1f) : _session.Visuals.SecondPlayerColor);
         dl.AddCircleFilled(center, h, ballColor, 40);
 
         // tipDir points up and to the left from the ball; at 0° it points straight left, along the
@@ -296,13 +296,13 @@ public sealed partial class GameApp : IDisposable
         if (ImGui.IsItemActive())
             _releaseHeight = Math.Clamp((cloth - ImGui.GetIO().MousePos.Y) / scale * 100f, 0f, 30f);
 
-        var sim = _session!.Sim;
+        var sim = _session.Sim;
         double radius = sim.Balls[_session.ShooterBall].Radius;
         double g0 = sim.Params.Gravity;
         double cor = sim.Params.LandingRestitution;
         // Power is used directly as the launch speed in m/s, clamped to 0.1–7 so the preview
         // always moves forward and stays inside the drawn range.
-        double v0 = Math.Clamp((double)_power, 0.1, 7.0);
+        double v0 = Math.Clamp(_power, 0.1, 7.0);
         double ang = _throwAngle * Math.PI / 180;
         double vx0 = v0 * Math.Cos(ang), vz = v0 * Math.Sin(ang);
         // Release height is stored in centimetres and added to the radius, because the simulation
@@ -381,7 +381,7 @@ public sealed partial class GameApp : IDisposable
             if (d.Length() > limit) d = Vector2.Normalize(d) * limit;   // mai oltre il limite di steccata
             _tip = d;
         }
-        var ballColor = ImGui.GetColorU32(_session!.CurrentPlayer == 0 ? new Vector4(0.95f, 0.95f, 0.92f, 1f) : _session.Visuals.SecondPlayerColor);
+        var ballColor = ImGui.GetColorU32(_session.CurrentPlayer == 0 ? new Vector4(0.95f, 0.95f, 0.92f, 1f) : _session.Visuals.SecondPlayerColor);
         dl.AddCircleFilled(center, radius, ballColor, 48);
         dl.AddCircle(center, radius * (float)_physics.MiscueOffsetLimit, ImGui.GetColorU32(new Vector4(0.8f, 0.2f, 0.2f, 0.8f)), 48, 1.5f);
         dl.AddLine(center - new Vector2(radius, 0), center + new Vector2(radius, 0), ImGui.GetColorU32(new Vector4(0, 0, 0, 0.25f)));

@@ -77,7 +77,7 @@ public sealed partial class GameApp
         // The shift moves the room so its fixed floor plane at −0.736 lines up with the real floor
         // under the table. When the table's rail top sits 0.736 above the floor the shift is zero.
         _roomShift = (float)(sim.Table.RailTopHeight - sim.Table.HeightFromFloor)
-                   - (float)-0.736;
+                   + 0.736f;
         // Shifts under 2 mm are dropped so the solvafen table keeps its floor exactly where the
         // base model puts it.
         if (MathF.Abs(_roomShift) < 0.002f) _roomShift = 0; // nei solvafen il tappeto È il piano
@@ -88,7 +88,6 @@ public sealed partial class GameApp
         _drawFloor = !_assets.Excluded.Contains("Pavimento")
                    || _assets.Loaded.ContainsKey("Pavimento");
 
-        var byName = new Dictionary<string, GpuModel>();
         _balls = vis.Balls.Select(b => New(b.Suffix,
             () => Models.Ball(sim.BallSpec, b.Material))).ToArray();
         _pinWhite = New(vis.PinWhite, () => Models.Pin(sim.PinGeometry.Spec, Materials.BirilloBianco));

@@ -15,10 +15,6 @@ using Silk.NET.Windowing;
 using Silk.NET.Windowing.Glfw;
 using Silk.NET.OpenGL;
 using Silk.NET.OpenGL.Extensions.ImGui;
-using GlPrimitive = Silk.NET.OpenGL.PrimitiveType;
-using GlTextureUnit = Silk.NET.OpenGL.TextureUnit;
-using GlTextureTarget = Silk.NET.OpenGL.TextureTarget;
-using GlDrawElements = Silk.NET.OpenGL.DrawElementsType;
 using Solvafen.Core.Net;
 
 namespace Solvafen.App;

@@ -5,7 +5,6 @@ using Silk.NET.Input;
 using Solvafen.App.Studio;
 using Solvafen.Core.Games;
 using Solvafen.Core.Geometry;
-using AssetCatalog = Solvafen.Core.Geometry.AssetCatalog;
 using Solvafen.Core.Lingue;
 using Solvafen.Core.Mathematics;
 using Solvafen.Core.Physics;

@@ -27,8 +27,8 @@ public sealed partial class GameApp : IDisposable
     /// and "0" is used when the attribute is absent.
     /// </summary>
     public static string AppVersion { get; } =
-        (typeof(GameApp).Assembly.GetCustomAttributes(typeof(System.Reflection.AssemblyInformationalVersionAttribute), false)
-                .OfType<System.Reflection.AssemblyInformationalVersionAttribute>().FirstOrDefault()?.InformationalVersion
+        (typeof(GameApp).Assembly.GetCustomAttributes(typeof(AssemblyInformationalVersionAttribute), false)
+                .OfType<AssemblyInformationalVersionAttribute>().FirstOrDefault()?.InformationalVersion
          ?? "0").Split('+')[0];
 
     static readonly string UiFontPath = FindUiFont();
@@ -249,7 +249,7 @@ public sealed partial class GameApp : IDisposable
         }
 
         ImGui.SameLine();
-        ImGui.SetNextItemWidth(220f * k * 1f);
+        ImGui.SetNextItemWidth(220f * k);
         // The logarithmic slider gives finer control at slow speeds; the lower bound is 0.02x.
         ImGui.SliderFloat("##velocita_studio", ref _studioSpeed, 0.02f, 1f, L.T("velocità") + " %.2fx", ImGuiSliderFlags.Logarithmic);
         NoteRowEnd();

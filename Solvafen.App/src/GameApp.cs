@@ -188,7 +188,7 @@ public sealed partial class GameApp : IDisposable
     private const double CueBack = 0.7;
     private const double CuePause = 0.12;
     private const double CueAfter = 0.6;
-    private Studio.ClipRecorder? _rec;
+    private ClipRecorder? _rec;
     private List<double>? _recFrames;
     private int _recIndex;
     private string? _recWav, _recFfmpeg;
