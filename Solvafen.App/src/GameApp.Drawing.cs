@@ -3,6 +3,7 @@ using Solvafen.App.Rendering;
 using Solvafen.Core.Games;
 using Solvafen.Core.Games.Ai;
 using Solvafen.Core.Geometry;
+using Solvafen.Core.Lingue;
 using Solvafen.Core.Mathematics;
 using Solvafen.Core.Physics;
 using ImGuiNET;
@@ -253,7 +254,7 @@ public sealed partial class GameApp : IDisposable
         var font = ImGui.GetFont();
         float bigSize = ImGui.GetFontSize() * 4f;
         float smallSize = ImGui.GetFontSize() * 1.1f;
-        string title = Solvafen.Core.Lingue.L.T("PAUSA"), hint = Solvafen.Core.Lingue.L.T("premi P per riprendere");
+        string title = L.T("PAUSA"), hint = L.T("premi P per riprendere");
         var big = ImGui.CalcTextSize(title) * (bigSize / ImGui.GetFontSize());
         var small = ImGui.CalcTextSize(hint) * (smallSize / ImGui.GetFontSize());
         var center = ImGui.GetIO().DisplaySize / 2f;
@@ -281,7 +282,7 @@ public sealed partial class GameApp : IDisposable
         ImGui.SetNextWindowSize(_onlineScreen
             ? new Vector2(380f * S, 0)
             : new Vector2(MathF.Min(560f * S, io.DisplaySize.X * 0.95f), MathF.Min(600f * S, io.DisplaySize.Y * 0.92f)), ImGuiCond.Always);
-        ImGui.Begin(_onlineScreen ? Solvafen.Core.Lingue.L.T("Gioca in rete###setup") : Solvafen.Core.Lingue.L.T("Nuova partita###setup"),
+        ImGui.Begin(_onlineScreen ? L.T("Gioca in rete###setup") : L.T("Nuova partita###setup"),
             ImGuiWindowFlags.NoResize | ImGuiWindowFlags.NoMove | ImGuiWindowFlags.NoCollapse | ImGuiWindowFlags.NoSavedSettings
             | ImGuiWindowFlags.NoBringToFrontOnFocus);   // la licenza resta sopra
         if (_onlineScreen) { DrawOnlineScreen(); SaveSetupMemory(); ImGui.End(); return; }
@@ -291,7 +292,7 @@ public sealed partial class GameApp : IDisposable
         {
             if (ImGui.ArrowButton("##indietro", ImGuiDir.Left)) _setupTab = 0;
             ImGui.SameLine();
-            ImGui.TextUnformatted(_setupTab == 2 ? Solvafen.Core.Lingue.L.T("Livelli del computer e fortuna") : Solvafen.Core.Lingue.L.T("Panno e ambiente"));
+            ImGui.TextUnformatted(_setupTab == 2 ? L.T("Livelli del computer e fortuna") : L.T("Panno e ambiente"));
             ImGui.Separator();
             ImGui.BeginChild("##pagina", new Vector2(0, -footerH));
             if (_setupTab == 2) LevelsContent(); else EnvironmentContent();
@@ -300,9 +301,9 @@ public sealed partial class GameApp : IDisposable
         else
         {
             ImGui.BeginChild("##pagina", new Vector2(0, -footerH));
-            ImGui.SeparatorText(Solvafen.Core.Lingue.L.T("Gioco"));
-            var names = Solvafen.Core.Games.GameCatalog.Modules.Where(m => m.Available).Select(m => m.Name).ToArray();
-var usable = Solvafen.Core.Games.GameCatalog.Modules.Select((m, i) => (m, i)).Where(x => x.m.Available).Select(x => x.i).ToList();
+            ImGui.SeparatorText(L.T("Gioco"));
+            var names = GameCatalog.Modules.Where(m => m.Available).Select(m => m.Name).ToArray();
+var usable = GameCatalog.Modules.Select((m, i) => (m, i)).Where(x => x.m.Available).Select(x => x.i).ToList();
 int kind = Math.Max(0, usable.IndexOf(_moduleIndex));
 ImGui.SetNextItemWidth(-1);
 if (ImGui.Combo("##gioco", ref kind, names, names.Length) && usable[kind] != _moduleIndex)
@@ -311,14 +312,14 @@ if (ImGui.Combo("##gioco", ref kind, names, names.Length) && usable[kind] != _mo
     BuildMeshes();
     s = _session;
 }
-ImGui.TextWrapped(Solvafen.Core.Games.GameCatalog.Modules[_moduleIndex].Description);
+ImGui.TextWrapped(GameCatalog.Modules[_moduleIndex].Description);
 DrawSceneChoice(s);
-            ImGui.SeparatorText(Solvafen.Core.Lingue.L.T("Chi gioca"));
-            string[] kinds = [Solvafen.Core.Lingue.L.T("Umano"), Solvafen.Core.Lingue.L.T("Computer")], levels = LevelNames;
+            ImGui.SeparatorText(L.T("Chi gioca"));
+            string[] kinds = [L.T("Umano"), L.T("Computer")], levels = LevelNames;
             for (int p = 0; p < 2; p++)
             {
                 ImGui.PushID(100 + p);
-                ImGui.TextColored(p == 0 ? new Vector4(0.95f, 0.95f, 0.92f, 1) : s.Visuals.SecondPlayerColor, (p == 0 ? s.PlayerNames[0] : s.PlayerNames[1]) + (p == 0 && !_lagEnabled ? Solvafen.Core.Lingue.L.T(" (tira l'acchito)") : ""));
+                ImGui.TextColored(p == 0 ? new Vector4(0.95f, 0.95f, 0.92f, 1) : s.Visuals.SecondPlayerColor, (p == 0 ? s.PlayerNames[0] : s.PlayerNames[1]) + (p == 0 && !_lagEnabled ? L.T(" (tira l'acchito)") : ""));
                 ImGui.SetNextItemWidth(ImGui.GetContentRegionAvail().X * 0.42f);
                 ImGui.Combo("##chi", ref _setupKind[p], kinds, kinds.Length);
                 if (_setupKind[p] == 1)
@@ -337,22 +338,22 @@ DrawSceneChoice(s);
             }
             int fin = _setupKind[0] == 1 && _setupKind[1] != 1 ? 0 : _setupKind[1] == 1 && _setupKind[0] != 1 ? 1 : -1;
             if (fin >= 0 && _setupLevel[fin] != (int)AiLevel.Campione)
-                ImGui.TextColored(new Vector4(0.95f, 0.75f, 0.30f, 1), Solvafen.Core.Lingue.L.T("Attenzione: il computer è {0}, non Campione", levels[_setupLevel[fin]]));
+                ImGui.TextColored(new Vector4(0.95f, 0.75f, 0.30f, 1), L.T("Attenzione: il computer è {0}, non Campione", levels[_setupLevel[fin]]));
 
             SetupRules(s);
             ImGui.Spacing();
-            if (ImGui.SmallButton(Solvafen.Core.Lingue.L.T("Panno e ambiente..."))) _setupTab = 3;
+            if (ImGui.SmallButton(L.T("Panno e ambiente..."))) _setupTab = 3;
             if (_setupKind[0] == 1 || _setupKind[1] == 1)
-            { ImGui.SameLine(); if (ImGui.SmallButton(Solvafen.Core.Lingue.L.T("Livelli del computer e fortuna..."))) _setupTab = 2; }
+            { ImGui.SameLine(); if (ImGui.SmallButton(L.T("Livelli del computer e fortuna..."))) _setupTab = 2; }
             ImGui.EndChild();
         }
         ImGui.Separator();
         ImGui.TextDisabled(SetupSummary(s));
         SaveSetupMemory();
-        bool go = ImGui.Button(Solvafen.Core.Lingue.L.T("Inizia partita"), new Vector2(-1, 46f * S / 2.15f));
+        bool go = ImGui.Button(L.T("Inizia partita"), new Vector2(-1, 46f * S / 2.15f));
         ImGui.PushStyleColor(ImGuiCol.Button, new Vector4(0.13f, 0.27f, 0.55f, 1));
         ImGui.PushStyleColor(ImGuiCol.ButtonHovered, new Vector4(0.18f, 0.35f, 0.68f, 1));
-        if (ImGui.Button(Solvafen.Core.Lingue.L.T("Gioca in rete"), new Vector2(-1, 40f * S / 2.15f))) _onlineScreen = true;
+        if (ImGui.Button(L.T("Gioca in rete"), new Vector2(-1, 40f * S / 2.15f))) _onlineScreen = true;
         ImGui.PopStyleColor(2);
         if (go)
         {
@@ -369,7 +370,7 @@ DrawSceneChoice(s);
 
     private void SetupRules(IGameSession s)
     {
-        ImGui.SeparatorText(Solvafen.Core.Lingue.L.T("Regole"));
+        ImGui.SeparatorText(L.T("Regole"));
         foreach (var option in s.Options)
         {
             int choice = option.Get();
@@ -378,9 +379,9 @@ DrawSceneChoice(s);
         }
         int target = s.TargetScore;
         ImGui.SetNextItemWidth(ImGui.GetContentRegionAvail().X * 0.6f);
-        if (s.TargetScoreEditable && ImGui.InputInt(Solvafen.Core.Lingue.L.T("Traguardo"), ref target, 50))
+        if (s.TargetScoreEditable && ImGui.InputInt(L.T("Traguardo"), ref target, 50))
             s.TargetScore = Math.Max(10, target);
-        if (s.Lag != null) ImGui.Checkbox(Solvafen.Core.Lingue.L.T("Accosto alla sponda per decidere chi inizia"), ref _lagEnabled);
+        if (s.Lag != null) ImGui.Checkbox(L.T("Accosto alla sponda per decidere chi inizia"), ref _lagEnabled);
     }
 
     /// <summary>Riga riassuntiva in fondo alla scheda: gioco, giocatori, sala e stato del panno.</summary>
@@ -390,9 +391,9 @@ DrawSceneChoice(s);
         string Player(int p) => s.PlayerNames[p] +
             (_setupKind[p] == 1 ? " (" + levels[Math.Clamp(_setupLevel[p], 0, levels.Length - 1)] + ")" : "");
         string venue = _venues.FirstOrDefault(v => v.Id == _venue)?.Name ?? "";
-        return Solvafen.Core.Lingue.L.T("{0} · {1} contro {2}", s.Module.Name, Player(0), Player(1)) + (venue.Length > 0 ? " · " + venue : "") +
-            Solvafen.Core.Lingue.L.T("\npanno: umidità {0:0}%, usura {1:0.00}, {2:0} °C", _environment.ClothHumidity * 100, _environment.ClothWear,
-                _environment.AmbientTemperature) + (_environment.HeatedSlate ? Solvafen.Core.Lingue.L.T(", ardesia riscaldata") : "");
+        return L.T("{0} · {1} contro {2}", s.Module.Name, Player(0), Player(1)) + (venue.Length > 0 ? " · " + venue : "") +
+            L.T("\npanno: umidità {0:0}%, usura {1:0.00}, {2:0} °C", _environment.ClothHumidity * 100, _environment.ClothWear,
+                _environment.AmbientTemperature) + (_environment.HeatedSlate ? L.T(", ardesia riscaldata") : "");
     }
 
     /// <summary>«Inizia partita»/«Ricomincia»: riparte dal gioco sottostante con una partita nuova,
