@@ -303,17 +303,17 @@ public sealed partial class GameApp : IDisposable
             ImGui.BeginChild("##pagina", new Vector2(0, -footerH));
             ImGui.SeparatorText(L.T("Gioco"));
             var names = GameCatalog.Modules.Where(m => m.Available).Select(m => m.Name).ToArray();
-var usable = GameCatalog.Modules.Select((m, i) => (m, i)).Where(x => x.m.Available).Select(x => x.i).ToList();
-int kind = Math.Max(0, usable.IndexOf(_moduleIndex));
-ImGui.SetNextItemWidth(-1);
-if (ImGui.Combo("##gioco", ref kind, names, names.Length) && usable[kind] != _moduleIndex)
-{
-    StartSession(usable[kind]);
-    BuildMeshes();
-    s = _session;
-}
-ImGui.TextWrapped(GameCatalog.Modules[_moduleIndex].Description);
-DrawSceneChoice(s);
+            var usable = GameCatalog.Modules.Select((m, i) => (m, i)).Where(x => x.m.Available).Select(x => x.i).ToList();
+            int game = Math.Max(0, usable.IndexOf(_moduleIndex));
+            ImGui.SetNextItemWidth(-1);
+            if (ImGui.Combo("##gioco", ref game, names, names.Length) && usable[game] != _moduleIndex)
+            {
+                StartSession(usable[game]);
+                BuildMeshes();
+                s = _session;
+            }
+            ImGui.TextWrapped(GameCatalog.Modules[_moduleIndex].Description);
+            DrawSceneChoice(s);
             ImGui.SeparatorText(L.T("Chi gioca"));
             string[] kinds = [L.T("Umano"), L.T("Computer")], levels = LevelNames;
             for (int p = 0; p < 2; p++)
@@ -336,9 +336,9 @@ DrawSceneChoice(s);
             {
                 if (_activePreset != Standard) ImGui.TextDisabled(_activePreset);
             }
-            int fin = _setupKind[0] == 1 && _setupKind[1] != 1 ? 0 : _setupKind[1] == 1 && _setupKind[0] != 1 ? 1 : -1;
-            if (fin >= 0 && _setupLevel[fin] != (int)AiLevel.Campione)
-                ImGui.TextColored(new Vector4(0.95f, 0.75f, 0.30f, 1), L.T("Attenzione: il computer è {0}, non Campione", levels[_setupLevel[fin]]));
+            int computer = _setupKind[0] == 1 && _setupKind[1] != 1 ? 0 : _setupKind[1] == 1 && _setupKind[0] != 1 ? 1 : -1;
+            if (computer >= 0 && _setupLevel[computer] != (int)AiLevel.Campione)
+                ImGui.TextColored(new Vector4(0.95f, 0.75f, 0.30f, 1), L.T("Attenzione: il computer è {0}, non Campione", levels[_setupLevel[computer]]));
 
             SetupRules(s);
             ImGui.Spacing();
