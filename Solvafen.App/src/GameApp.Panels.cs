@@ -236,7 +236,7 @@ public sealed partial class GameApp : IDisposable
         float angle = MathF.Max(_elevation, _effectiveElevation);
         // The 0.4° margin keeps small differences between the chosen and effective elevation from
         // showing the "raised" note.
-        bool board = _effectiveElevation > _elevation + 0.4f;   // alzata oltre la scelta per non toccare la sponda
+        bool raised = _effectiveElevation > _elevation + 0.4f;   // alzata oltre la scelta per non toccare la sponda
         float rad = angle * MathF.PI / 180f;
         uint col = ImGui.GetColorU32(angle <= 5f ? new Vector4(0.25f, 0.8f, 0.35f, 1f)
             : angle <= 15f ? new Vector4(0.95f, 0.8f, 0.25f, 1f) : new Vector4(0.9f, 0.3f, 0.25f, 1f));
@@ -272,7 +272,7 @@ public sealed partial class GameApp : IDisposable
         dl.PathStroke(col, 0, 2.5f * s);
         dl.AddLine(center, center + new Vector2(-r - 8 * s, 0), ImGui.GetColorU32(new Vector4(1f, 1f, 1f, 0.25f)), 1.5f * s);
         string label = $"{angle:0.0}°  " + (angle <= 5f ? L.T("normale") : angle <= 15f ? L.T("massè") : L.T("salto"))
-            + (board ? L.T("  - alzata per non toccare la sponda") : "");
+            + (raised ? L.T("  - alzata per non toccare la sponda") : "");
         dl.AddText(new Vector2(origin.X + 4 * s, origin.Y + 2 * s), col, label);
     }
 

@@ -255,7 +255,8 @@ public sealed partial class GameApp
             if (StudioEnabled && (kb.IsKeyPressed(Key.ControlLeft) || kb.IsKeyPressed(Key.ControlRight) || _studioOpen))
                 StudioKey();
             else
-                ReplayKey(); return;
+                ReplayKey();
+            return;
         }
         if (_studioOpen && StudioKeyDown(key, kb.IsKeyPressed(Key.ShiftLeft) || kb.IsKeyPressed(Key.ShiftRight))) return;
         // Durante la riproduzione valgono solo i comandi di vista, audio,

@@ -302,12 +302,12 @@ public sealed partial class GameApp : IDisposable
         ImGui.InvisibleButton("##timeline_studio", size);
         // The timeline starts at StudioStart, which can be negative (a lead-in before the shot).
         // The span is floored at 1e-6 so Px never divides by zero on a zero-length replay.
-        double t0b = StudioStart, span = Math.Max(r.Duration - t0b, 1e-6);  // può partire sotto zero
+        double start = StudioStart, span = Math.Max(r.Duration - start, 1e-6);  // può partire sotto zero
         // Map clamps to the timeline bounds, so dragging past either end pins the time to
         // StudioStart or Duration.
-        double Map(float x) => t0b + Math.Clamp((x - p.X) / size.X, 0f, 1f) * span;
+        double Map(float x) => start + Math.Clamp((x - p.X) / size.X, 0f, 1f) * span;
         Vector2 m = ImGui.GetIO().MousePos;
-        float Px(double t) => p.X + (float)((t - t0b) / span) * size.X;
+        float Px(double t) => p.X + (float)((t - start) / span) * size.X;
 
         // Camere nella metà alta, IN/OUT nella metà bassa
         int hitKey = -1, hitMark = 0;
@@ -398,7 +398,7 @@ public sealed partial class GameApp : IDisposable
         // ombra fuori da IN/OUT, IN/OUT, playhead.
         var dl = ImGui.GetWindowDrawList();
         dl.AddRectFilled(p, p + size, ImGui.GetColorU32(new Vector4(0.08f, 0.08f, 0.09f, 1f)), 4f * k);
-        if (t0b < 0d)
+        if (start < 0d)
         {
             // The part of the track before time zero is tinted to mark the lead-in.
             dl.AddRectFilled(p, new Vector2(Px(0d), p.Y + size.Y), ImGui.GetColorU32(new Vector4(0.20f, 0.14f, 0.08f, 1f)), 4f * k);
@@ -422,8 +422,8 @@ public sealed partial class GameApp : IDisposable
         {
             var km = new Vector2(Px(_clip.Cams[i].T), p.Y + 14f * k);
             bool hot = i == hitKey || i == _dragKey;
-            float km_s = (hot ? 11 : 8) * k;
-            dl.AddQuadFilled(km + new Vector2(0, -km_s), km + new Vector2(km_s, 0), km + new Vector2(0, km_s), km + new Vector2(-km_s, 0),
+            float kmSize = (hot ? 11 : 8) * k;
+            dl.AddQuadFilled(km + new Vector2(0, -kmSize), km + new Vector2(kmSize, 0), km + new Vector2(0, kmSize), km + new Vector2(-kmSize, 0),
                 ImGui.GetColorU32(hot ? new Vector4(1f, 0.92f, 0.45f, 1f) : new Vector4(0.96f, 0.77f, 0.1f, 1f)));
         }
 
@@ -432,7 +432,7 @@ public sealed partial class GameApp : IDisposable
         uint shade = ImGui.GetColorU32(new Vector4(0f, 0f, 0f, 0.55f));
         // Shading is drawn only where the marks sit inside the timeline, so nothing is drawn when
         // IN is at the start or OUT is at the end.
-        if (mIn > t0b)
+        if (mIn > start)
         {
             dl.AddRectFilled(p, new Vector2(Px(mIn), p.Y + size.Y), shade);
         }

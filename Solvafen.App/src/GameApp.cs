@@ -168,7 +168,8 @@ public sealed partial class GameApp : IDisposable
     private float _perfMs;
 
     private (CueShot Shot, int Ball, bool ByHand)? _firedShot;
-    private (CueShot Shot, int Ball, bool ByHand)? _recordingCue;  private (CueShot Shot, int Ball, bool ByHand)? _lastShotCue;
+    private (CueShot Shot, int Ball, bool ByHand)? _recordingCue;
+    private (CueShot Shot, int Ball, bool ByHand)? _lastShotCue;
     private (CueShot Shot, int Ball, bool ByHand)? _clipCue;
     private bool _studioBooked;
     private bool _studioOpen;
