@@ -15,7 +15,7 @@ namespace Solvafen.App;
 /// </summary>
 public sealed partial class GameApp : IDisposable
 {
-    /// <summary>Contenuto del pannello Moduli.</summary>
+    /// <summary>Contenuto della scheda Partita.</summary>
     private void PartitaContent()
     {
         // The session is read once at the start, so the whole panel draws one session even if the

@@ -21,7 +21,7 @@ namespace Solvafen.App;
 
 public sealed partial class GameApp : IDisposable
 {
-    private int _assist = 1; // 0 nulla, 1 traiettorie, 2 tutto
+    private int _assist = 1; // da 0 (spento) a AssistMax (percorsi di tutte le bilie)
     private string _pathsWanted = "";
     private readonly Mesh _assistMesh = new("Aiuto", new Material("Aiuto", new Vector4(1f, 1f, 1f, 0.80f), 1f, 0f));
     private readonly OrbitCamera _camera = new();
