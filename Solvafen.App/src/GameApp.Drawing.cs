@@ -55,8 +55,8 @@ public sealed partial class GameApp : IDisposable
         float spot = (float)t.HalfLength / 2f;
         _shader.Set("uClothSpots", new Vector3(-spot, 0f, spot));
         _shader.Set("uClothWear", Math.Clamp(((float)_environment.ClothWear - 1f) / 0.8f, 0, 1));
-        double filt = Math.Clamp(_environment.ClothHumidity - 0.015 * (_environment.SlateTemperature - _environment.AmbientTemperature), 0.05, 1d);
-        _shader.Set("uClothWetCenter", Look(filt));
+        double centerHumidity = Math.Clamp(_environment.ClothHumidity - 0.015 * (_environment.SlateTemperature - _environment.AmbientTemperature), 0.05, 1d);
+        _shader.Set("uClothWetCenter", Look(centerHumidity));
         _shader.Set("uClothWetEdge",   Look(_environment.ClothHumidity + 0.05));
     }
 
