@@ -275,7 +275,7 @@ public static class BoccettePlanner
 
         // Player p owns balls p*4 through p*4+3. Only balls on the table count, and distances are
         // sorted so index 0 is the closest.
-        List<double> Dists(int player) => Enumerable.Range(player * 4, 4)
+        List<double> Dists(int player) => Enumerable.Range(player * BoccetteSpecs.BoccettePerPlayer, BoccetteSpecs.BoccettePerPlayer)
             .Where(i => after.Balls[i].OnTable)
             .Select(i => (after.Balls[i].Position - pal.Position).Length)
             .Order().ToList();

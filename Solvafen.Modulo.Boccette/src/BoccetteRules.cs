@@ -11,11 +11,11 @@ namespace Solvafen.Modulo.Boccette
     {
         const int Pal = 8;
 
-        public static string Name(int ball) => ball == 8
+        public static string Name(int ball) => ball == Pal
             ? L.T("pallino")
             : BoccetteSpecs.Owner(ball) == 0
                 ? L.T("bianca {0}", ball + 1)
-                : L.T("rossa {0}", ball - 4 + 1);
+                : L.T("rossa {0}", ball - BoccetteSpecs.BoccettePerPlayer + 1);
 
         /// <summary>Points of one knocked pin.</summary>
         public static int PinValue(PinKind kind, bool redAlone, bool indirect)
@@ -193,7 +193,7 @@ namespace Solvafen.Modulo.Boccette
             foreach (var b in ev.Where(e => e.Type == SimEventType.BallPocket))
             {
                 // A pocketed pallino adds only a note and scores for no one.
-                if (b.A == 8) notes.Add(L.T("pallino in buca"));
+                if (b.A == Pal) notes.Add(L.T("pallino in buca"));
                 else if (BoccetteSpecs.Owner(b.A) == player)
                 {
                     theirs += 2;

@@ -171,16 +171,16 @@ public sealed class BoccetteSession : IGameSession
     }
 
     /// <summary>Boccette del giocatore ancora da giocare nella coppia.</summary>
-    public int Left(int player) => Enumerable.Range(player * 4, 4).Count(i => !Played[i]);
+    public int Left(int player) => Enumerable.Range(player * PerPlayer, PerPlayer).Count(i => !Played[i]);
 
     /// <summary>Numero canonico della prossima boccetta (in ordine) del giocatore.</summary>
     private int NextBoccetta(int player)
     {
-        for (int i = player * 4; i < (player + 1) * 4; i++)
+        for (int i = player * PerPlayer; i < (player + 1) * PerPlayer; i++)
             if (!Played[i]) return i;
         // When the player has no boccette left, the first one is returned so ShooterBall still
         // names a valid ball.
-        return player * 4;
+        return player * PerPlayer;
     }
 
     /// <summary>Posizione di pre-tiro valida? Dietro la riga di rilascio, dentro il campo e
@@ -195,7 +195,7 @@ public sealed class BoccetteSession : IGameSession
         double hl = sim.Table.HalfLength, hw = sim.Table.HalfWidth;
         // The release point must be at least 0.2 m plus one radius behind the centre line, and 3
         // mm inside the cushions at both ends and both sides.
-        if (x > -0.2 - r || x < -hl + r + 3e-3 ||
+        if (x > BoccetteSpecs.PallinoReleaseLine - r || x < -hl + r + 3e-3 ||
             Math.Abs(z) > hw - r - 3e-3) return false;
         var p = new Vec3(x, r, z);
         for (int i = 0; i < sim.Balls.Length; i++)
@@ -362,7 +362,7 @@ public sealed class BoccetteSession : IGameSession
         var pal = Sim.Balls[Pal];
         if (!pal.OnTable) return double.PositiveInfinity;
         double best = double.PositiveInfinity;
-        for (int i = player * 4; i < (player + 1) * 4; i++)
+        for (int i = player * PerPlayer; i < (player + 1) * PerPlayer; i++)
         {
             var b = Sim.Balls[i];
             if (!b.OnTable || !Played[i]) continue;
@@ -385,7 +385,7 @@ public sealed class BoccetteSession : IGameSession
         var sides = new List<List<double>>();
         for (int p = 0; p < 2; p++)
         {
-            var d = Enumerable.Range(p * 4, 4).Where(i => Sim.Balls[i].OnTable && Played[i])
+            var d = Enumerable.Range(p * PerPlayer, PerPlayer).Where(i => Sim.Balls[i].OnTable && Played[i])
                 .Select(i => (Sim.Balls[i].Position - pal.Position).Length).ToList();
             sides.Add(d);
         }
