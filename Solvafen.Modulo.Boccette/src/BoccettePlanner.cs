@@ -180,14 +180,14 @@ public static class BoccettePlanner
             return list;
         }
 
-        var peri = sim.Balls[Pal];
+        var pal = sim.Balls[Pal];
         var r = sim.Balls[bat].Radius;
         var hx = sim.Table.HalfLength;
         var hz = sim.Table.HalfWidth;
 
         // Aim points we try to hit the battente toward.
         var targets = new List<(Vec3 pos, double radius, string label)>();
-        if (peri.OnTable) targets.Add((peri.Position, peri.Radius, "pallino"));
+        if (pal.OnTable) targets.Add((pal.Position, pal.Radius, "pallino"));
         if (sit.Stage == BoccetteStage.Gioco)
             for (var i = 0; i < Pal; i++)
             {
@@ -202,7 +202,7 @@ public static class BoccettePlanner
         foreach (var (x0, z0) in playZ)
         {
             var release = new Vec3(x0, 0, z0);
-            foreach (var (tgt, bb, label) in targets)
+            foreach (var (tgt, tgtR, label) in targets)
             {
                 // Direct approach toward the target…
                 var directYaw = Math.Atan2(tgt.Z - z0, tgt.X - x0);
@@ -211,15 +211,15 @@ public static class BoccettePlanner
                         list.Add(new Candidate(x0, z0, directYaw + dy * Math.PI / 180, speed, $"bocciata: {label}"));
 
                 // …or driving it toward one of the walls.
-                foreach (var (wall, what) in new[] { (new Vec3(2 * (hx - bb), 0, 0), "sponda alta"),
-                                                     (new Vec3(0, 0, 2 * (hz - bb)), "sponda destra"),
-                                                     (new Vec3(0, 0, -2 * (hz - bb)), "sponda sinistra") })
+                foreach (var (wall, what) in new[] { (new Vec3(2 * (hx - tgtR), 0, 0), "sponda alta"),
+                                                     (new Vec3(0, 0, 2 * (hz - tgtR)), "sponda destra"),
+                                                     (new Vec3(0, 0, -2 * (hz - tgtR)), "sponda sinistra") })
                 {
                     var dir = (wall - tgt.Horizontal).Normalized();
                     // Ghost-ball point: the battente's centre must touch the target at distance r
-                    // + bb, on the side opposite the wall, to push it along dir. The point is
+                    // + tgtR, on the side opposite the wall, to push it along dir. The point is
                     // taken relative to the release spot.
-                    var ghostCenter = tgt.Horizontal - dir * (r + bb) - release;
+                    var ghostCenter = tgt.Horizontal - dir * (r + tgtR) - release;
                     var cut = Vec3.Dot(ghostCenter.Normalized(), dir);
                     // Approaches too thin to drive the target toward the wall are skipped. A
                     // cosine below 0.25 means the approach is more than about 75.5 degrees off the
@@ -238,18 +238,18 @@ public static class BoccettePlanner
                 foreach (var (tgt, _, label) in targets)
                 {
                     if (!NeedsLob(sim, bat, release, tgt)) continue;
-                    var loft = Math.Atan2(tgt.Z - z0, tgt.X - x0);
+                    var lobYaw = Math.Atan2(tgt.Z - z0, tgt.X - x0);
                     foreach (var dy in new[] { -2.0, 0, 2.0 })
                         foreach (var archEleva in new[] { 0.20, 0.35 })
                             foreach (var speed in Linspace(1.0, 4.4, Steps(6)))
-                                list.Add(new Candidate(x0, z0, loft + dy * Math.PI / 180, speed,
+                                list.Add(new Candidate(x0, z0, lobYaw + dy * Math.PI / 180, speed,
                                     $"lancio a volo: {label}", Elev: archEleva, Height: LobHeight));
                 }
 
             // Approaching the pallino.
-            if (sit.Stage == BoccetteStage.Gioco && peri.OnTable)
+            if (sit.Stage == BoccetteStage.Gioco && pal.OnTable)
             {
-                var approach = Math.Atan2(peri.Position.Z - z0, peri.Position.X - x0);
+                var approach = Math.Atan2(pal.Position.Z - z0, pal.Position.X - x0);
                 foreach (var dy in Linspace(-4, 4, Steps(9)))
                     foreach (var speed in Linspace(0.5, 2.3, Steps(10)))
                         list.Add(new Candidate(x0, z0, approach + dy * Math.PI / 180, speed, "accosto"));
@@ -263,10 +263,10 @@ public static class BoccettePlanner
         if (sit.Stage == BoccetteStage.PallinoPlacement)
         {
             if (r.Foul) return -20;
-            var peri = after.Balls[Pal].Position;
+            var palPos = after.Balls[Pal].Position;
             // The best placement puts the pallino at x 0.95 and |z| 0.18. For example, (1.0, 0.1)
             // scores -0.05 - 0.08 = -0.13.
-            return -Math.Abs(peri.X - 0.95) - Math.Abs(Math.Abs(peri.Z) - 0.18);
+            return -Math.Abs(palPos.X - 0.95) - Math.Abs(Math.Abs(palPos.Z) - 0.18);
         }
 
         double value = r.PointsToShooter - r.PointsToOpponent - (r.Foul ? 2 : 0);

@@ -40,10 +40,10 @@ namespace Solvafen.Modulo.Boccette
             // ----- the pallino round -----
             if (turn.Stage == BoccetteStage.PallinoPlacement)
             {
-                var bb = sim.Balls[Pal];
+                var pal = sim.Balls[Pal];
                 // The pallino is in play only if it is still on the table, its centre lies at
                 // least one radius past X = 0, and no pin fell.
-                if (bb.OnTable && bb.Position.X >= bb.Radius && down.Count == 0)
+                if (pal.OnTable && pal.Position.X >= pal.Radius && down.Count == 0)
                     return new BoccetteVerdict(0, 0, false, false, false, false, new[] { L.T("pallino in gioco: ora la bocciata d'acchito") });
                 notes.Add(down.Count > 0 ? L.T("il pallino abbatte birilli") : L.T("il pallino non supera del tutto la mezzeria"));
                 notes.Add(L.T("pallino in penitenza alta: accosto o bocciata, punti semplici (art. 11)"));
@@ -66,9 +66,9 @@ namespace Solvafen.Modulo.Boccette
                 {
                     // Points of a cancelled acchito are counted with simple values and all go to
                     // the opponent, whoever earned them.
-                    var (a0, b0, _) = Score(turn, ev, down, sim, notes, simple: true);
+                    var (shooterPoints, opponentPoints, _) = Score(turn, ev, down, sim, notes, simple: true);
                     notes.Insert(0, L.T("acchito: il pallino non è colpito direttamente; boccetta annullata, punti all'avversario (art. 16)"));
-                    return new BoccetteVerdict(0, a0 + b0, false, true, true, false, notes);
+                    return new BoccetteVerdict(0, shooterPoints + opponentPoints, false, true, true, false, notes);
                 }
                 // a falling bocciata in the bottom hole (high end) counts 2 for the opponent (art. 11)
                 var pocket = ev.FirstOrDefault(e => e.Type == SimEventType.BallPocket && e.A == bat,
@@ -114,20 +114,20 @@ namespace Solvafen.Modulo.Boccette
                 if (foul != null)
                 {
                     notes.Add(L.T("TIRO IRREGOLARE: ") + foul);
-                    int p0 = 0;
+                    int points = 0;
                     if (shotPoints)
                     {
-                        var (cp, oop, _) = Score(turn, ev, down, sim, notes, turn.SimpleValues);
-                        p0 = cp + oop;
-                        if (p0 > 0) notes.Add(L.T("punti all'avversario: {0}", p0));
+                        var (shooterPoints, opponentPoints, _) = Score(turn, ev, down, sim, notes, turn.SimpleValues);
+                        points = shooterPoints + opponentPoints;
+                        if (points > 0) notes.Add(L.T("punti all'avversario: {0}", points));
                     }
                     notes.Add(L.T("si rimette il tavolo com'era, la boccetta è annullata"));
-                    return new BoccetteVerdict(0, p0, true, true, false, false, notes);
+                    return new BoccetteVerdict(0, points, true, true, false, false, notes);
                 }
             }
 
-            var (ctr, opp, scored) = Score(turn, ev, down, sim, notes, turn.SimpleValues);
-            if (ctr + opp == 0)
+            var (toShooter, toOpponent, scored) = Score(turn, ev, down, sim, notes, turn.SimpleValues);
+            if (toShooter + toOpponent == 0)
             {
                 if (notes.Count == 0) notes.Add(mine.Count > 0 ? L.T("accosto") : L.T("nessun punto"));
                 return new BoccetteVerdict(0, 0, false, false, false, false, notes);
@@ -138,10 +138,10 @@ namespace Solvafen.Modulo.Boccette
             if (scored)
             {
                 notes.Add(L.T("punti all'avversario (art. 13)"));
-                return new BoccetteVerdict(0, ctr + opp, false, false, false, false, notes);
+                return new BoccetteVerdict(0, toShooter + toOpponent, false, false, false, false, notes);
             }
 
-            return new BoccetteVerdict(ctr, 0, false, false, false, false, notes);
+            return new BoccetteVerdict(toShooter, 0, false, false, false, false, notes);
         }
 
         static bool FullyUp(BoccetteTurn turn, int ball, Simulation sim)
@@ -157,9 +157,9 @@ namespace Solvafen.Modulo.Boccette
             bool scored = false;
             // Only the battente's first ball contact matters; with none, tBall is infinite and any
             // earlier rail counts.
-            var set = ev.FirstOrDefault(e => e.Type == SimEventType.BallBall && (e.A == bat || e.B == bat),
+            var contact = ev.FirstOrDefault(e => e.Type == SimEventType.BallBall && (e.A == bat || e.B == bat),
                       new SimEvent(double.PositiveInfinity, SimEventType.CueStrike, -1, -1, -1, 0, 0));
-            double tBall = set.Time;
+            double tBall = contact.Time;
             // Simple values turn off the +1 for a rail touched before the first contact.
             bool indirect = !simple && ev.Any(e => e.Type == SimEventType.BallCushion && e.A == bat && e.Time < tBall);
             // redAlone checks the kind of the only felled pin; with zero or two or more pins it is
@@ -169,15 +169,15 @@ namespace Solvafen.Modulo.Boccette
             foreach (var p in down)
             {
                 int v = PinValue(sim.Castello[p.A].Kind, redAlone, indirect);
-                int def = p.Agent;
+                int agent = p.Agent;
                 // A negative Agent means no ball is credited, so the pin counts for the shooter; a
                 // pin felled by the shooter's own ball always goes to the opponent.
-                if (def >= 0 && BoccetteSpecs.Owner(def) == player)
+                if (agent >= 0 && BoccetteSpecs.Owner(agent) == player)
                 {
                     theirs += v;
-                    notes.Add(L.T("birillo ({0}) abbattuto dalla {1}: punti all'avversario", v, Name(def)));
+                    notes.Add(L.T("birillo ({0}) abbattuto dalla {1}: punti all'avversario", v, Name(agent)));
                 }
-                else if (def < 0 || GoodPinShot(ev, bat, def, out _))
+                else if (agent < 0 || GoodPinShot(ev, bat, agent, out _))
                 {
                     mine += v;
                     notes.Add(L.T("birillo: {0}", v) + (indirect ? L.T(" (tiro indiretto, +1)") : ""));
@@ -185,7 +185,7 @@ namespace Solvafen.Modulo.Boccette
                 else
                 {
                     // Called again only to get the shot kind for the note.
-                    GoodPinShot(ev, bat, def, out var bad);
+                    GoodPinShot(ev, bat, agent, out var bad);
                     theirs += v;
                     notes.Add(L.T("birillo ({0}) con tiro {1}: punti all'avversario (art. 9.2)", v, bad));
                 }
@@ -223,19 +223,19 @@ namespace Solvafen.Modulo.Boccette
         static bool GoodPinShot(List<SimEvent> ev, int bat, int k, out string kind)
         {
             kind = L.T("diretto");
-            var set = ev.FirstOrDefault(e => e.Type == SimEventType.BallBall && (e.A == k || e.B == k),
+            var contact = ev.FirstOrDefault(e => e.Type == SimEventType.BallBall && (e.A == k || e.B == k),
                 new SimEvent(-1, SimEventType.CueStrike, -1, -1, -1, 0, 0));
             // A ball that never touched another ball counts as a carom, so its pins go to the
             // shooter.
-            if (set.Type != SimEventType.BallBall) return true;
-            int second = set.A == k ? set.B : set.A;
+            if (contact.Type != SimEventType.BallBall) return true;
+            int second = contact.A == k ? contact.B : contact.A;
             double tPin = ev.FirstOrDefault(e => e.Type == SimEventType.BallPin && e.A == k,
                 new SimEvent(double.PositiveInfinity, SimEventType.CueStrike, -1, -1, -1, 0, 0)).Time;
             // A rail or a further ball contact between the first contact and the pin hit makes the
             // shot valid.
-            if (ev.Any(e => e.Type == SimEventType.BallCushion && e.A == k && e.Time > set.Time && e.Time < tPin))
+            if (ev.Any(e => e.Type == SimEventType.BallCushion && e.A == k && e.Time > contact.Time && e.Time < tPin))
                 return true;
-            if (ev.Any(e => e.Type == SimEventType.BallBall && (e.A == k || e.B == k) && e.Time > set.Time && e.Time < tPin))
+            if (ev.Any(e => e.Type == SimEventType.BallBall && (e.A == k || e.B == k) && e.Time > contact.Time && e.Time < tPin))
             {
                 kind = L.T("di falsa carambola");
                 return true;
@@ -244,12 +244,12 @@ namespace Solvafen.Modulo.Boccette
             // ball first; otherwise it is a traversino or a friso.
             if (second == bat)
             {
-                if (ev.Any(e => e.Type == SimEventType.BallBall && (e.A == bat || e.B == bat) && e.A != k && e.B != k && e.Time < set.Time))
+                if (ev.Any(e => e.Type == SimEventType.BallBall && (e.A == bat || e.B == bat) && e.A != k && e.B != k && e.Time < contact.Time))
                 {
                     kind = L.T("a carambola");
                     return true;
                 }
-                bool rail = ev.Any(e => e.Type == SimEventType.BallCushion && e.A == bat && (e.B == 2 || e.B == 3) && e.Time < set.Time);
+                bool rail = ev.Any(e => e.Type == SimEventType.BallCushion && e.A == bat && (e.B == 2 || e.B == 3) && e.Time < contact.Time);
                 kind = rail ? L.T("di traversino") : L.T("di friso");
                 return false;
             }

@@ -339,18 +339,18 @@ public sealed class BoccetteSession : IGameSession
 
     private void NextTurnOrEndGiocata()
     {
-        int lp = Left(0), lg = Left(1);
-        if (lp == 0 && lg == 0) { EndGiocata(); return; }
-        if (lp == 0) CurrentPlayer = 1;
-        else if (lg == 0) CurrentPlayer = 0;
+        int left0 = Left(0), left1 = Left(1);
+        if (left0 == 0 && left1 == 0) { EndGiocata(); return; }
+        if (left0 == 0) CurrentPlayer = 1;
+        else if (left1 == 0) CurrentPlayer = 0;
         else
         {
-            double dp = BestDistance(0), dg = BestDistance(1);
+            double d0 = BestDistance(0), d1 = BestDistance(1);
             // The player whose best played boccetta is farther from the pallino shoots next.
             // Distances within 0.5 mm count as a tie, and a tie goes to whoever shot last. If both
             // are infinite the difference is NaN, both comparisons are false, and player 1 is
             // chosen.
-            CurrentPlayer = Math.Abs(dp - dg) < 5e-4 ? _lastShooter : dp > dg ? 0 : 1;
+            CurrentPlayer = Math.Abs(d0 - d1) < 5e-4 ? _lastShooter : d0 > d1 ? 0 : 1;
         }
         BeginTurn();
     }
