@@ -53,8 +53,8 @@ public static class BoccettePlanner
             // Each worker writes only its own slot, so no locking is needed and results keep the
             // candidate order.
             var scored = new (Candidate c, double v)[cs.Count];
-            System.Threading.Tasks.Parallel.For(0, cs.Count,
-                new System.Threading.Tasks.ParallelOptions { CancellationToken = ct },
+            Parallel.For(0, cs.Count,
+                new ParallelOptions { CancellationToken = ct },
                 i => scored[i] = (cs[i], Score(cs[i], 0, 0)));
             return [.. scored];
         }
@@ -95,8 +95,8 @@ public static class BoccettePlanner
         {
             var top = scored.Take(10).ToList();
             var robust = new double[top.Count];
-            System.Threading.Tasks.Parallel.For(0, top.Count,
-                new System.Threading.Tasks.ParallelOptions { CancellationToken = ct }, i =>
+            Parallel.For(0, top.Count,
+                new ParallelOptions { CancellationToken = ct }, i =>
             {
                 // Each index gets its own seed, so the noisy replays stay reproducible no matter
                 // how threads are scheduled.
@@ -111,14 +111,13 @@ public static class BoccettePlanner
             var bi = Enumerable.Range(0, top.Count).MaxBy(i => robust[i]);
             (best, bestScore) = (top[bi].c, robust[bi]);
         }
-        var c = best;
-        var strike = new CueShot(c.Yaw, c.Elev, 0, Tip, c.Speed, c.Height);
+        var strike = new CueShot(best.Yaw, best.Elev, 0, Tip, best.Speed, best.Height);
         // err scales this throw's noise, so the same level can throw better or worse from one turn
         // to the next.
         var (err, noviceBlunder) = AiTuning.Roll(level, rng);
-        var shot = strike with { Yaw = c.Yaw + Gauss(rng) * hand.yaw * err * Math.PI / 180,
-                                 CueSpeed = Math.Clamp(c.Speed * (1 + Gauss(rng) * hand.pow * err), 0.1, 7.0) };
-        return new PlannedShot(shot, strike, (c.X, c.Z), bestScore, c.Kind, sims, noviceBlunder);
+        var shot = strike with { Yaw = best.Yaw + Gauss(rng) * hand.yaw * err * Math.PI / 180,
+                                 CueSpeed = Math.Clamp(best.Speed * (1 + Gauss(rng) * hand.pow * err), 0.1, 7.0) };
+        return new PlannedShot(shot, strike, (best.X, best.Z), bestScore, best.Kind, sims, noviceBlunder);
     }
 
     private static bool NeedsLob(Simulation sim, int bat, Vec3 from, Vec3 target)

@@ -8,7 +8,6 @@ using Solvafen.Core.Mathematics;
 using Solvafen.Core.Physics;
 using Solvafen.Core.Specs;
 using Solvafen.Core.Lingue;
-using Math = System.Math;
 
 namespace Solvafen.Modulo.Boccette;
 

@@ -17,7 +17,7 @@ public static class BoccetteSpecs
     /// <summary>
     /// Index order must match Owner: eight boccette first, then the pallino last at index Pallino.
     /// </summary>
-    public static System.Collections.Generic.IReadOnlyList<BallSpec> Balls { get; } =
+    public static IReadOnlyList<BallSpec> Balls { get; } =
         [.. Enumerable.Range(0, 8).Select(_ => Boccetta), PallinoSpec];
     public static TableSpec Table { get; } = new() { HasPockets = true };
     public static PinSpec Pin { get; } = new()
@@ -34,8 +34,8 @@ public static class BoccetteSpecs
     /// <summary>
     /// Only the first five spots of the castello layout are used, spaced CastelloPitch apart.
     /// </summary>
-    public static System.Collections.Generic.IReadOnlyList<PinSpot> Castello() => [.. Spots.Castello(CastelloPitch).Take(5)];
-    public static System.Collections.Generic.IReadOnlyList<System.Numerics.Vector2> Penitenze(TableSpec t) =>
+    public static IReadOnlyList<PinSpot> Castello() => [.. Spots.Castello(CastelloPitch).Take(5)];
+    public static IReadOnlyList<System.Numerics.Vector2> Penitenze(TableSpec t) =>
         [new((float)(t.HalfLength - 0.1), 0),
          new((float)(t.HalfLength / 2), 0),
          new((float)(-t.HalfLength / 2), 0),
