@@ -81,7 +81,7 @@ public static class BoccettePlanner
         // variants.
         var refine = Evaluate([.. scored.OrderByDescending(s => s.v).Take(big ? 6 : 2)
                                 .Select(s => s.c).SelectMany(c =>
-                                    from dy in new double[] { -0.6, -0.3, -0.15, LobHeight, Tip, 0.6 }
+                                    from dy in new double[] { -0.6, -0.3, -0.15, 0.15, 0.3, 0.6 }
                                     from k in new double[] { 0.92, 1.0, 1.08 }
                                     select c with { Yaw = c.Yaw + dy * Math.PI / 180,
                                                     Speed = c.Speed * k })]);

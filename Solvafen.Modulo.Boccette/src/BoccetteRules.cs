@@ -86,7 +86,7 @@ namespace Solvafen.Modulo.Boccette
             // ----- the gioco fouls (art. 8/9.3): tiro irregolare – boccetta annullata, points to the opponent -----
             if (turn.Stage == BoccetteStage.Gioco)
             {
-                string foul = null;
+                string? foul = null;
                 var shotPoints = true;
                 // Rails 2 and 3 with X < 0 before the first ball contact make the foul; a later
                 // rail contact does not.
