@@ -97,7 +97,7 @@ public sealed class BoccetteSession : IGameSession
             sim.PlaceBall(Pal, p.X, p.Y);
         });
 
-    public Func<CancellationToken, PlannedShot?> ComputerPlan(Simulation snapshot, AiLevel level, int seed)
+    public Func<CancellationToken, PlannedShot> ComputerPlan(Simulation snapshot, AiLevel level, int seed)
     {
         // Player, turn and shooter are captured now, so the plan uses this turn even if the
         // session moves on before the delegate runs.
