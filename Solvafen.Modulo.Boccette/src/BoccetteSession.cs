@@ -525,7 +525,7 @@ public sealed class BoccetteSession : IGameSession
         Array.Copy(s.Scores, Scores, 2);
         Array.Copy(s.Names, PlayerNames, 2);
         CurrentPlayer = s.CurrentPlayer;
-        // A saved BallsMoving phase cannot be resumed, because no shot is running after a load. It
+        // A saved Rolling phase cannot be resumed, because no shot is running after a load. It
         // becomes Aiming instead.
         Phase = s.Phase == GamePhase.Rolling ? GamePhase.Aiming : s.Phase;
         Stage = s.Stage;

@@ -5,10 +5,10 @@ using System.Collections.Generic;
 /// <summary>Point valutation of one Boccette turn.</summary>
 /// <param name="ToShooter">Points awarded to the shooter.</param>
 /// <param name="ToOpponent">Points awarded to the opponent.</param>
-/// <param name="Irregular">True if the shot was stale (not fully observed).</param>
-/// <param name="Burn">True if the valuation was a burn (no stima).</param>
-/// <param name="PallinoToPenitenza">True if the shooter's pallino ended in the penitenza zone.</param>
-/// <param name="PlacementFailed">True if the placement step aborted.</param>
+/// <param name="Irregular">True if the shot was irregular: the table is put back as it was.</param>
+/// <param name="Burn">True if the thrown boccetta is cancelled and taken off the table.</param>
+/// <param name="PallinoToPenitenza">True if the pallino goes back on a penitenza spot.</param>
+/// <param name="PlacementFailed">True if the pallino was not put in play: the giocata goes on with simple values.</param>
 /// <param name="Notes">Free-form annotations describing the decisions taken.</param>
 public sealed record BoccetteVerdict(
     int ToShooter,
