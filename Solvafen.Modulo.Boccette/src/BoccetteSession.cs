@@ -470,7 +470,7 @@ public sealed class BoccetteSession : IGameSession
 
     /// <summary>Punti dell'evento del tiro per il tabellone: birillo abbattuto (valore del
     /// birillo) o boccetta in buca (+2), con la posizione dove mostrarli.</summary>
-    /// <returns>Punti dell'evento, marcati se vanno all'avversario; null se l'evento non ne dà.</returns>
+    /// <returns>Punti dell'evento, marcati se vanno a chi tira; null se l'evento non ne dà.</returns>
     public LivePoint? LivePoints(int index)
     {
         var events = Sim.Events;
@@ -480,16 +480,16 @@ public sealed class BoccetteSession : IGameSession
         {
             int v = BoccetteRules.PinValue(Sim.Castello[e.A].Kind, false, false);
             // A pin felled with no agent, or by a ball the current player does not own, is marked
-            // as going to the opponent.
-            bool bad = e.Agent < 0 || BoccetteSpecs.Owner(e.Agent) != _turn.Player;
-            return new LivePoint(v, bad, $"+{v}", Sim.PinSpotWorld(e.A) + new Vec3(0, 0.03, 0));
+            // as going to the shooter.
+            bool toShooter = e.Agent < 0 || BoccetteSpecs.Owner(e.Agent) != _turn.Player;
+            return new LivePoint(v, toShooter, $"+{v}", Sim.PinSpotWorld(e.A) + new Vec3(0, 0.03, 0));
         }
         // A pallino falling into a pocket scores nothing here. Only boccette in a pocket show +2.
         if (e.Type == SimEventType.BallPocket && e.A != Pal)
         {
-            bool bad = BoccetteSpecs.Owner(e.A) != _turn.Player;
+            bool toShooter = BoccetteSpecs.Owner(e.A) != _turn.Player;
             var c = Sim.Geometry.Holes[e.B].Center;
-            return new LivePoint(2, bad, "+2", c + new Vec3(0, 0.05, 0));
+            return new LivePoint(2, toShooter, "+2", c + new Vec3(0, 0.05, 0));
         }
         return null;
     }
