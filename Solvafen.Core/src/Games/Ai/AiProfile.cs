@@ -3,11 +3,10 @@ using Solvafen.Core.Physics;
 namespace Solvafen.Core.Games.Ai;
 
 /// <summary>
-/// The stage two AI strength: how large and how warped the shot family the evaluator searches is, how aggressive
+/// The AI strength: how large and how warped the shot family the evaluator searches is, how aggressive
 /// its intents are, how much it cares about where the cue ball is left, how hard it tries to make the shot and
-/// where the cue ball lands, and how it plans the reply. Full artificial intelligence ([REF-011]) in simplified
-/// and transparent form, following Felt's rating classes and handicap scale ([REF-004], Appendix H); proposal §4.3;
-/// stage 2 §2.3, §3.3.
+/// where the cue ball lands, and how it plans the reply. Full artificial intelligence in simplified
+/// and transparent form, following Felt's rating classes and handicap scale.
 /// </summary>
 /// <remarks>Perception (which balls count as prohibited) lives in the legality evaluator, which decides legality.</remarks>
 public sealed record AiProfile(
@@ -34,7 +33,7 @@ public sealed record AiProfile(
     /// The fastest shot the level trusts itself to take: the lower ratings do not control a very fast ball. It
     /// bounds both the powers a ball's surroundings are probed at and the powers deepened: an expert looks ahead and
     /// plans the cue ball's follow-on at the fastest shot it will play, so the cue ball always has a landing ball.
-    /// Masters roll back to projecting their best candidates at full simulation budget ([V3]). Stage 3 §12.3.
+    /// Masters roll back to projecting their best candidates at full simulation budget.
     /// </summary>
     public double MaxCueSpeed => Level switch
     {
@@ -46,13 +45,11 @@ public sealed record AiProfile(
     };
 
     /// <summary>
-    /// The display name of a level. Stage 1's <c>English</c> and <c>Russian</c> sets, which shared one evaluator
-    /// and differed only here and in the imprecision, collapsed: the levels now differ in both, so both carry
-    /// their own. Stage 3 §7.2, §12.1.
+    /// The display name of a level.
     /// </summary>
     public static string Name(AiLevel level) => level.ToString();
 
-    /// <summary>The named level on the stage two calibration: Principiante, Dilettante, Esperto, Asso, Campione, Top, Perfetto.</summary>
+    /// <summary>The named level: Principiante, Dilettante, Esperto, Asso, Campione, Top, Super.</summary>
     public static AiProfile For(AiLevel level)
     {
         // The five error values come from the tuning table rather than from the literals in
@@ -60,7 +57,7 @@ public sealed record AiProfile(
         // what For returns without touching the behavioural shape of that level.
         var imprecision = AiTuning.Get(level);
         // The with-expression keeps every behavioural field of Defaults and replaces only the five
-        // error fields. The error numbers written in Defaults, including the Top and Perfetto
+        // error fields. The error numbers written in Defaults, including the Top and Super
         // overrides of Campione, never reach a profile built through For; they only apply when
         // Defaults is called directly. Any error field added to the record later must also be
         // copied here, or For will silently keep the Defaults value for it. Powers and Tips are
@@ -78,8 +75,8 @@ public sealed record AiProfile(
 
     /// <summary>
     /// The behavioural profile of a level, without its imprecision. Every level is the same planning shape over its
-    /// own powers, tips, intents, leave weight and perception ([STAGE3-PROPOSAL] §9); they differ in how much of
-    /// it they use, where the cue ball lands and how they react. Stage 3 §5 (the curve and regimes P1–P2), §9.
+    /// own powers, tips, intents, leave weight and perception; they differ in how much of
+    /// it they use, where the cue ball lands and how they react.
     /// </summary>
     public static AiProfile Defaults(AiLevel level) => level switch
     {

@@ -3,15 +3,13 @@ using Solvafen.Core.Physics;
 namespace Solvafen.Core.Games.Ai;
 
 /// <summary>
-/// The shot the AI plays: what `IGame.ChooseShot` returns once legality is known. Proposal §4.3;
-/// stage 2 §3.3.
+/// The shot the AI plays: what the plan from `IGameSession.ComputerPlan` returns once legality is known.
 /// </summary>
 /// <remarks>
 /// <para>
 /// <paramref name="Shot"/> is the perturbed shot the player makes; <paramref name="Intended"/> is what the AI aimed
 /// at. They differ by the simulated human error, so the AI's imprecision cannot be reconstructed from
-/// <paramref name="Shot"/> alone. A stage one caller that treated the shot the player makes as the intent would
-/// never miss, and the whole point of this stage is that an AI shot can miss. <paramref name="Shot"/> and
+/// <paramref name="Shot"/> alone. <paramref name="Shot"/> and
 /// <paramref name="Intended"/> are the same reference for a guaranteed pot: there is no error to do more than
 /// record.
 /// </para>
