@@ -166,7 +166,7 @@ public interface IGameSession
     /// Piano di tiro del computer, da eseguire fuori dal thread principale
     /// sullo stato congelato.
     /// </summary>
-    Func<System.Threading.CancellationToken, global::Solvafen.Core.Games.Ai.PlannedShot>
+    Func<CancellationToken, global::Solvafen.Core.Games.Ai.PlannedShot>
         ComputerPlan(
             Physics.Simulation snapshot,
             global::Solvafen.Core.Games.Ai.AiLevel level, int seed)

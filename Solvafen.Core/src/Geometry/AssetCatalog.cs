@@ -522,7 +522,7 @@ public sealed class AssetCatalog
             // The venue's «senza» list hides a model only in the base folder; a copy in the venue
             // or game folder is still found. The name is compared without extension,
             // case-insensitively, so "Mobile" excludes Mobile.obj.
-            if (dir == this.Directory && Excluded.Contains(Path.GetFileNameWithoutExtension(fileName))) continue;
+            if (dir == Directory && Excluded.Contains(Path.GetFileNameWithoutExtension(fileName))) continue;
             string p = Path.Combine(dir, fileName);
             if (File.Exists(p)) return p;
         }

@@ -48,7 +48,7 @@ public sealed record NetMessage
     /// <summary>
     /// Game messages are told apart only by the ordinal "g." prefix on the type.
     /// </summary>
-    public bool IsGame => Type.StartsWith("g.", System.StringComparison.Ordinal);
+    public bool IsGame => Type.StartsWith("g.", StringComparison.Ordinal);
 
     /// <summary>camelCase keys, null fields dropped.</summary>
     public string ToJson() => System.Text.Json.JsonSerializer.Serialize(this, Json);
@@ -63,7 +63,7 @@ public sealed record NetMessage
     private static readonly System.Text.Json.JsonSerializerOptions Json = new()
     {
         PropertyNamingPolicy = System.Text.Json.JsonNamingPolicy.CamelCase,
-        DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull,
+        DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
     };
 
     /// <summary>The six shot numbers over the wire, in order.</summary>
@@ -97,7 +97,7 @@ public static class NetProtocol
         char[] keep = [.. (name ?? "").Where(ch => char.IsLetterOrDigit(ch) || ch is ' ' or '-' or '\'' or '.' or '_')];
         // Splitting on spaces and rejoining drops leading and trailing spaces and turns each run
         // of spaces into one.
-        string clean = string.Join(' ', new string(keep).Split(' ', System.StringSplitOptions.RemoveEmptyEntries));
+        string clean = string.Join(' ', new string(keep).Split(' ', StringSplitOptions.RemoveEmptyEntries));
         // Cutting at the limit can leave a trailing space from a collapsed run, so the result is
         // trimmed again and may come out shorter than the limit.
         return clean.Length <= MaxRoomName ? clean : clean[..MaxRoomName].Trim();

@@ -23,10 +23,10 @@ public static class CueClearance
         double tipSide, double tipHeight, double elevation)
     {
         // Half-degree steps, so at most 151 IsClear calls between 0° and 75°.
-        const double step = 0.5 * System.Math.PI / 180.0;
-        const double limit = 75.0 * System.Math.PI / 180.0;
+        const double step = 0.5 * Math.PI / 180.0;
+        const double limit = 75.0 * Math.PI / 180.0;
         // Negative requested elevations start the search from horizontal.
-        double e = System.Math.Max(0, elevation);
+        double e = Math.Max(0, elevation);
         while (e <= limit)
         {
             if (IsClear(sim, ball, yaw, tipSide, tipHeight, e)) return e;
@@ -62,7 +62,7 @@ public static class CueClearance
         Vec3 hit = r * (tipSide * right + tipHeight * up);
         // Moves from the offset on the ball surface back along the cue onto the sphere, then
         // leaves the address gap in front of it.
-        Vec3 tip = c + hit - dir * System.Math.Sqrt(System.Math.Max(r * r - hit.LengthSquared, 0))
+        Vec3 tip = c + hit - dir * Math.Sqrt(Math.Max(r * r - hit.LengthSquared, 0))
                    - dir * AddressGap;
 
         // The cue is sampled every 10 mm, about 146 points along 1.45 m.
@@ -73,7 +73,7 @@ public static class CueClearance
             // Cue radius tapers linearly from tip to butt.
             double rc = TipRadius + (ButtRadius - TipRadius) * (d / CueLength);
 
-            double ax = System.Math.Abs(p.X), az = System.Math.Abs(p.Z);
+            double ax = Math.Abs(p.X), az = Math.Abs(p.Z);
             // Points wholly outside the rails cannot hit anything and are skipped.
             if (ax > xs + rc || az > zs + rc) continue;
             // Over the rail band the cue must pass above the rail top.

@@ -17,17 +17,17 @@ public static class HandThrow
     /// <summary>Rotolamento al rilascio ricavato dall'altezza del colpo,
     /// limitato fra -0,3 e 1,2.</summary>
     public static double RollFromTip(double tipHeight) =>
-        System.Math.Clamp(0.5 + tipHeight, -0.3, 1.2);
+        Math.Clamp(0.5 + tipHeight, -0.3, 1.2);
 
     public static void Throw(this Simulation sim, int ball, CueShot shot)
     {
         // The cue speed is passed to Release as the ball speed; no cue mass or restitution is
         // applied.
         sim.Release(ball, shot.Yaw,
-            System.Math.Clamp(shot.CueSpeed, MinSpeed, MaxSpeed),
+            Math.Clamp(shot.CueSpeed, MinSpeed, MaxSpeed),
             RollFromTip(shot.TipHeight),
             shot.TipSide,
-            System.Math.Clamp(shot.Elevation, 0.0, MaxElevation),
-            System.Math.Clamp(shot.ReleaseHeight, 0.0, MaxReleaseHeight));
+            Math.Clamp(shot.Elevation, 0.0, MaxElevation),
+            Math.Clamp(shot.ReleaseHeight, 0.0, MaxReleaseHeight));
     }
 }

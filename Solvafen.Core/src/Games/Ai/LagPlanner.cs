@@ -20,7 +20,7 @@ public static class LagPlanner
     /// della stecca.</summary>
     public static PlannedShot Plan(Simulation snapshot, int ball, int other,
         bool byHand, AiLevel level, int seed,
-        System.Threading.CancellationToken ct = default)
+        CancellationToken ct = default)
     {
         var sims = 0;
 
