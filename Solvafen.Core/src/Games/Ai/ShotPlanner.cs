@@ -222,7 +222,7 @@ public static class ShotPlanner
         // bilia avversaria è vicina al centro o al pallino.
         var ball2 = table.Balls[1 - ctx.Shooter].Position.Horizontal;
         // Risk: the opponent's ball within 0.35 of the centre, or within 0.25 of the red.
-        var risk = ball2.Length < 0.35 || (table.Balls[2].OnTable && (ball2 - table.Balls[2].Position.Horizontal).Length < 0.25);
+        var risk = ball2.Length < 0.35 || (table.Balls[BallIds.Pallino].OnTable && (ball2 - table.Balls[BallIds.Pallino].Position.Horizontal).Length < 0.25);
         // Number of point shots that get execution variants: higher levels and risky positions get
         // more, and below Asso none unless risky.
         int fine = profile.Level > AiLevel.Asso ? (risk ? 4 : 2) : profile.Level == AiLevel.Asso ? (risk ? 3 : 1) : (risk ? 1 : 0);
@@ -338,7 +338,7 @@ public static class ShotPlanner
         if (sim.PinCount == 0) return 0;
         var me = sim.Balls[ctx.Shooter];
         var opp = sim.Balls[1 - ctx.Shooter];
-        var red = sim.Balls[2];
+        var red = sim.Balls[BallIds.Pallino];
         // A ball off the table gives a fixed danger of 10.
         if (!me.OnTable || !opp.OnTable) return 10; // bilia fuori dal tavolo
         var m = me.Position.Horizontal;
@@ -372,7 +372,7 @@ public static class ShotPlanner
     public static bool IsCovered(Simulation sim, Vec3 from, Vec3 to)
     {
         double R = sim.BallSpec.Radius;
-        var red = sim.Balls[2];
+        var red = sim.Balls[BallIds.Pallino];
         // The red blocks within two radii because it is a ball the size of mine; a pin only within
         // one radius plus 5 mm.
         if (red.OnTable && SegmentDistance(from, to, red.Position.Horizontal) < 2 * R) return true;
@@ -423,7 +423,7 @@ public static class ShotPlanner
         int opp = 1 - me;
         var A = table.Balls[me].Position.Horizontal;
         var O = table.Balls[opp].Position.Horizontal;
-        var red = table.Balls[2];
+        var red = table.Balls[BallIds.Pallino];
         double R = table.BallSpec.Radius;
         double hl = table.Table.HalfLength - R, hw = table.Table.HalfWidth - R;
         var cloth = EffectiveCloth.Compute(table.Params, table.Environment);
@@ -597,13 +597,13 @@ public static class ShotPlanner
         double[] tips = profile.Level <= AiLevel.Dilettante ? new[] { 0.0 } : new[] { 0.0, 0.25, -0.2 };
 
         // Tries the opponent's ball first, then the red (index 2).
-        foreach (var targetIdx in new[] { 1 - me, 2 })
+        foreach (var targetIdx in new[] { 1 - me, BallIds.Pallino })
         {
             if (!table.Balls[targetIdx].OnTable) continue;
             var tgt = table.Balls[targetIdx].Position.Horizontal;
             var axis = (tgt - A).Normalized();
             var off = new Vec3(-axis.Z, 0, axis.X);
-            var name = targetIdx == 2 ? "rossa" : "avversaria";
+            var name = targetIdx == BallIds.Pallino ? "rossa" : "avversaria";
             foreach (var cut in cuts)
             {
                 var end = tgt - axis * (2 * R * Math.Sqrt(Math.Max(0, 1 - cut * cut))) + off * (2 * R * cut);
@@ -664,7 +664,7 @@ public static class ShotPlanner
         // The length is shortened by one radius, so the check stops at the contact instead of the
         // centre of the target.
         double remaining = length - R;
-        var red = table.Balls[2];
+        var red = table.Balls[BallIds.Pallino];
         for (int seg = 0; seg < 5 && remaining > 1e-4; seg++)
         {
             // Time to the next cushion on each axis; a component close to zero never reaches it.

@@ -20,7 +20,7 @@ public static class CarambolaRules
     {
         int s = ctx.Shooter;
         // Ball index the shooter must hit first on the acchito.
-        int o = 2;
+        int o = BallIds.Pallino;
         var notes = new List<string>();
         // Events are sorted by time so that first and second really mean the earliest contacts.
         var ordered = events.OrderBy(e => e.Time).ToList();

@@ -62,7 +62,7 @@ public sealed class CarambolaSession : IGameSession {
         var t = Sim.Table;
         var upper = Spots.CentroQuadrato(t, +1);
         var lower = Spots.CentroQuadrato(t, -1);
-        Sim.PlaceBall(2, upper.X, upper.Y);
+        Sim.PlaceBall(BallIds.Pallino, upper.X, upper.Y);
         Sim.PlaceBall(1 - starter, lower.X, lower.Y);
         // The starter's ball goes 0.182 further along Y from the opponent's ball, so the two balls
         // sharing the lower spot don't overlap.
@@ -175,7 +175,7 @@ public sealed class CarambolaSession : IGameSession {
         for (int i = 0; i < order.Length; i++) {
             int id = order[i];
             if (Sim.Balls[id].OnTable) continue;
-            var options = id == 2
+            var options = id == BallIds.Pallino
                 ? new[] { Spots.CentroQuadrato(t, +1), Vector2.Zero, Spots.CentroQuadrato(t, -1) }
                 : new[] { Spots.CentroQuadrato(t, -1), Vector2.Zero, Spots.CentroQuadrato(t, +1) };
             // A spot is free when every other ball on the table is more than one diameter away,

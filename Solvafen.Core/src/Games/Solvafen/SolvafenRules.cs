@@ -36,7 +36,7 @@ public static class SolvafenRules
     {
         int s = ctx.Shooter;
         int o = 1 - ctx.Shooter;
-        int pal = 2;
+        int pal = BallIds.Pallino;
         var notes = new List<string>();
 
         // Every "first event" search below depends on this time ordering; the sentinels use
@@ -217,7 +217,7 @@ public static class SolvafenRules
     /// </summary>
     private static bool PallinoFirstByShooter(List<SimEvent> ev, Simulation sim, int s, int o, double tOpp)
     {
-        int pal = 2;
+        int pal = BallIds.Pallino;
         var first = ev.FirstOrDefault(e => e.Type == SimEventType.BallBall && e.Time > tOpp
                                            && (e.A == pal || e.B == pal),
                                       new SimEvent(-1, SimEventType.Miscue, -1, -1, -1, 0, 0));

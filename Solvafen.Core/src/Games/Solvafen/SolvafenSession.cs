@@ -94,7 +94,7 @@ public sealed class SolvafenSession : IGameSession
         LastResult = null;
         CurrentPlayer = starter;
         Sim.ResetPins();
-        Sim.PlaceBall(2, Spots.CentroQuadrato(spec, 1).X, Spots.CentroQuadrato(spec, 1).Y);
+        Sim.PlaceBall(BallIds.Pallino, Spots.CentroQuadrato(spec, 1).X, Spots.CentroQuadrato(spec, 1).Y);
         Sim.PlaceBall(OpponentBall,
             Spots.Penitenza(spec, 1).X, Spots.Penitenza(spec, 1).Y);
         Sim.PlaceBall(ShooterBall,
@@ -212,7 +212,7 @@ public sealed class SolvafenSession : IGameSession
         }
 
         // Contacts with ball 2 before the shooter met the opponent score nothing.
-        if (e.Type == SimEventType.BallBall && (e.A == 2 || e.B == 2) && strikerHitOpponent &&
+        if (e.Type == SimEventType.BallBall && (e.A == BallIds.Pallino || e.B == BallIds.Pallino) && strikerHitOpponent &&
             e.Time >= strikerMeetsOpponentTime)
         {
             // Conta solo il primo contatto con la pallina 3 dopo l'incontro
@@ -223,7 +223,7 @@ public sealed class SolvafenSession : IGameSession
                 // Any earlier ball-2 contact after that meeting means this contact was already
                 // scored, so it is skipped.
                 bool alreadyCounted = prev.Type == SimEventType.BallBall &&
-                    (prev.A == 2 || prev.B == 2) &&
+                    (prev.A == BallIds.Pallino || prev.B == BallIds.Pallino) &&
                     prev.Time >= strikerMeetsOpponentTime;
                 if (alreadyCounted) return null;
             }
@@ -245,7 +245,7 @@ public sealed class SolvafenSession : IGameSession
             }
             bool wouldBeTip = !_ctx.IsAcchito;
             return new LivePoint(delta, wouldBeTip, $"+{delta}",
-                Sim.Balls[2].Position + new Vec3(0, 0.05, 0));
+                Sim.Balls[BallIds.Pallino].Position + new Vec3(0, 0.05, 0));
         }
 
         return null;
@@ -294,7 +294,7 @@ public sealed class SolvafenSession : IGameSession
         var spec = Sim.Table;
         var spot = Spots.Penitenza(spec, 1);
         // If ball 2 blocks the +1 penitenza spot, the opposite one is used.
-        if (!BallFree(spot, 2)) spot = Spots.Penitenza(spec, -1);
+        if (!BallFree(spot, BallIds.Pallino)) spot = Spots.Penitenza(spec, -1);
         Sim.PlaceBall(OpponentBall, spot.X, spot.Y);
         // The striker plays from the half opposite the opponent's new spot.
         HandSide = -Math.Sign(spot.X);
@@ -447,13 +447,13 @@ public sealed class SolvafenSession : IGameSession
         int s = CurrentPlayer;
         int o = 1 - CurrentPlayer;
         var opp = Sim.Balls[o];
-        if (!Sim.Balls[2].OnTable)
+        if (!Sim.Balls[BallIds.Pallino].OnTable)
         {
             // Ball 2 is re-spotted first so the checks for the other two balls can see its
             // position.
             var c = Spots.CentroQuadrato(spec, +1);
             if (!BallFree(c, s)) c = Spots.CentroQuadrato(spec, -1);
-            Sim.PlaceBall(2, c.X, c.Y);
+            Sim.PlaceBall(BallIds.Pallino, c.X, c.Y);
         }
         if (!Sim.Balls[s].OnTable)
         {
@@ -461,7 +461,7 @@ public sealed class SolvafenSession : IGameSession
             // from returning 0.
             int side = opp.OnTable ? -Math.Sign(opp.Position.X == 0 ? 1 : opp.Position.X) : 1;
             var pen = Spots.Penitenza(spec, side);
-            if (!BallFree(pen, 2)) pen = Spots.Penitenza(spec, -side);
+            if (!BallFree(pen, BallIds.Pallino)) pen = Spots.Penitenza(spec, -side);
             Sim.PlaceBall(s, pen.X, pen.Y);
         }
         if (!opp.OnTable)
@@ -472,7 +472,7 @@ public sealed class SolvafenSession : IGameSession
             // the same half.
             int side = -Math.Sign(shooter.Position.X == 0 ? 1 : shooter.Position.X);
             var c = Spots.CentroQuadrato(spec, side);
-            if (!BallFree(c, 2)) c = Spots.Penitenza(spec, side);
+            if (!BallFree(c, BallIds.Pallino)) c = Spots.Penitenza(spec, side);
             Sim.PlaceBall(o, c.X, c.Y);
         }
     }
