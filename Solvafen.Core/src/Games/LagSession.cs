@@ -132,7 +132,7 @@ public sealed partial class LagSession : IGameSession
         _prepare?.Invoke(Sim);
 
         for (int i = 0; i < 2; i++)
-            Sim.PlaceBall(Ball[i], StartX, Side(i) * (spec.HalfWidth - 0.3));
+            Sim.PlaceBall(Ball[i], StartX, Side(i) * (spec.HalfWidth - Spots.AccostoFromLongCushion));
 
         Array.Clear(_shots);
         Array.Clear(_struck);

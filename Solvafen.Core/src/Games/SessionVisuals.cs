@@ -43,7 +43,7 @@ public sealed record SessionVisuals(
             ("Bilia_Gialla", Materials.BiliaGialla),
             ("Pallino_Rosso", Materials.BiliaRossa)],
         "Birillo_Bianco", "Birillo_Rosso", "",
-        Specs.Spots.Castello(0.066).Select(s => s.PositionXZ)
+        Specs.Spots.Castello(Specs.Spots.CastelloPitch).Select(s => s.PositionXZ)
             .Concat(new[] { -1, 1 }.SelectMany(side => new[]
             {
                 Specs.Spots.Penitenza(new TableSpec(), side),

@@ -270,7 +270,7 @@ public static class Models
         // square-centre spots on both halves.
         if (spots == null)
         {
-            foreach (var s in Spots.Castello(0.066)) disc(s.PositionXZ, 0.0035f);
+            foreach (var s in Spots.Castello(Spots.CastelloPitch)) disc(s.PositionXZ, 0.0035f);
             foreach (int sign in new[] { -1, 1 }) { disc(Spots.Penitenza(t, sign), 0.0035f); disc(Spots.CentroQuadrato(t, sign), 0.0035f); }
         }
         else foreach (var s in spots) disc(s, 0.0035f);

@@ -70,7 +70,7 @@ public static class SceneExport
 
         // The 0.066 m spacing must match diagonale_quadrato_sup_m and the castle written by
         // SpecJson, or the scene and the sheet disagree.
-        foreach (var sp in Spots.Castello(0.066))
+        foreach (var sp in Spots.Castello(Spots.CastelloPitch))
             scene.Add(new GltfExporter.Node($"Birillo_{sp.Index}_{sp.Kind}",
                 sp.Kind == PinKind.Centrale ? pr : pb,
                 System.Numerics.Matrix4x4.CreateTranslation(sp.PositionXZ.X, 0, sp.PositionXZ.Y)));
@@ -113,7 +113,7 @@ public static class SceneExport
                 metà_inferiore_diam_m = pin.BellyDiameter, base_diam_m = pin.BaseDiameter, massa_kg = pin.Mass,
                 altezza_com_m = g.ComHeight,
                 profilo_y_raggio_m = pin.Profile.Select(p => new[] { p.Y, p.R }),
-                diagonale_quadrato_sup_m = 0.066, disposizione = "croce greca: centrale rosso, 4 interni a 66 mm, 4 esterni a 132 mm sugli assi", interni = Spots.Castello(0.066).Select(s => new { s.Index, kind = s.Kind.ToString(), x = s.PositionXZ.X, z = s.PositionXZ.Y }) },
+                diagonale_quadrato_sup_m = 0.066, disposizione = "croce greca: centrale rosso, 4 interni a 66 mm, 4 esterni a 132 mm sugli assi", interni = Spots.Castello(Spots.CastelloPitch).Select(s => new { s.Index, kind = s.Kind.ToString(), x = s.PositionXZ.X, z = s.PositionXZ.Y }) },
             origini = new { espulsore_pallino = new[] { Spots.Penitenza(table, 1).X, Spots.Penitenza(table, 1).Y }, espulsore_burla = new[] { Spots.Penitenza(table, -1).X, Spots.Penitenza(table, -1).Y }, bilia_centrale = new[] { Spots.CentroQuadrato(table, 1).X, Spots.CentroQuadrato(table, 1).Y }, bilia_pallino = new[] { Spots.CentroQuadrato(table, -1).X, Spots.CentroQuadrato(table, -1).Y } },
             file_glb = new
             {

@@ -46,7 +46,7 @@ public sealed class Simulation
         PinGeometry = new PinGeometry(pin ?? new PinSpec());
         Params = physics ?? new PhysicsParams();
         Environment = environment ?? new TableEnvironment();
-        Castello = pinLayout ?? Spots.Castello(0.066); // default layout
+        Castello = pinLayout ?? Spots.Castello(Spots.CastelloPitch); // default layout
         Pins = new RigidBody[PinCount];
         PinDown = new bool[PinCount];
         PinAgent = new int[PinCount];

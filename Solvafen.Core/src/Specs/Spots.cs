@@ -10,8 +10,8 @@ public sealed record PinSpot(int Index, PinKind Kind, System.Numerics.Vector2 Po
 public static class Spots
 {
     /// <summary>
-    /// Spacing between adjacent castello pins, in metres; Castello takes its own default of the
-    /// same value.
+    /// Spacing between adjacent castello pins, in metres; the default pitch of Castello and
+    /// Cinque.
     /// </summary>
     public const double CastelloPitch = 0.066;
     public const double PenitenzaFromShortCushion = 0.1;
@@ -21,7 +21,7 @@ public static class Spots
     /// Castello: centrale al centro, quattro interni a distanza pitch e
     /// quattro esterni a distanza 2·pitch lungo gli assi.
     /// </summary>
-    public static IReadOnlyList<PinSpot> Castello(double pitch = 0.066)
+    public static IReadOnlyList<PinSpot> Castello(double pitch = CastelloPitch)
     {
         // The outer pins sit at 2·pitch, 0.132 m from the centre with the default.
         float d = (float)pitch;
@@ -43,7 +43,7 @@ public static class Spots
     }
 
     /// <summary>I primi cinque birilli del castello: centrale e interni.</summary>
-    public static IReadOnlyList<PinSpot> Cinque(double pitch = 0.066)
+    public static IReadOnlyList<PinSpot> Cinque(double pitch = CastelloPitch)
         => Castello(pitch).Take(5).ToList();
 
     /// <summary>Punto a metà del semilato lungo (lato 1 o -1).</summary>

@@ -15,7 +15,7 @@ public sealed class SolvafenModule : IGameModule
     public IGameSession CreateSession(TableEnvironment environment, PhysicsParams physics)
     {
         // The same value, 0.066, is passed to both pin layouts.
-        var pins = Spots.Castello(0.066);
+        var pins = Spots.Castello(Spots.CastelloPitch);
         // This module sets no Variant, so the session keeps its default; the Italiana module sets
         // one explicitly.
         var sim = new Simulation(null, null, null, physics, environment, pins, null);
@@ -49,7 +49,7 @@ public sealed class ItalianaModule : IGameModule
 
     public IGameSession CreateSession(TableEnvironment environment, PhysicsParams physics)
     {
-        var pins = Spots.Cinque(0.066);
+        var pins = Spots.Cinque(Spots.CastelloPitch);
         var sim = new Simulation(null, null, null, physics, environment, pins, null);
         // Italiana changes the variant and the target score to 60 while reusing the same session
         // type.
