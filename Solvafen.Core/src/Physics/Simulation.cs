@@ -690,13 +690,13 @@ public sealed class Simulation
                     // clear the rail.
                     if (pt.Y >= h) continue;
                     if (pt.X > hL) _contacts.Add(new Contact(a, null, pt, -Vec3.UnitX, pt.X - hL,
-                        p.CushionRestitution * LandingBounceThreshold, p.CushionFriction, 0.02));
+                        p.CushionRestitution * 0.6, p.CushionFriction, 0.02));
                     if (pt.X < -hL) _contacts.Add(new Contact(a, null, pt, Vec3.UnitX, -hL - pt.X,
-                        p.CushionRestitution * LandingBounceThreshold, p.CushionFriction, 0.02));
+                        p.CushionRestitution * 0.6, p.CushionFriction, 0.02));
                     if (pt.Z > hW) _contacts.Add(new Contact(a, null, pt, -Vec3.UnitZ, pt.Z - hW,
-                        p.CushionRestitution * LandingBounceThreshold, p.CushionFriction, 0.02));
+                        p.CushionRestitution * 0.6, p.CushionFriction, 0.02));
                     if (pt.Z < -hW) _contacts.Add(new Contact(a, null, pt, Vec3.UnitZ, -hW - pt.Z,
-                        p.CushionRestitution * LandingBounceThreshold, p.CushionFriction, 0.02));
+                        p.CushionRestitution * 0.6, p.CushionFriction, 0.02));
                 }
             }
         }
@@ -786,7 +786,7 @@ public sealed class Simulation
             }
             // Airborne ball passing over a pin spot whose pin is still standing: the
             // "jump the castello" miss.
-            if (pos.Y - r > TouchHysteresis)
+            if (pos.Y - r > 0.002)
                 for (int i = 0; i < PinCount; i++)
                     if (Pins[i].OnTable && !PinDown[i])
                     {
