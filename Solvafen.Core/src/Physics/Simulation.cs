@@ -80,12 +80,12 @@ public sealed class Simulation
             {
                 // A ring with zero or negative radius becomes one point on the axis, not twelve
                 // coincident samples.
-                if (ring.Item2 <= 0) return new[] { new Vec3(0, ring.Item1 - com, 0) };
+                if (ring.Radius <= 0) return new[] { new Vec3(0, ring.Height - com, 0) };
                 return Enumerable.Range(0, 12)
                     .Select(k =>
                     {
                         double a = k * Math.PI * 2 / 12;
-                        return new Vec3(ring.Item2 * DMath.Cos(a), ring.Item1 - com, ring.Item2 * DMath.Sin(a));
+                        return new Vec3(ring.Radius * DMath.Cos(a), ring.Height - com, ring.Radius * DMath.Sin(a));
                     }).ToArray();
             }).ToArray();
         ResetPins();
@@ -266,10 +266,10 @@ public sealed class Simulation
                 {
                     var w = b.AngularVelocity;
                     // Spin about the vertical alone does not keep the table awake.
-                    double selfSpin = w.X * w.X + w.Z * w.Z;
+                    double rollSpin = w.X * w.X + w.Z * w.Z;
                     // Linear threshold 1e-10 means about 1e-5 m/s; spin about the vertical is left
                     // out because only sliding or rolling moves a ball.
-                    if (b.Velocity.LengthSquared > 1e-10 || selfSpin > 1e-6) return true;
+                    if (b.Velocity.LengthSquared > 1e-10 || rollSpin > 1e-6) return true;
                 }
             foreach (var p in Pins)
                 if (p.OnTable && !p.Asleep) return true;
@@ -313,19 +313,19 @@ public sealed class Simulation
             // Three coarse steps of travel plus 3 mm of margin, so a fast ball switches to the
             // fine step before reaching a contact.
             double reach = speed * coarse * 3 + 0.003; // generous path + contact margin
-            var p2 = b.Position;
-            if (Math.Abs(p2.X) > hl - r - reach || Math.Abs(p2.Z) > hw - r - reach) return fine;
+            var pos = b.Position;
+            if (Math.Abs(pos.X) > hl - r - reach || Math.Abs(pos.Z) > hw - r - reach) return fine;
             for (int j = 0; j < Balls.Length; j++)
             {
                 if (j == i || !Balls[j].OnTable) continue;
                 double rel = (b.Velocity - Balls[j].Velocity).Length;
                 // Closing speed uses the relative velocity, so two balls moving together at speed
                 // do not force the fine step.
-                if ((p2 - Balls[j].Position).Length < r + Balls[j].Radius + rel * coarse * 3 + 0.003)
+                if ((pos - Balls[j].Position).Length < r + Balls[j].Radius + rel * coarse * 3 + 0.003)
                     return fine;
             }
             for (int k = 0; k < PinCount; k++)
-                if (Pins[k].OnTable && (p2.Horizontal - Pins[k].Position.Horizontal).Length < r + 0.03 + reach)
+                if (Pins[k].OnTable && (pos.Horizontal - Pins[k].Position.Horizontal).Length < r + 0.03 + reach)
                     return fine;
         }
         return coarse;
@@ -429,19 +429,19 @@ public sealed class Simulation
         // Coulomb friction opposing the slip, capped to cancel it within this step.
         var vT = v0 - n * Vec3.Dot(v0, n);
         double vTn = vT.Length;
-        var dir = n * J;
+        var impulse = n * J;
         if (vTn > 1e-9)
         {
             var t = vT / vTn;
             double kT = 1 / m + Vec3.Cross(r0, t).LengthSquared / i;
             // Friction impulse is the lesser of μ·J and the impulse that exactly cancels slip, so
             // friction never reverses the slip direction within a step.
-            dir -= t * Math.Min(Params.CushionFriction * J, vTn / kT);
+            impulse -= t * Math.Min(Params.CushionFriction * J, vTn / kT);
         }
-        b.ApplyImpulse(dir, nose);
+        b.ApplyImpulse(impulse, nose);
         // A downward impulse on a ball resting on the slate: the slate pushes back up, with
         // friction at the ball's base.
-        double jUp = -dir.Y;
+        double jUp = -impulse.Y;
         if (jUp > 0 && b.Position.Y <= r + 1e-4)
         {
             b.Velocity += new Vec3(0, jUp / m, 0);
@@ -503,8 +503,8 @@ public sealed class Simulation
             double vSpeed = v.Length;
             // 5/7 of rolling resistance: a rolling solid sphere's effective mass is 7/5 of its
             // mass.
-            double selfSpinDrag = (5d / 7) * Cloth.Rolling * g * dt;
-            v = vSpeed <= selfSpinDrag ? Vec3.Zero : v * ((vSpeed - selfSpinDrag) / vSpeed);
+            double rollingDrag = (5d / 7) * Cloth.Rolling * g * dt;
+            v = vSpeed <= rollingDrag ? Vec3.Zero : v * ((vSpeed - rollingDrag) / vSpeed);
             // Spin set to pure rolling, ω = (ŷ × v)/r, with the vertical spin kept from the
             // separate decay above.
             var rollWRaw = Vec3.Cross(Vec3.UnitY, v) / r;
@@ -819,7 +819,7 @@ public sealed class Simulation
                 // cloth, the pin is down.
                 foreach (var local in _pinRingSamples[0])
                 {
-                    double pt = p.Position.Y + (p.Orientation.Rotate(local)).Y;
+                    double pt = p.Position.Y + p.Orientation.Rotate(local).Y;
                     minY = Math.Min(minY, pt);
                 }
                 if (minY > 0.0008 || PinTilt(i) > Math.PI / 4) MarkPinDown(i);
@@ -866,8 +866,8 @@ public sealed class Simulation
             // Pins already down are skipped, so MarkPinDown adds no second event for them.
             if (!Pins[i].OnTable || PinDown[i]) continue;
             if (PinTilt(i) > PinGeometry.TippingAngle) { MarkPinDown(i); continue; }
-            var pin = PinBase(i).Horizontal - PinSpotWorld(i);
-            double drift = pin.Length;
+            var offset = PinBase(i).Horizontal - PinSpotWorld(i);
+            double drift = offset.Length;
             // A pin off its spot by at least one base diameter counts as down; smaller drift or a
             // tilt above 0.01 rad is reported to the caller.
             if (drift >= baseDiameter) MarkPinDown(i);
