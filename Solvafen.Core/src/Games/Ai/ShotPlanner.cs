@@ -51,7 +51,7 @@ public static class ShotPlanner
             };
             // Starts at negative infinity so the first spot with any candidate wins even if its
             // best value is negative.
-            var safety = double.NegativeInfinity;
+            var bestValue = double.NegativeInfinity;
             foreach (var (x, z) in spots)
             {
                 ct.ThrowIfCancellationRequested();
@@ -59,9 +59,9 @@ public static class ShotPlanner
                 // Each spot is capped at 25 candidates, which keeps Search off the staged path
                 // reserved for budgets of 100 or more.
                 var ranked = Search(trial, ctx, evaluate, cheapProfile, rnd, ct, ref sims, 25);
-                if (ranked.Count > 0 && ranked[0].Value > safety)
+                if (ranked.Count > 0 && ranked[0].Value > bestValue)
                 {
-                    safety = ranked[0].Value;
+                    bestValue = ranked[0].Value;
                     handChoice = (x, z);
                 }
             }
@@ -79,8 +79,8 @@ public static class ShotPlanner
             // Fallback when nothing survives generation: aim at the opponent's ball with a slight
             // elevation, no spin and a fixed speed of 1.5.
             var shot = new CueShot(AimAt(table, ctx.Shooter, 1 - ctx.Shooter), 0.05, 0, 0, 1.5);
-            var (executedCarom, sloppyCarom) = AiTuning.Roll(level, rnd);
-            return new PlannedShot(Execute(shot, profile, rnd, executedCarom), shot, handChoice, 0, "diretto", sims, sloppyCarom);
+            var (blindScale, blindLucky) = AiTuning.Roll(level, rnd);
+            return new PlannedShot(Execute(shot, profile, rnd, blindScale), shot, handChoice, 0, "diretto", sims, blindLucky);
         }
 
         // Seconda semi-mossa: i profili con LookAhead leggono anche la risposta, ma solo
@@ -113,8 +113,8 @@ public static class ShotPlanner
         }
 
         var best = scored[0];
-        var (selectedCueSpeed, sloppy) = AiTuning.Roll(level, rnd);
-        return new PlannedShot(Execute(best.C.Shot, profile, rnd, selectedCueSpeed), best.C.Shot, handChoice, best.Value, best.C.Kind, sims, sloppy);
+        var (errorScale, lucky) = AiTuning.Roll(level, rnd);
+        return new PlannedShot(Execute(best.C.Shot, profile, rnd, errorScale), best.C.Shot, handChoice, best.Value, best.C.Kind, sims, lucky);
     }
 
     /// <summary>Una valutazione della scelta, ordinata per valore decrescente. Riusata dal
@@ -205,7 +205,7 @@ public static class ShotPlanner
             .Select(sc => ShotKey(sc.C)).ToHashSet();
         var precision = groups.Where(g => chosen.Contains(g.Key)).SelectMany(g => g).ToList();
         // Precision scores every variant of the chosen lines with at most two replicas.
-        var scored2 = Score(table, ctx, evaluate, profile with { RobustnessSamples = Math.Min(2, profile.RobustnessSamples) }, precision, rnd.Next(), ct, ref sims);
+        var preciseScored = Score(table, ctx, evaluate, profile with { RobustnessSamples = Math.Min(2, profile.RobustnessSamples) }, precision, rnd.Next(), ct, ref sims);
 
         // 4) Top di precisione alla robustezza piena.
         const int finalCount = 12;
@@ -213,16 +213,16 @@ public static class ShotPlanner
         // the profile; lines dropped after the wide pass remain in the list with their
         // single-replica score.
         var scored = (profile.RobustnessSamples > 2
-                ? Score(table, ctx, evaluate, profile with { RobustnessSamples = profile.RobustnessSamples + 1 }, scored2.Take(finalCount).Select(x => x.C).ToList(), rnd.Next(), ct, ref sims)
-                : scored2.Take(finalCount).ToList())
-            .Concat(scored2.Skip(finalCount))
+                ? Score(table, ctx, evaluate, profile with { RobustnessSamples = profile.RobustnessSamples + 1 }, preciseScored.Take(finalCount).Select(x => x.C).ToList(), rnd.Next(), ct, ref sims)
+                : preciseScored.Take(finalCount).ToList())
+            .Concat(preciseScored.Skip(finalCount))
             .Concat(wide.Where(sc => !chosen.Contains(ShotKey(sc.C)))).OrderByDescending(sc => sc.Value).ToList();
 
         // 5) Varianti di esecuzione sui migliori colpi a punti: più varianti quando la
         // bilia avversaria è vicina al centro o al pallino.
-        var ball2 = table.Balls[1 - ctx.Shooter].Position.Horizontal;
+        var oppPos = table.Balls[1 - ctx.Shooter].Position.Horizontal;
         // Risk: the opponent's ball within 0.35 of the centre, or within 0.25 of the red.
-        var risk = ball2.Length < 0.35 || (table.Balls[BallIds.Pallino].OnTable && (ball2 - table.Balls[BallIds.Pallino].Position.Horizontal).Length < 0.25);
+        var risk = oppPos.Length < 0.35 || (table.Balls[BallIds.Pallino].OnTable && (oppPos - table.Balls[BallIds.Pallino].Position.Horizontal).Length < 0.25);
         // Number of point shots that get execution variants: higher levels and risky positions get
         // more, and below Asso none unless risky.
         int fine = profile.Level > AiLevel.Asso ? (risk ? 4 : 2) : profile.Level == AiLevel.Asso ? (risk ? 3 : 1) : (risk ? 1 : 0);
@@ -442,10 +442,10 @@ public static class ShotPlanner
                 {
                     var dir = new Vec3(p.PositionXZ.X, 0, p.PositionXZ.Y).Normalized();
                     // Direction from the centre towards the opponent's ball.
-                    var awayFromOpp = (O - Vec3.Zero).Normalized();
+                    var towardOpp = (O - Vec3.Zero).Normalized();
                     // Below −0.85 the outer pin lies roughly on the opposite side of the centre
                     // from the opponent's ball.
-                    if (Vec3.Dot(dir, awayFromOpp) < -0.85) // dalla parte opposta all'avversaria rispetto al centro
+                    if (Vec3.Dot(dir, towardOpp) < -0.85) // dalla parte opposta all'avversaria rispetto al centro
                         targets.Add((new Vec3(p.PositionXZ.X, 0, p.PositionXZ.Y), "in fila (filotto)"));
                 }
             if (red.OnTable) targets.Add((red.Position.Horizontal, "sul pallino"));
@@ -513,7 +513,7 @@ public static class ShotPlanner
             var off = new Vec3(-toO.Z, 0, toO.X);
             bool deep = profile.Level >= AiLevel.Asso;
             var biases = deep ? new[] { -0.9, -0.75, -0.55, -0.3, 0.3, 0.55, 0.75, 0.9 } : new[] { -0.85, -0.6, 0.6, 0.85 };
-            var warPowers = deep ? new[] { 0.7, 0.9, 1.1, 1.4 } : new[] { 0.8, 1.0, 1.3 };
+            var defencePowers = deep ? new[] { 0.7, 0.9, 1.1, 1.4 } : new[] { 0.8, 1.0, 1.3 };
             var tips = deep ? new[] { 0.0, 0.3, -0.3 } : new[] { 0.0 };
             foreach (var bb in biases)
             {
@@ -521,7 +521,7 @@ public static class ShotPlanner
                 // √(1−bb²), sideways it is moved by 2R·bb.
                 var end = O - toO * (2 * R * Math.Sqrt(Math.Max(0, 1 - bb * bb))) + off * (2 * R * bb);
                 double kv = MeasuredCueSpeed(cloth, table, PathLength(A, end), 0.4, 1 - bb * bb, 0);
-                foreach (var w in warPowers)
+                foreach (var w in defencePowers)
                     foreach (var tZ in tips)
                         Add(list, table, me, new CueShot(Yaw(A, end), 0.05, 0, tZ, Math.Min(profile.MaxCueSpeed, kv * w)),
                             "difesa: nasconde le bilie", kv);
@@ -539,19 +539,19 @@ public static class ShotPlanner
             bool unsafeBase = !SafePath(table, me, yawBase, PathLength(A, O));
             if (profile.Level > AiLevel.Asso && unsafeBase)
                 foreach (var dO in new[] { -20.0, -14, -9, -5, 5, 9, 14, 20 })
-                    foreach (var add in new[] { 15.0, 25, 38 })
+                    foreach (var elevDeg in new[] { 15.0, 25, 38 })
                         foreach (var dir in new[] { -0.42, 0.42 })
                         {
-                            var label = $"massè {add:0}° {(dir < 0 ? "effetto sx" : "effetto dx")}";
+                            var label = $"massè {elevDeg:0}° {(dir < 0 ? "effetto sx" : "effetto dx")}";
                             // Wide massè shots may go up to 1.25 times the profile's maximum
                             // speed.
-                            var longShot = new CueShot(yawBase + dO * Math.PI / 180.0, add * Math.PI / 180.0, dir, -0.10, Math.Min(profile.MaxCueSpeed * 1.25, kvBase * (1 + add / 60.0)), 0);
+                            var longShot = new CueShot(yawBase + dO * Math.PI / 180.0, elevDeg * Math.PI / 180.0, dir, -0.10, Math.Min(profile.MaxCueSpeed * 1.25, kvBase * (1 + elevDeg / 60.0)), 0);
                             Add(list, table, me, longShot, label, kvBase);
                         }
             else
                 foreach (var dO in new[] { -10.0, -6, 6, 10 })
-                    foreach (var add in new[] { 18.0, 28 })
-                        Add(list, table, me, new CueShot(yawBase + dO * Math.PI / 180.0, add * Math.PI / 180.0, -Math.Sign(dO) * 0.4, -0.10, Math.Min(profile.MaxCueSpeed, kvBase)),
+                    foreach (var elevDeg in new[] { 18.0, 28 })
+                        Add(list, table, me, new CueShot(yawBase + dO * Math.PI / 180.0, elevDeg * Math.PI / 180.0, -Math.Sign(dO) * 0.4, -0.10, Math.Min(profile.MaxCueSpeed, kvBase)),
                             "massè", kvBase);
         }
 
@@ -634,8 +634,8 @@ public static class ShotPlanner
         // Each cushion takes a quarter of the speed.
         double vCue = Math.Sqrt(vBalls * vBalls + 2 * mu * g * cuePath) / (5.0 / 7.0) / Math.Pow(0.75, cushions);
         // Speed transfer from cue to ball according to mass and tip restitution.
-        double expansion = (1 + table.Params.CueTipRestitution) * table.Params.CueMass / (table.Params.CueMass + table.BallSpec.Mass);
-        return Math.Clamp(vCue / expansion, 0.3, 7.0);
+        double transfer = (1 + table.Params.CueTipRestitution) * table.Params.CueMass / (table.Params.CueMass + table.BallSpec.Mass);
+        return Math.Clamp(vCue / transfer, 0.3, 7.0);
     }
 
     private static void AddShots(List<Candidate> list, AiProfile profile, Simulation table, int me,
