@@ -730,9 +730,8 @@ public static class ShotPlanner
                 if (FreeSpot(sim, ctx.Shooter, x, z)) points.Add((x, z));
             }
         var centre = Spots.CentroQuadrato(sim.Table, side);
-        double first = centre.X;
         // Sorted by distance from the square's centre, so the first point is the most central.
-        points = points.OrderBy(p => Math.Abs(p.X - first) + Math.Abs(p.Z)).ToList();
+        points = points.OrderBy(p => Math.Abs(p.X - centre.X) + Math.Abs(p.Z)).ToList();
         if (count <= 1) return points.Take(1).ToList();
         return points.Take(1).Concat(points.Skip(1).OrderBy(_ => rnd.Next()).Take(count - 1)).ToList();
     }
@@ -767,7 +766,7 @@ public static class ShotPlanner
     /// punto di contatto e inclinazione della stecca.</summary>
     public static CueShot Execute(CueShot s, AiProfile p, Random rnd, double scale = 1)
     {
-        var executed = s with
+        return s with
         {
             Yaw = s.Yaw + Gauss(rnd) * p.YawErrorDeg * scale * Math.PI / 180.0,
             CueSpeed = Math.Clamp(s.CueSpeed * (1 + Gauss(rnd) * p.PowerError * scale), 0.2, 8.0),
@@ -775,7 +774,6 @@ public static class ShotPlanner
             TipHeight = Math.Clamp(s.TipHeight + Gauss(rnd) * p.TipError * scale, -0.5, 0.5),
             Elevation = Math.Max(0.0, s.Elevation + Gauss(rnd) * p.ElevationErrorDeg * scale * Math.PI / 180.0),
         };
-        return executed;
     }
 
     private static double Gauss(Random r)
