@@ -95,7 +95,7 @@ public sealed class SoundBank
             // Any missing or non-finite level speed discards the whole manifest triple in favour
             // of 0.3, 1.2 and 3.5 m/s.
             if (speeds == null || !speeds.All(double.IsFinite)) speeds = new[] { 0.3, 1.2, 3.5 };
-            var files3 = new string[3][];
+            var levelFiles = new string[3][];
             for (var l = 0; l < 3; l++)
             {
                 // Mancante? Un livello sopra o sotto prestato in silenzio.
@@ -104,10 +104,10 @@ public sealed class SoundBank
                         : bucket.First(x => x.Count > 0);
                 // A group always has at least one file, so First cannot fail; sorting keeps the
                 // variation order stable across file systems.
-                files3[l] = src.OrderBy(x => x).ToArray();
+                levelFiles[l] = src.OrderBy(x => x).ToArray();
             }
             // When the manifest has no entry, g is the default tuple, so GainDb is 0.
-            Events[name] = new SoundEvent(name, speeds, g.GainDb, files3);
+            Events[name] = new SoundEvent(name, speeds, g.GainDb, levelFiles);
         }
 
         // Loops.Count is cumulative across directories, not per directory.

@@ -60,16 +60,16 @@ public sealed class AssetCatalog
     private static IEnumerable<AssetDef> TableSetDefinitions(TableSpec t, TableSet set)
     {
         float len = (float)t.PlayLength, wid = (float)t.PlayWidth, rail = (float)t.RailWidth;
-        string x = set.Suffix;
+        string suffix = set.Suffix;
         bool pockets = set.HasPockets;
         // With pockets the cloth is expected to have the slate thickness; without pockets it is a
         // flat sheet and its height is not compared.
-        yield return new("Panno" + x, new(len + .1f, pockets ? (float)t.SlateThickness : 0f, wid + .1f), Materials.Panno, "origine del tavolo");
-        yield return new("Sponde_Gomma" + x, new(len + .1f, (float)t.RailTopHeight, wid + .1f), Materials.Panno, "origine del tavolo");
-        yield return new("Sponde_Legno" + x, new(len + 2 * rail, (float)t.RailTopHeight + .13f, wid + 2 * rail), Materials.Legno, "origine del tavolo");
-        yield return new("Diamanti" + x, Vector3.Zero, Materials.Diamante, "origine del tavolo");
-        yield return new("Mobile" + x, new(len + 2 * rail, (float)t.HeightFromFloor, wid + 2 * rail), Materials.Telaio, "origine del tavolo");
-        if (pockets) yield return new(TableSet.PocketsAsset(x), Vector3.Zero,
+        yield return new("Panno" + suffix, new(len + .1f, pockets ? (float)t.SlateThickness : 0f, wid + .1f), Materials.Panno, "origine del tavolo");
+        yield return new("Sponde_Gomma" + suffix, new(len + .1f, (float)t.RailTopHeight, wid + .1f), Materials.Panno, "origine del tavolo");
+        yield return new("Sponde_Legno" + suffix, new(len + 2 * rail, (float)t.RailTopHeight + .13f, wid + 2 * rail), Materials.Legno, "origine del tavolo");
+        yield return new("Diamanti" + suffix, Vector3.Zero, Materials.Diamante, "origine del tavolo");
+        yield return new("Mobile" + suffix, new(len + 2 * rail, (float)t.HeightFromFloor, wid + 2 * rail), Materials.Telaio, "origine del tavolo");
+        if (pockets) yield return new(TableSet.PocketsAsset(suffix), Vector3.Zero,
             new("Buche", new(.10f, .045f, .02f, 1), .7f), "origine del tavolo");
     }
 

@@ -77,10 +77,10 @@ public static class SceneExport
 
         // The ball spots use side +1 or -1 for the two halves of the long axis.
         var pal = Spots.CentroQuadrato(table, 1); var burla = Spots.Penitenza(table, 1);
-        var b2 = Spots.CentroQuadrato(table, -1);
+        var bianca = Spots.CentroQuadrato(table, -1);
         scene.Add(new GltfExporter.Node("Pallino_Rosso", br, System.Numerics.Matrix4x4.CreateTranslation(pal.X, r, pal.Y)));
         scene.Add(new GltfExporter.Node("Bilia_Gialla", bg, System.Numerics.Matrix4x4.CreateTranslation(burla.X, r, burla.Y)));
-        scene.Add(new GltfExporter.Node("Bilia_Bianca", bn, System.Numerics.Matrix4x4.CreateTranslation(b2.X, r, b2.Y)));
+        scene.Add(new GltfExporter.Node("Bilia_Bianca", bn, System.Numerics.Matrix4x4.CreateTranslation(bianca.X, r, bianca.Y)));
 
         string fS = Path.Combine(directory, "solvafen_scena_riferimento.gltf");
         GltfExporter.Export(fS, scene, "Solvafen.Core");

@@ -134,19 +134,19 @@ public static class SolvafenRules
         }
 
         // Pallino: toccato dopo l'avversaria o a contatto con una bilia a fine tiro.
-        bool oppHitPinFirst = PallinoFirstByShooter(ev, sim, s, o, tOpp);
+        bool shooterPallinoFirst = PallinoFirstByShooter(ev, sim, s, o, tOpp);
         // The pallino scores when touched after the opponent's ball, or when it ends touching one
         // of the balls, but only if the opponent's ball was hit.
-        bool pinTouched = ev.Any(e => (BallBallBetween(e, o, pal) || BallBallBetween(e, s, pal)) && e.Time > tOpp)
+        bool pallinoTouched = ev.Any(e => (BallBallBetween(e, o, pal) || BallBallBetween(e, s, pal)) && e.Time > tOpp)
             || (oppHit && sim.Balls[pal].OnTable && (BallsInContact(sim, o, pal) || BallsInContact(sim, s, pal)));
-        // Broader than pinTouched: any contact with the pallino at any moment makes it count in
+        // Broader than pallinoTouched: any contact with the pallino at any moment makes it count in
         // the foul award.
-        bool pinCountsForShooter = pinTouched || ev.Any(e => BallBallBetween(e, s, pal) || BallBallBetween(e, o, pal));
+        bool pallinoCountsInFoul = pallinoTouched || ev.Any(e => BallBallBetween(e, s, pal) || BallBallBetween(e, o, pal));
 
-        int pinOnly = variant switch
+        int pallinoValue = variant switch
         {
             Variant.TuttiDoppi => 12,
-            Variant.Italiana => oppHitPinFirst ? 4 : 3,
+            Variant.Italiana => shooterPallinoFirst ? 4 : 3,
             _ => 6,
         };
 
@@ -160,16 +160,16 @@ public static class SolvafenRules
             // On a foul the pins go to the opponent, doubled if a shooter cushion came before the
             // earliest foul; for example 8 + 2 with a cushion gives 20.
             int pinPoints = pinValue * (cushionBeforeFoul ? mult : 1);
-            int pinPointsToOpponent = pinCountsForShooter
+            int pallinoPointsToOpponent = pallinoCountsInFoul
                 ? (variant == Variant.TuttiDoppi ? 4 : 2) : 0;
             int penalty = fouls.Max(f => f.pen);
             foreach (var f in fouls) notes.Add(L.T("FALLO: ") + f.why);
             if (pinValue > 0) notes.Add(L.T("birilli all'avversario: {0}", pinPoints));
-            if (pinPointsToOpponent > 0) notes.Add(L.T("pallino (in fallo): {0}", pinPointsToOpponent));
+            if (pallinoPointsToOpponent > 0) notes.Add(L.T("pallino (in fallo): {0}", pallinoPointsToOpponent));
             notes.Add(L.T("penalità: {0} + bilia libera all'avversario", penalty));
             return new ShotResult
             {
-                PointsToOpponent = penalty + pinPoints + pinPointsToOpponent,
+                PointsToOpponent = penalty + pinPoints + pallinoPointsToOpponent,
                 Foul = true,
                 BallInHand = true,
                 Indirect = false,
@@ -180,15 +180,15 @@ public static class SolvafenRules
         int pinMult = shooterCushionFirst ? mult : 1; // doppio solo con la sponda prima dell'avversaria
         // The pallino is doubled along with the pins; for example an inner pin plus pallino after
         // a cushion in Solvafen gives (8 + 6) * 2 = 28.
-        int total = pinValue * pinMult + (pinTouched ? pinOnly * pinMult : 0);
+        int total = pinValue * pinMult + (pallinoTouched ? pallinoValue * pinMult : 0);
         if (shooterCushionFirst)
             notes.Add(variant == Variant.Solvafen
                 ? L.T("tiro indiretto (di sponda): punti doppi")
                 : L.T("tiro di sponda"));
         if (pinValue > 0)
             notes.Add(L.T("birilli: {0}", pinValue * pinMult) + (redAlone ? L.T(" (rosso da solo!)") : ""));
-        if (pinTouched)
-            notes.Add(L.T("pallino: {0}", pinOnly * pinMult));
+        if (pallinoTouched)
+            notes.Add(L.T("pallino: {0}", pallinoValue * pinMult));
         if (total == 0)
         {
             notes.Add(L.T("tiro regolare, nessun punto"));

@@ -362,7 +362,7 @@ public sealed class SolvafenSession : IGameSession
     private void EndShot()
     {
         // The pins listed by FinalizeShot are needed later by RestorePins.
-        var landed = Sim.FinalizeShot();
+        var drifted = Sim.FinalizeShot();
         var result = SolvafenRules.Evaluate(_ctx, Sim.Events, Sim, Variant);
         LastResult = result;
 
@@ -377,7 +377,7 @@ public sealed class SolvafenSession : IGameSession
 
         // Pins are restored before balls are re-spotted, so their ball-on-spot check uses where
         // the balls came to rest.
-        RestorePins(landed);
+        RestorePins(drifted);
         RespotOutBalls(result);
 
         // Both totals are checked because a foul can award points to the opponent; when both reach
@@ -419,14 +419,14 @@ public sealed class SolvafenSession : IGameSession
     /// <summary>Re-spots the pins after a shot: fallen pins and those listed by
     /// <c>FinalizeShot</c> go back up on their spot, unless a ball covers it
     /// (then they stay off the table).</summary>
-    private void RestorePins(List<int> partial)
+    private void RestorePins(List<int> drifted)
     {
         double clearance = Sim.BallSpec.Radius + Sim.PinGeometry.Spec.BaseDiameter / 2;
         for (int p = 0; p < Sim.PinCount; p++)
         {
             // Pins that are standing, on the table and not listed by FinalizeShot are left
             // untouched.
-            if (!Sim.PinDown[p] && Sim.Pins[p].OnTable && !partial.Contains(p))
+            if (!Sim.PinDown[p] && Sim.Pins[p].OnTable && !drifted.Contains(p))
                 continue;
             var spot = Sim.PinSpotWorld(p);
             bool ballThere = Sim.Balls.Any(b => b.OnTable &&
