@@ -20,7 +20,7 @@ public static class CarambolaRules
     {
         int s = ctx.Shooter;
         // Ball index the shooter must hit first on the acchito.
-        int o = BallIds.Pallino;
+        int red = BallIds.Pallino;
         var notes = new List<string>();
         // Events are sorted by time so that first and second really mean the earliest contacts.
         var ordered = events.OrderBy(e => e.Time).ToList();
@@ -40,7 +40,7 @@ public static class CarambolaRules
         if (ordered.Any(e => e.Type == SimEventType.Miscue)) { foul = true; notes.Add(L.T("FALLO: steccata")); }
         foreach (var e in ordered.Where(e => e.Type == SimEventType.BallOffTable))
         { foul = true; notes.Add(L.T("FALLO: la bilia {0} esce dal biliardo", BallIds.Name(e.A))); }
-        if (ctx.IsAcchito && first >= 0 && first != o)
+        if (ctx.IsAcchito && first >= 0 && first != red)
         { foul = true; notes.Add(L.T("FALLO: all'acchito la battente deve colpire prima la rossa")); }
 
         // ---- Punto di carambola
